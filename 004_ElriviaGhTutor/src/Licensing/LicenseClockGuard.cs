@@ -229,7 +229,7 @@ namespace Elrivia.GhTutor.Licensing
                         }
 
                         StateAggregate stateAggregate = ReadState(machine);
-                        if (stateAggregate.FailureReason != LicenseFailureReason.Valid)
+                        if (stateAggregate.FailureReason != LicenseFailureReason.None)
                         {
                             return ActivationService.Invalid(stateAggregate.Message, payload, stateAggregate.FailureReason);
                         }
@@ -394,7 +394,7 @@ namespace Elrivia.GhTutor.Licensing
                 .ToList();
             if (validStates.Count == 0)
             {
-                return new StateAggregate { FailureReason = LicenseFailureReason.Valid };
+                return new StateAggregate { FailureReason = LicenseFailureReason.None };
             }
 
             foreach (LicenseClockState candidate in validStates)
