@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using System.Reflection.Emit;
 using HarmonyLib;
 
 namespace Elrivia.GhTutor.Prompts
@@ -56,11 +57,20 @@ namespace Elrivia.GhTutor.Prompts
             Patch(getter, "SetCommandPromptDefault", "System.Void", text, "DefaultPrefix", null);
             Patch(getter, "AddOption", "System.Int32", new[] { "System.String", "System.String" }, "OptionPrefix", null);
             string[] render = { "Grasshopper.GUI.Canvas.GH_Canvas", "System.Drawing.Graphics", "Grasshopper.GUI.Canvas.GH_CanvasChannel" };
-            Patch(grasshopper.GetType("Grasshopper.Kernel.Special.GH_ScribbleAttributes", false), "Render", "System.Void", render, "ScribblePrefix", "ScribblePostfix");
-            Patch(grasshopper.GetType("Grasshopper.GUI.Canvas.GH_Canvas", false), "DisplayNickName", "System.String", new[] { "Grasshopper.Kernel.IGH_DocumentObject" }, null, "NoteTextPostfix");
-            Patch(grasshopper.GetType("Grasshopper.GUI.Canvas.GH_FilePanel", false), "DisplayTitle", "System.String", new string[0], null, "RecentTitlePostfix");
+            Type scribble = grasshopper.GetType("Grasshopper.Kernel.Special.GH_ScribbleAttributes", false);
+            Patch(scribble, "Render", "System.Void", render, "ScribblePrefix", "ScribblePostfix");
+            // A tutorial's notes are the nicknames of its groups, panels, sliders and relays and
+            // the text of its scribbles, read where their attributes paint them.
+            foreach (Type notes in new[] { scribble, grasshopper.GetType("Grasshopper.Kernel.Special.GH_GroupAttributes", false),
+                grasshopper.GetType("Grasshopper.Kernel.Special.GH_PanelAttributes", false), grasshopper.GetType("Grasshopper.Kernel.GH_FloatingParamAttributes", false) })
+                Rewrite(Find(notes, "Render", "System.Void", render), "NoteTranspiler");
+            // The recent-file panel paints the title that its TrimString makes of a file's name.
+            Type recent = grasshopper.GetType("Grasshopper.GUI.Canvas.GH_FilePanel", false);
+            if (recent != null)
+                foreach (MethodInfo method in recent.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly))
+                    Rewrite(method, "TitleTranspiler");
             string[] menu = { "System.Windows.Forms.ToolStripDropDown" };
-            Patch(grasshopper.GetType("Grasshopper.Kernel.Special.GH_Group", false), "AppendMenuItems", "System.Boolean", menu, null, "GroupMenuPostfix");
+            Patch(grasshopper.GetType("Grasshopper.Kernel.Special.GH_Group", false), "AppendMenuItems", "System.Void", menu, null, "GroupMenuPostfix");
             Patch(grasshopper.GetType("Grasshopper.Kernel.GH_ActiveObject", false), "Menu_AppendRuntimeMessages", "System.Void", menu, null, "RuntimeMenuPostfix");
             return Patched.Count;
         }
@@ -83,20 +93,46 @@ namespace Elrivia.GhTutor.Prompts
         /// </summary>
         private static void Patch(Type type, string name, string returns, string[] parameters, string prefix, string postfix)
         {
-            if (type == null) return;
-            foreach (MethodInfo method in type.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly))
+            MethodInfo method = Find(type, name, returns, parameters);
+            if (method == null) return;
+            try
             {
-                if (method.Name != name || method.ReturnType.FullName != returns || method.ContainsGenericParameters || method.GetMethodBody() == null || !Shape(method.GetParameters(), parameters))
-                    continue;
-                try
-                {
-                    Patcher.Patch(method, prefix == null ? null : new HarmonyMethod(typeof(PromptHooks).GetMethod(prefix, BindingFlags.NonPublic | BindingFlags.Static)),
-                        postfix == null ? null : new HarmonyMethod(typeof(PromptHooks).GetMethod(postfix, BindingFlags.NonPublic | BindingFlags.Static)));
-                    Patched.Add(method);
-                }
-                catch (Exception e) { LastError = name + ": " + e.GetType().Name; }
-                return;
+                Patcher.Patch(method, Hook(prefix), Hook(postfix));
+                Patched.Add(method);
             }
+            catch (Exception e) { LastError = name + ": " + e.GetType().Name; }
+        }
+
+        /// <summary>
+        /// Transpiles a method only when its body reads at least one text that the transpiler
+        /// rewrites; a body without one is left alone.
+        /// </summary>
+        private static void Rewrite(MethodInfo method, string transpiler)
+        {
+            if (method == null || method.IsStatic || method.ContainsGenericParameters || method.GetMethodBody() == null)
+                return;
+            try
+            {
+                bool found = false;
+                foreach (CodeInstruction instruction in PatchProcessor.GetOriginalInstructions(method))
+                    found |= transpiler == "NoteTranspiler" ? IsNoteText(instruction, method.DeclaringType.Assembly) : IsTitle(instruction, method.DeclaringType);
+                if (!found) return;
+                Patcher.Patch(method, transpiler: Hook(transpiler));
+                // The scribble's Render is listed once, for its prefix and its transpiler alike.
+                if (!Patched.Contains(method)) Patched.Add(method);
+            }
+            catch (Exception e) { LastError = method.Name + ": " + e.GetType().Name; }
+        }
+
+        private static HarmonyMethod Hook(string name) { return name == null ? null : new HarmonyMethod(typeof(PromptHooks).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static)); }
+
+        private static MethodInfo Find(Type type, string name, string returns, string[] parameters)
+        {
+            if (type == null) return null;
+            foreach (MethodInfo method in type.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly))
+                if (method.Name == name && method.ReturnType.FullName == returns && !method.ContainsGenericParameters && method.GetMethodBody() != null && Shape(method.GetParameters(), parameters))
+                    return method;
+            return null;
         }
 
         private static bool Shape(ParameterInfo[] actual, string[] expected)
@@ -143,9 +179,65 @@ namespace Elrivia.GhTutor.Prompts
 
         private static void ScribblePostfix(IDisposable __state) { try { if (__state != null) __state.Dispose(); } catch { } }
 
-        private static void NoteTextPostfix(object __0, ref string __result) { __result = Translate(_tutorialText, __0, __result); }
+        /// <summary>
+        /// A note's text is an object's NickName or Text, read through a Grasshopper getter. A call
+        /// under "constrained." has a managed pointer below it, not the object, and is skipped.
+        /// </summary>
+        private static bool IsNoteText(CodeInstruction instruction, Assembly grasshopper)
+        {
+            MethodInfo called = instruction.operand as MethodInfo;
+            return (instruction.opcode == OpCodes.Callvirt || instruction.opcode == OpCodes.Call) && called != null && !called.IsStatic &&
+                   (called.Name == "get_NickName" || called.Name == "get_Text") && called.ReturnType == typeof(string) &&
+                   called.GetParameters().Length == 0 && called.DeclaringType.Assembly == grasshopper;
+        }
 
-        private static void RecentTitlePostfix(object __instance, ref string __result) { __result = Translate(_recentTitle, __instance, __result); }
+        private static bool IsTitle(CodeInstruction instruction, Type panel)
+        {
+            MethodInfo called = instruction.operand as MethodInfo;
+            return instruction.opcode == OpCodes.Call && called != null && called.IsStatic && called.DeclaringType == panel && called.Name == "TrimString" &&
+                   called.ReturnType == typeof(string) && called.GetParameters().Length == 1 && called.GetParameters()[0].ParameterType == typeof(string);
+        }
+
+        /// <summary>
+        /// Keeps the object under its text, "dup; get_NickName; call NoteText(object, string)", so
+        /// the delegate sees which object the text belongs to.
+        /// </summary>
+        private static IEnumerable<CodeInstruction> NoteTranspiler(IEnumerable<CodeInstruction> instructions, MethodBase original)
+        {
+            MethodInfo note = typeof(PromptHooks).GetMethod("NoteText", BindingFlags.NonPublic | BindingFlags.Static);
+            CodeInstruction previous = null;
+            foreach (CodeInstruction instruction in instructions)
+            {
+                if (!IsNoteText(instruction, original.DeclaringType.Assembly) || (previous != null && previous.opcode == OpCodes.Constrained))
+                {
+                    yield return previous = instruction;
+                    continue;
+                }
+                CodeInstruction dup = new CodeInstruction(OpCodes.Dup);
+                instruction.MoveLabelsTo(dup);
+                instruction.MoveBlocksTo(dup);
+                yield return dup;
+                yield return instruction;
+                yield return previous = new CodeInstruction(OpCodes.Call, note);
+            }
+        }
+
+        /// <summary>Follows each TrimString call with "ldarg.0; call Title(string, object)".</summary>
+        private static IEnumerable<CodeInstruction> TitleTranspiler(IEnumerable<CodeInstruction> instructions, MethodBase original)
+        {
+            MethodInfo title = typeof(PromptHooks).GetMethod("Title", BindingFlags.NonPublic | BindingFlags.Static);
+            foreach (CodeInstruction instruction in instructions)
+            {
+                yield return instruction;
+                if (!IsTitle(instruction, original.DeclaringType)) continue;
+                yield return new CodeInstruction(OpCodes.Ldarg_0);
+                yield return new CodeInstruction(OpCodes.Call, title);
+            }
+        }
+
+        private static string NoteText(object owner, string text) { return Translate(_tutorialText, owner, text); }
+
+        private static string Title(string text, object panel) { return Translate(_recentTitle, panel, text); }
 
         private static string Translate(Func<object, string, int, string> translate, object target, string text)
         {
