@@ -45,6 +45,8 @@ namespace Grasshopper.GUI.Ribbon
             Invalidate();
         }
 
+        private static string Label(IGH_ObjectProxy proxy) { return string.IsNullOrEmpty(proxy.Desc.NickName) ? proxy.Desc.Name : proxy.Desc.NickName; }
+
         private Rectangle TabRegion(int index)
         {
             int x = 4;
@@ -68,7 +70,7 @@ namespace Grasshopper.GUI.Ribbon
                 int itemX = x + 2;
                 foreach (GH_RibbonItem item in panel.AllItems)
                 {
-                    item.Bounds = new Rectangle(itemX, TabHeight + 4, Math.Max(28, TextRenderer.MeasureText(item.Proxy.Desc.NickName, Font).Width + 6), PanelHeight - BarHeight - 8);
+                    item.Bounds = new Rectangle(itemX, TabHeight + 4, Math.Max(28, TextRenderer.MeasureText(Label(item.Proxy), Font).Width + 6), PanelHeight - BarHeight - 8);
                     itemX = item.Bounds.Right + 2;
                 }
                 int width = Math.Max(itemX - x, TextRenderer.MeasureText(panel.Name, Font).Width + 8);
@@ -94,7 +96,7 @@ namespace Grasshopper.GUI.Ribbon
                 foreach (GH_RibbonItem item in panel.VisibleItems)
                 {
                     e.Graphics.DrawRectangle(SystemPens.ControlDarkDark, item.Bounds);
-                    TextRenderer.DrawText(e.Graphics, item.Proxy.Desc.NickName, Font, item.Bounds, Color.Black);
+                    TextRenderer.DrawText(e.Graphics, Label(item.Proxy), Font, item.Bounds, Color.Black);
                 }
                 TextRenderer.DrawText(e.Graphics, panel.Name, Font, panel.PanelBarRegion(), Color.DimGray);
             }

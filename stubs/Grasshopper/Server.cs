@@ -198,9 +198,11 @@ namespace Grasshopper.Kernel
                     ObjectProxies.Add(new GH_ObjectProxy(type));
         }
 
+        /// <summary>The object of that English name, a component before a parameter of the same name.</summary>
         public IGH_ObjectProxy FindObjectByName(string name)
         {
-            return ObjectProxies.Find(proxy => string.Equals(proxy.Desc.Name, name, StringComparison.OrdinalIgnoreCase));
+            List<IGH_ObjectProxy> found = ObjectProxies.FindAll(proxy => string.Equals(proxy.Desc.Name, name, StringComparison.OrdinalIgnoreCase));
+            return found.Find(proxy => typeof(IGH_Component).IsAssignableFrom(proxy.Type)) ?? (found.Count == 0 ? null : found[0]);
         }
 
         public void AddAlias(string alias, Guid target)
