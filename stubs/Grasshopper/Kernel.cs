@@ -143,9 +143,7 @@ namespace Grasshopper.Kernel
             Menu_AppendItem(menu, "Enabled", null, !Locked);
             Menu_AppendItem(menu, "Bake…", null, false);
             menu.Items.Add(new System.Windows.Forms.ToolStripSeparator());
-            AppendMessageItems(menu, GH_RuntimeMessageLevel.Error, "Runtime errors");
-            AppendMessageItems(menu, GH_RuntimeMessageLevel.Warning, "Runtime warnings");
-            AppendMessageItems(menu, GH_RuntimeMessageLevel.Remark, "Runtime remarks");
+            Menu_AppendRuntimeMessages(menu);
             Menu_AppendItem(menu, "Help…", null, false);
         }
 
@@ -154,9 +152,9 @@ namespace Grasshopper.Kernel
             IList<string> messages = RuntimeMessages(level);
             if (messages.Count == 0) return;
             System.Windows.Forms.ToolStripMenuItem item = Menu_AppendItem(menu, title, null, false);
-            foreach (string message in messages)
+            for (int index = 0; index < messages.Count; index++)
             {
-                System.Windows.Forms.ToolStripItem line = item.DropDownItems.Add(message);
+                System.Windows.Forms.ToolStripItem line = item.DropDownItems.Add((index + 1) + ". " + messages[index]);
                 line.ToolTipText = "Click to copy " + (level == GH_RuntimeMessageLevel.Error ? "error" : level == GH_RuntimeMessageLevel.Warning ? "warning" : "remark") + " text to clipboard.";
             }
         }
