@@ -1,9 +1,14 @@
 using System;
+using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
+using Grasshopper;
+using Grasshopper.GUI;
 using Grasshopper.GUI.Canvas;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Parameters;
+using Grasshopper.Kernel.Special;
 using Rhino.Input.Custom;
 using Xunit;
 
@@ -104,6 +109,48 @@ namespace Elrivia.GhTutor.Tests
                     }));
                 }
                 finally { CommandPromptBridge.Restore(); }
+            }
+        }
+
+        [Fact]
+        public void RuntimeMessageAndGroupMenusPassThroughTheTranslators()
+        {
+            using (new TestHome())
+            {
+                // The plug-in loads, the editor opens, and the canvas attaches behind the licence
+                // check, which starts the bridge.
+                if (!Instances.IsComponentServer) Instances.ComponentServer = new GH_ComponentServer();
+                new ElriviaGhTutorPriority().PriorityLoad();
+                GH_Document document = new GH_Document();
+                Param_Point point = new Param_Point();
+                document.AddObject(point, false);
+                GH_Group group = new GH_Group();
+                group.AddObject(point.InstanceGuid);
+                document.AddObject(group, false);
+                GH_DocumentEditor editor = Instances.LoadDocumentEditor(document);
+                try
+                {
+                    LocalizationRuntime.AttachAuthorizedCanvas(editor.Canvas);
+                    editor.Show();
+                    point.AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "Careful");
+                    GH_CanvasMenuStrip menu = new GH_CanvasMenuStrip();
+                    point.AppendMenuItems(menu);
+                    ToolStripMenuItem warnings = menu.Items.OfType<ToolStripMenuItem>().First(item => item.Text == "Runtime warnings");
+                    Assert.Equal("点击复制警告消息。", warnings.DropDownItems[0].ToolTipText);
+                    GH_CanvasMenuStrip groupMenu = new GH_CanvasMenuStrip();
+                    group.AppendMenuItems(groupMenu);
+                    // The group's menu turns Chinese as it opens on the canvas.
+                    Assert.Equal("Select all", groupMenu.Items[0].Text);
+                    groupMenu.Show(editor.Canvas, Point.Empty);
+                    Assert.Equal("全选组内对象", groupMenu.Items[0].Text);
+                    groupMenu.Close();
+                }
+                finally
+                {
+                    CommandPromptBridge.Restore();
+                    foreach (Form form in Application.OpenForms.Cast<Form>().Reverse().ToList()) form.Close();
+                    Application.DoEvents();
+                }
             }
         }
     }
