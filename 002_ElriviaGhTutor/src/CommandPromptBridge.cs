@@ -96,6 +96,17 @@ namespace Elrivia.GhTutor
 
         private static void Load()
         {
+            Assembly assembly = LoadModule();
+            var type = assembly.GetType("Elrivia.GhTutor.Prompts.PromptHooks", true);
+            LoadHooks(type);
+        }
+
+        /// <summary>
+        /// Finds and checks the prompt helper module beside this assembly and loads it. Also used
+        /// by BannerStartupLocalization.
+        /// </summary>
+        internal static Assembly LoadModule()
+        {
             // An mscorlib core assembly means .NET Framework. Anything else is treated as .NET
             // Core.
             bool net48 = typeof(object).Assembly.GetName().Name == "mscorlib";
@@ -148,8 +159,11 @@ namespace Elrivia.GhTutor
             {
                 throw new InvalidOperationException("命令提示模块版本与插件不一致。");
             }
-            Assembly assembly = Assembly.LoadFrom(promptPath);
-            var type = assembly.GetType("Elrivia.GhTutor.Prompts.PromptHooks", true);
+            return Assembly.LoadFrom(promptPath);
+        }
+
+        private static void LoadHooks(Type type)
+        {
             // Restore and Update are required. If either is missing, CreateDelegate throws, and
             // Update catches it.
             _restore = (Action)Delegate.CreateDelegate(typeof(Action), type.GetMethod("Restore"));
