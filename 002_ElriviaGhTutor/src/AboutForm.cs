@@ -14,7 +14,7 @@ namespace Elrivia.GhTutor
             Text = "关于 · " + Branding.ProductName;
             StartPosition = FormStartPosition.CenterParent;
             FormBorderStyle = FormBorderStyle.FixedDialog;
-            ClientSize = new Size(480, 300);
+            ClientSize = new Size(480, 240);
             MaximizeBox = false; MinimizeBox = false; ShowInTaskbar = false;
             BackColor = Color.White;
             Font = OwnFont(10f, FontStyle.Regular);

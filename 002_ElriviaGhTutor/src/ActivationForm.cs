@@ -24,7 +24,7 @@ namespace Elrivia.GhTutor
         {
             Text = "输入授权码 · " + Branding.ProductName;
             StartPosition = FormStartPosition.CenterParent;
-            ClientSize = new Size(560, 420); MinimumSize = new Size(500, 420);
+            ClientSize = new Size(560, 360); MinimumSize = new Size(500, 360);
             MaximizeBox = false; ShowInTaskbar = false;
             BackColor = Color.White;
             Font = OwnFont(10f, FontStyle.Regular);
@@ -50,6 +50,7 @@ namespace Elrivia.GhTutor
             buttons.Controls.Add(activate); buttons.Controls.Add(cancel);
             panel.Controls.Add(buttons);
             CancelButton = cancel;
+            ActiveControl = _licenseCode;
         }
 
         private void CopyRequestCode()

@@ -21,8 +21,16 @@ namespace Rhino.Host
 
             GH_Document document = documentFile == null ? new GH_Document() : Read(server, documentFile);
             document.NewSolution(true);
+            // Rhino's UI thread is known before the editor opens, so work that plug-ins hand to
+            // RhinoApp.InvokeOnUiThread from then on runs on it.
+            System.Threading.SynchronizationContext.SetSynchronizationContext(new System.Windows.Forms.WindowsFormsSynchronizationContext());
+            RhinoApp.RaiseIdle();
             System.Windows.Forms.Application.Idle += delegate { RhinoApp.RaiseIdle(); };
-            System.Windows.Forms.Application.Run(Instances.LoadDocumentEditor(document));
+            // As in Rhino, the session outlives one editor window (a plug-in may reopen it); it
+            // ends once no editor is open.
+            System.Windows.Forms.Application.Idle += delegate { if (Instances.DocumentEditor == null) System.Windows.Forms.Application.ExitThread(); };
+            Instances.LoadDocumentEditor(document).Show();
+            System.Windows.Forms.Application.Run();
         }
 
         /// <summary>
