@@ -330,7 +330,7 @@ namespace Elrivia.GhTutor
             AttachAuthorizedCanvas(canvas);
         }
 
-        private static void AttachAuthorizedCanvas(GH_Canvas canvas)
+        internal static void AttachAuthorizedCanvas(GH_Canvas canvas)
         {
             // The canvas may have been replaced, detached or disposed while the licence was being
             // checked.

@@ -23,7 +23,6 @@ namespace Rhino.Host
             document.NewSolution(true);
             // Rhino's UI thread is known before the editor opens, so work that plug-ins hand to
             // RhinoApp.InvokeOnUiThread from then on runs on it.
-            System.Threading.SynchronizationContext.SetSynchronizationContext(new System.Windows.Forms.WindowsFormsSynchronizationContext());
             RhinoApp.RaiseIdle();
             System.Windows.Forms.Application.Idle += delegate { RhinoApp.RaiseIdle(); };
             // As in Rhino, the session outlives one editor window (a plug-in may reopen it); it

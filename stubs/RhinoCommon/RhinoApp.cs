@@ -1,15 +1,14 @@
 // Stand-in for Rhino 8's RhinoCommon (Rhino.RhinoApp): the CAD host is not rebuilt. WriteLine
 // writes to standard output, Idle is raised by the host stand-in, InvokeOnUiThread runs the
-// delegate on the UI thread, or at once when there is none.
+// delegate on the UI thread (the thread that first raised Idle), or at once when there is none.
 using System;
-using System.Threading;
 using System.Windows.Forms;
 
 namespace Rhino
 {
     public static class RhinoApp
     {
-        private static SynchronizationContext _ui;
+        private static Control _ui;
 
         public static event EventHandler Idle;
 
@@ -22,15 +21,17 @@ namespace Rhino
 
         public static void InvokeOnUiThread(Delegate method, params object[] args)
         {
-            SynchronizationContext ui = _ui;
-            if (ui == null || ui == SynchronizationContext.Current) { method.DynamicInvoke(args); return; }
-            ui.Send(delegate { method.DynamicInvoke(args); }, null);
+            Control ui = _ui;
+            if (ui == null || !ui.InvokeRequired) { method.DynamicInvoke(args); return; }
+            ui.Invoke(method, args);
         }
 
         /// <summary>Called by the host stand-in from its UI thread's idle loop.</summary>
         public static void RaiseIdle()
         {
-            if (_ui == null && SynchronizationContext.Current is WindowsFormsSynchronizationContext) _ui = SynchronizationContext.Current;
+            // A control of its own: Mono's WindowsFormsSynchronizationContext sends to whichever
+            // thread first made one, not necessarily this one.
+            if (_ui == null) { Control ui = new Control(); ui.CreateControl(); _ui = ui; }
             Idle?.Invoke(null, EventArgs.Empty);
         }
     }

@@ -1,0 +1,360 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Elrivia.GhTutor;
+using Elrivia.GhTutor.Licensing;
+using Grasshopper;
+using Grasshopper.GUI;
+using Grasshopper.GUI.Canvas;
+using Grasshopper.Kernel;
+using Grasshopper.Kernel.Components;
+using Rhino;
+using Xunit;
+
+/// <summary>
+/// The plug-in's jobs as the host joins them: PriorityLoad, then the editor opening on a document.
+/// Every job runs on one UI thread with a message loop, as in the host, so that
+/// RhinoApp.InvokeOnUiThread reaches it. Jobs behind the licence check start there by calling the
+/// authorized attach; none installs a licence.
+/// </summary>
+public class RuntimeJobsTests
+{
+    private const string MenuName = "ElriviaGhTutorMenu";
+    private static readonly Control Ui = StartUiThread();
+
+    [Fact]
+    public void LoadKeepsEditorEnglishWithActivationMenu()
+    {
+        OnUi(() =>
+        {
+            using (var session = new Session(false))
+            {
+                Assert.Equal(16, LocalizationRuntime.Catalog.EntryCount);
+                ToolStripMenuItem root = Root(session.Editor);
+                Assert.Equal("ActivationOnly", root.Tag);
+                Assert.EndsWith("（待授权）", root.Text);
+                Assert.Equal("&File", session.Editor.MainMenuStrip.Items["mnuFile"].Text);
+                Assert.False(LocalizationRuntime.IsCanvasAuthorized);
+            }
+        });
+    }
+
+    [Fact]
+    public void WithoutLicenceActivationFormRefusesCodeCopiesRequestAndShowsAbout()
+    {
+        OnUi(() =>
+        {
+            using (var session = new Session(false))
+            {
+                Assert.True(Pump(() => OpenForm<ActivationForm>() != null));
+                ActivationForm form = OpenForm<ActivationForm>();
+                form.Controls.Find("LicenseCode", true)[0].Text = "not-a-licence";
+                ((Button)form.Controls.Find("Activate", true)[0]).PerformClick();
+                Assert.StartsWith("授权码未通过：", form.Controls.Find("Status", true)[0].Text);
+                Assert.True(form.Visible);
+                Assert.Equal("ActivationOnly", Root(session.Editor).Tag);
+
+                Dismissing(() => Item(Root(session.Editor), "复制本机申请码").PerformClick());
+                Assert.Equal(ActivationService.GetMachineRequestCode(), Clipboard.GetText());
+                Assert.Contains(Dismissing(() => Item(Root(session.Editor), "关于林老师").PerformClick()),
+                    text => text.StartsWith("AboutForm") && text.Contains(Branding.Version));
+            }
+        });
+    }
+
+    [Fact]
+    public void AuthorizedModesChangeLabelsMenuAndTooltipsAndPersist()
+    {
+        OnUi(() =>
+        {
+            using (var session = new Session(true))
+            {
+                ToolStripMenuItem root = Root(session.Editor);
+                Assert.Equal("Authorized", root.Tag);
+                string painted = null;
+                session.Editor.Canvas.CanvasPostPaintObjects += canvas => painted = session.Addition.Name;
+
+                Item(root, "中文优先").PerformClick();
+                session.Editor.Canvas.Refresh();
+                Assert.Equal("加法", painted);
+                Assert.Equal("Addition", session.Addition.Name);
+                Assert.Equal("文件(&F)", session.Editor.MainMenuStrip.Items["mnuFile"].Text);
+                Assert.Equal("加法", Tooltip(session).Title);
+
+                Item(root, "中英双语（推荐）").PerformClick();
+                session.Editor.Canvas.Refresh();
+                Assert.Equal("Addition\r\n加法", painted);
+                Assert.Equal("文件 · &File", session.Editor.MainMenuStrip.Items["mnuFile"].Text);
+                Assert.Equal("加法 · Addition (A+B)", Tooltip(session).Title);
+                Assert.Equal((int)LocalizationMode.Bilingual, Instances.Settings.GetValue("Elrivia.GhTutor.Mode", -1));
+
+                Item(root, "英文原版").PerformClick();
+                session.Editor.Canvas.Refresh();
+                Assert.Equal("Addition", painted);
+                Assert.Equal("&File", session.Editor.MainMenuStrip.Items["mnuFile"].Text);
+                Assert.Equal("Addition (A+B)", Tooltip(session).Title);
+                Assert.Equal((int)LocalizationMode.English, Instances.Settings.GetValue("Elrivia.GhTutor.Mode", -1));
+            }
+        });
+    }
+
+    [Fact]
+    public void AuthorizedHelpAliasesStatusAndToggles()
+    {
+        OnUi(() =>
+        {
+            Guid addition = new Component_Addition().ComponentGuid;
+            using (var session = new Session(true))
+            {
+                ToolStripMenuItem root = Root(session.Editor);
+                Item(root, "中文优先").PerformClick();
+                session.Document.Select(session.Addition, false);
+                Item(root, "当前电池中文说明").PerformClick();
+                HelpForm help = OpenForm<HelpForm>();
+                Assert.Equal("加法", help.Controls["Title"].Text);
+                Assert.Contains("第一个加数", help.Controls["Body"].Text);
+                LocalizationRuntime.ShowHelp(new UnknownComponent(), false);
+                Assert.Equal("Unknown", help.Controls["Title"].Text);
+                Assert.Contains("中文词库未收录", help.Controls["Body"].Text);
+
+                Assert.Contains(addition, Instances.ComponentServer.AliasTargets("加法"));
+                Assert.Contains(addition, Instances.ComponentServer.AliasTargets("求和"));
+                Assert.Contains(Dismissing(() => Item(root, "词库状态（本地安全）").PerformClick()), text => text.Contains("词条总数：16"));
+                Assert.Contains(Dismissing(() => Item(root, "兼容性诊断").PerformClick()), text => text.Contains("词库条目: 16"));
+
+                var toggles = new Dictionary<string, Func<bool>>
+                {
+                    { "中文优先时标题同时显示英文", () => LocalizationRuntime.ShowEnglishTitleInChineseMode },
+                    { "右键自动显示中文说明", () => LocalizationRuntime.ShowHelpOnRightClick },
+                    { "汉化电池右键菜单与帮助", () => LocalizationRuntime.LocalizeContextMenus },
+                    { "汉化工具栏展开面板", () => LocalizationRuntime.LocalizeRibbonFlyouts },
+                    { "显示画布品牌角标", () => LocalizationRuntime.ShowBrandBadge }
+                };
+                foreach (var toggle in toggles)
+                {
+                    bool before = toggle.Value();
+                    Item(root, toggle.Key).PerformClick();
+                    Assert.NotEqual(before, toggle.Value());
+                    Assert.Equal(!before, Item(root, toggle.Key).Checked);
+                }
+
+                var library = (ToolStripMenuItem)session.Editor.MainMenuStrip.Items["ElriviaGhTutorLearningLibrary"];
+                Item(library, "打开 GH 学习库…").PerformClick();
+                Assert.Contains(Application.OpenForms.Cast<Form>(), form => form.GetType().Name == "LibraryForm");
+            }
+            Assert.DoesNotContain(addition, Instances.ComponentServer.AliasTargets("加法"));
+        });
+    }
+
+    [Fact]
+    public void AuthorizedRestartReopensEditorOnSameDocument()
+    {
+        OnUi(() =>
+        {
+            using (var session = new Session(true))
+            {
+                GH_DocumentEditor before = session.Editor;
+                Item(Root(before), "重启 GH 界面（保留文档）").PerformClick();
+                Assert.True(Pump(() => Instances.DocumentEditor != null && Instances.DocumentEditor != before));
+                Assert.True(before.IsDisposed);
+                Assert.Same(session.Document, Instances.DocumentEditor.Canvas.Document);
+                Assert.Contains("已重启", GrasshopperUiRestarter.LastStatus);
+                Assert.NotNull(Root(Instances.DocumentEditor));
+            }
+        });
+    }
+
+    [Fact]
+    public void LegacyLocalizationPluginGivesConflictMenu()
+    {
+        OnUi(() =>
+        {
+            string libraries = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Grasshopper", "Libraries");
+            Directory.CreateDirectory(libraries);
+            File.WriteAllText(Path.Combine(libraries, "Glasses.gha"), string.Empty);
+            using (var session = new Session(true))
+            {
+                Assert.Equal("ConflictOnly", Root(session.Editor).Tag);
+                Assert.False(LocalizationRuntime.IsCanvasAuthorized);
+            }
+        });
+    }
+
+    [Fact]
+    public void UpdateCheckReadsManifestAndTellsNewerFromCurrent()
+    {
+        using (new TestHome())
+        {
+            Assert.True(UpdateService.IsNewer(Fetch("0.2.24"), Branding.Version));
+            Assert.False(UpdateService.IsNewer(Fetch(Branding.Version), Branding.Version));
+        }
+    }
+
+    private static UpdateManifest Fetch(string version)
+    {
+        string json = "{\"schemaVersion\":1,\"product\":\"ELRIVIA-GH-TUTOR-RH8\",\"version\":\"" + version +
+                      "\",\"downloadPage\":\"https://tutor-downloads.example/plugins/gh-tutor/\",\"notes\":\"n\"}";
+        using (var client = new HttpClient(new ManifestHandler(json)))
+            return UpdateService.FetchAsync(client, CancellationToken.None).GetAwaiter().GetResult();
+    }
+
+    private sealed class ManifestHandler : HttpMessageHandler
+    {
+        private readonly string _json;
+        public ManifestHandler(string json) { _json = json; }
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token)
+        {
+            Assert.Equal(UpdateService.ManifestUrl, request.RequestUri.ToString());
+            return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(_json, Encoding.UTF8, "application/json") });
+        }
+    }
+
+    public class UnknownComponent : GH_Component
+    {
+        public UnknownComponent() : base("Unknown", "U", "Not in the catalog", "Maths", "Operators") { }
+        public override Guid ComponentGuid { get { return new Guid("03cdf421-4976-45f7-ad89-ded6fc5bdf0c"); } }
+        protected override void RegisterInputParams(List<IGH_Param> inputs) { }
+        protected override void RegisterOutputParams(List<IGH_Param> outputs) { }
+        protected override Grasshopper.Kernel.Types.IGH_Goo[] SolveInstance(Grasshopper.Kernel.Types.IGH_Goo[] inputs) { return null; }
+    }
+
+    /// <summary>
+    /// PriorityLoad, then the editor opened on a document holding Addition; authorized starts
+    /// behind the licence check. Disposing closes every window, which detaches the canvas.
+    /// </summary>
+    private sealed class Session : IDisposable
+    {
+        public readonly GH_Document Document = new GH_Document();
+        public readonly Component_Addition Addition = new Component_Addition();
+        public readonly GH_DocumentEditor Editor;
+
+        public Session(bool authorized)
+        {
+            if (!Instances.IsComponentServer) Instances.ComponentServer = new GH_ComponentServer();
+            new ElriviaGhTutorPriority().PriorityLoad();
+            Addition.Attributes.Pivot = new PointF(60, 60);
+            Document.AddObject(Addition, false);
+            Editor = Instances.LoadDocumentEditor(Document);
+            if (authorized) LocalizationRuntime.AttachAuthorizedCanvas(Editor.Canvas);
+            Editor.Show();
+        }
+
+        public void Dispose()
+        {
+            foreach (Form form in Application.OpenForms.Cast<Form>().Reverse().ToList()) form.Close();
+            Application.DoEvents();
+        }
+    }
+
+    private static GH_TooltipDisplayEventArgs Tooltip(Session session)
+    {
+        RectangleF bounds = session.Addition.Attributes.Bounds;
+        var args = new GH_TooltipDisplayEventArgs
+        {
+            Title = "Addition (A+B)", Text = "Mathematical addition",
+            Point = Point.Round(new PointF(bounds.X + bounds.Width / 2, bounds.Y + bounds.Height / 2))
+        };
+        var tooltip = (GH_TooltipComponent)typeof(GH_Canvas).GetField("_Tooltip", BindingFlags.Instance | BindingFlags.NonPublic)
+            .GetValue(session.Editor.Canvas);
+        tooltip.ShowTooltip(args);
+        return args;
+    }
+
+    private static ToolStripMenuItem Root(GH_DocumentEditor editor)
+    {
+        return (ToolStripMenuItem)editor.MainMenuStrip.Items[MenuName];
+    }
+
+    private static ToolStripMenuItem Item(ToolStripMenuItem parent, string text)
+    {
+        return parent.DropDownItems.OfType<ToolStripMenuItem>().Single(item => item.Text == text);
+    }
+
+    private static T OpenForm<T>() where T : Form
+    {
+        return Application.OpenForms.OfType<T>().FirstOrDefault();
+    }
+
+    private static bool Pump(Func<bool> done)
+    {
+        for (DateTime end = DateTime.UtcNow.AddSeconds(10); !done() && DateTime.UtcNow < end; Thread.Sleep(10)) Application.DoEvents();
+        return done();
+    }
+
+    /// <summary>Runs the action and closes each modal window it opens, returning what each said.</summary>
+    private static List<string> Dismissing(Action action)
+    {
+        var seen = new List<string>();
+        using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
+        {
+            timer.Tick += delegate
+            {
+                foreach (Form form in Application.OpenForms.Cast<Form>().Where(form => form.Modal).ToList())
+                {
+                    // Mono's message box keeps its text in a private field.
+                    FieldInfo text = form.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
+                    seen.Add(form.GetType().Name + ": " + form.Text + ": " + (text == null
+                        ? string.Join(" ", Descendants(form).Select(control => control.Text))
+                        : text.GetValue(form)));
+                    form.Close();
+                }
+            };
+            timer.Start();
+            action();
+        }
+        return seen;
+    }
+
+    private static IEnumerable<Control> Descendants(Control parent)
+    {
+        foreach (Control child in parent.Controls)
+        {
+            yield return child;
+            foreach (Control grandchild in Descendants(child)) yield return grandchild;
+        }
+    }
+
+    private static void OnUi(Action body)
+    {
+        ExceptionDispatchInfo error = null;
+        Ui.Invoke((Action)(() =>
+        {
+            using (new TestHome())
+            {
+                try { body(); }
+                catch (Exception exception) { error = ExceptionDispatchInfo.Capture(exception); }
+            }
+        }));
+        if (error != null) error.Throw();
+    }
+
+    private static Control StartUiThread()
+    {
+        Control marshal = null;
+        using (var ready = new ManualResetEventSlim())
+        {
+            var thread = new Thread(() =>
+            {
+                RhinoApp.RaiseIdle();
+                marshal = new Control();
+                marshal.CreateControl();
+                ready.Set();
+                Application.Run();
+            }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            ready.Wait();
+        }
+        return marshal;
+    }
+}
