@@ -28,7 +28,7 @@ namespace Elrivia.GhTutor
             _body = new TextBox
             {
                 Name = "Body", Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, BorderStyle = BorderStyle.None,
-                ScrollBars = ScrollBars.Vertical, BackColor = Color.White, Font = _bodyFont
+                ScrollBars = ScrollBars.Vertical, BackColor = Color.White, Font = _bodyFont, TabStop = false
             };
             _title = new Label
             {
