@@ -40,6 +40,22 @@ namespace Grasshopper.Kernel
         }
 
         protected abstract void RegisterInputParams(List<IGH_Param> inputs);
+
+        /// <summary>How the last solution went: ran, or lacked data, and the message counts.</summary>
+        public virtual string InstanceDescription
+        {
+            get
+            {
+                string[] numbers = { "One", "Two", "Three", "Four", "Five", "Six", "Seven", "Eight", "Nine", "Ten" };
+                string text = _runs == 0 ? "This component did not run because it lacked required data." : _runs == 1 ? "This component ran once." : "This component ran " + _runs + " times.";
+                int warnings = RuntimeMessages(GH_RuntimeMessageLevel.Warning).Count, errors = RuntimeMessages(GH_RuntimeMessageLevel.Error).Count;
+                if (warnings > 0) text += Environment.NewLine + (warnings <= 10 ? numbers[warnings - 1] : warnings.ToString()) + (warnings == 1 ? " runtime warning." : " runtime warnings.");
+                if (errors > 0) text += Environment.NewLine + (errors <= 10 ? numbers[errors - 1] : errors.ToString()) + (errors == 1 ? " runtime error." : " runtime errors.");
+                return text;
+            }
+        }
+
+        private int _runs;
         protected abstract void RegisterOutputParams(List<IGH_Param> outputs);
 
         /// <summary>Reads one item of each input at the index and returns the outputs, or null.</summary>
@@ -50,6 +66,7 @@ namespace Grasshopper.Kernel
         internal override void Solve()
         {
             ClearRuntimeMessages();
+            _runs = 0;
             foreach (IGH_Param output in Params.Output) ((IGH_ParamOwner)output).SetData(new List<IGH_Goo>());
             int count = 0;
             foreach (IGH_Param input in Params.Input)
@@ -72,6 +89,7 @@ namespace Grasshopper.Kernel
                     items[i] = data == null || data.Count == 0 ? null : (IGH_Goo)data[Math.Min(index, data.Count - 1)];
                 }
                 IGH_Goo[] values = SolveInstance(items);
+                _runs++;
                 for (int o = 0; values != null && o < results.Length && o < values.Length; o++) results[o].Add(values[o]);
             }
             for (int o = 0; o < results.Length; o++) ((IGH_ParamOwner)Params.Output[o]).SetData(results[o]);

@@ -52,13 +52,18 @@ namespace Grasshopper.Kernel
             return null;
         }
 
-        /// <summary>The attributes under a canvas point, the topmost object first; ports before their component.</summary>
+        /// <summary>
+        /// The attributes under a canvas point: the topmost object, a port before its component,
+        /// and a group only where no object of it is hit.
+        /// </summary>
         public IGH_Attributes FindAttribute(PointF point, bool topLevelOnly)
         {
+            IGH_Attributes group = null;
             for (int index = _objects.Count - 1; index >= 0; index--)
             {
                 IGH_Attributes attributes = _objects[index].Attributes;
                 if (attributes == null || !attributes.Bounds.Contains(point)) continue;
+                if (_objects[index] is Special.GH_Group) { if (group == null) group = attributes; continue; }
                 IGH_Component component = _objects[index] as IGH_Component;
                 if (!topLevelOnly && component != null)
                 {
@@ -67,7 +72,7 @@ namespace Grasshopper.Kernel
                 }
                 return attributes;
             }
-            return null;
+            return group;
         }
 
         public GH_RelevantObjectData RelevantObjectAtPoint(PointF point)

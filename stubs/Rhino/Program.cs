@@ -8,6 +8,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 
 namespace Rhino.Host
@@ -32,6 +33,10 @@ namespace Rhino.Host
             RhinoApp.WriteLine("Plug-in folder: " + folder);
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
+            // RhinoApp.InvokeOnUiThread finds this thread from its first idle call: make that
+            // call now, so work posted back before the message loop runs waits for it.
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            RhinoApp.RaiseIdle();
 
             PlugIns.PlugIn plugIn = LoadStartupPlugIn(folder);
             try
