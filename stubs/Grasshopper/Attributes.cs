@@ -176,7 +176,7 @@ namespace Grasshopper.Kernel.Attributes
         {
             if (channel != GH_CanvasChannel.Objects) return;
             GH_RuntimeMessageLevel level = Owner.RuntimeMessageLevel;
-            Color fill = level == GH_RuntimeMessageLevel.Error ? Color.FromArgb(200, 80, 60) : level == GH_RuntimeMessageLevel.Warning ? Color.FromArgb(240, 160, 60) : Color.FromArgb(200, 200, 200);
+            Color fill = ((GH_ActiveObject)Owner).Locked ? Color.FromArgb(230, 230, 230) : level == GH_RuntimeMessageLevel.Error ? Color.FromArgb(200, 80, 60) : level == GH_RuntimeMessageLevel.Warning ? Color.FromArgb(240, 160, 60) : Color.FromArgb(200, 200, 200);
             DrawBox(graphics, Bounds, fill, Selected);
             using (Brush brush = new SolidBrush(Color.FromArgb(90, 90, 90))) graphics.FillRectangle(brush, m_innerBounds);
             using (StringFormat format = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })

@@ -68,6 +68,7 @@ namespace Grasshopper.Kernel
             ClearRuntimeMessages();
             _runs = 0;
             foreach (IGH_Param output in Params.Output) ((IGH_ParamOwner)output).SetData(new List<IGH_Goo>());
+            if (Locked) return;
             int count = 0;
             foreach (IGH_Param input in Params.Input)
             {
@@ -93,11 +94,6 @@ namespace Grasshopper.Kernel
                 for (int o = 0; values != null && o < results.Length && o < values.Length; o++) results[o].Add(values[o]);
             }
             for (int o = 0; o < results.Length; o++) ((IGH_ParamOwner)Params.Output[o]).SetData(results[o]);
-        }
-
-        public override void AppendMenuItems(System.Windows.Forms.ToolStripDropDown menu)
-        {
-            base.AppendMenuItems(menu);
         }
     }
 

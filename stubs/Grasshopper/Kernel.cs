@@ -139,14 +139,22 @@ namespace Grasshopper.Kernel
 
         public override void AppendMenuItems(System.Windows.Forms.ToolStripDropDown menu)
         {
-            Menu_AppendItem(menu, "Preview", null, !Hidden);
-            Menu_AppendItem(menu, "Enabled", null, !Locked);
-            Menu_AppendItem(menu, "Bake…", null, false);
+            Menu_AppendItem(menu, "Preview", delegate { Hidden = !Hidden; }, !Hidden);
+            Menu_AppendItem(menu, "Enabled", delegate { Locked = !Locked; Resolve(); }, !Locked);
+            // The stand-in host has no model to bake into.
+            Menu_AppendItem(menu, "Bake…", null, false).Enabled = false;
             menu.Items.Add(new System.Windows.Forms.ToolStripSeparator());
             AppendMessageItems(menu, GH_RuntimeMessageLevel.Error, "Runtime errors");
             AppendMessageItems(menu, GH_RuntimeMessageLevel.Warning, "Runtime warnings");
             AppendMessageItems(menu, GH_RuntimeMessageLevel.Remark, "Runtime remarks");
-            Menu_AppendItem(menu, "Help…", null, false);
+            Menu_AppendItem(menu, "Help…", delegate { System.Windows.Forms.MessageBox.Show(Description, Name); }, false);
+        }
+
+        private void Resolve()
+        {
+            GH_Document document = OnPingDocument();
+            if (document != null) document.NewSolution(true);
+            Instances.RedrawCanvas();
         }
 
         private void AppendMessageItems(System.Windows.Forms.ToolStripDropDown menu, GH_RuntimeMessageLevel level, string title)

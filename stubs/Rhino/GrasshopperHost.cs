@@ -21,8 +21,15 @@ namespace Rhino.Host
 
             GH_Document document = documentFile == null ? new GH_Document() : Read(server, documentFile);
             document.NewSolution(true);
-            System.Windows.Forms.Application.Idle += delegate { RhinoApp.RaiseIdle(); };
-            System.Windows.Forms.Application.Run(Instances.LoadDocumentEditor(document));
+            Instances.LoadDocumentEditor(document).Show();
+            // Runs while an editor is open, so one that is closed and reopened keeps the session.
+            System.Windows.Forms.ApplicationContext session = new System.Windows.Forms.ApplicationContext();
+            System.Windows.Forms.Application.Idle += delegate
+            {
+                RhinoApp.RaiseIdle();
+                if (Instances.DocumentEditor == null) session.ExitThread();
+            };
+            System.Windows.Forms.Application.Run(session);
         }
 
         /// <summary>
