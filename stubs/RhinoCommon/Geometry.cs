@@ -5,7 +5,7 @@ using System.Globalization;
 
 namespace Rhino.Geometry
 {
-    public struct Point3d
+    public partial struct Point3d
     {
         public Point3d(double x, double y, double z) { X = x; Y = y; Z = z; }
         public double X { get; set; }
@@ -15,7 +15,7 @@ namespace Rhino.Geometry
         public override string ToString() { return string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", X, Y, Z); }
     }
 
-    public struct Vector3d
+    public partial struct Vector3d
     {
         public Vector3d(double x, double y, double z) { X = x; Y = y; Z = z; }
         public double X { get; set; }
@@ -24,7 +24,7 @@ namespace Rhino.Geometry
         public override string ToString() { return string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", X, Y, Z); }
     }
 
-    public struct Line
+    public partial struct Line
     {
         public Line(Point3d from, Point3d to) { From = from; To = to; }
         public Point3d From { get; set; }

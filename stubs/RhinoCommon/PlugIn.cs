@@ -6,7 +6,7 @@ namespace Rhino.PlugIns
 
     public enum LoadReturnCode { Success = 1, ErrorShowDialog = 0, ErrorNoDialog = -1 }
 
-    public abstract class PlugIn
+    public abstract partial class PlugIn
     {
         public virtual PlugInLoadTime LoadTime { get { return PlugInLoadTime.WhenNeeded; } }
 

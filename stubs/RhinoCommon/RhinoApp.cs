@@ -7,7 +7,7 @@ using System.Windows.Forms;
 
 namespace Rhino
 {
-    public static class RhinoApp
+    public static partial class RhinoApp
     {
         private static SynchronizationContext _ui;
 
