@@ -21,15 +21,15 @@ namespace Rhino.Host
 
             GH_Document document = documentFile == null ? new GH_Document() : Read(server, documentFile);
             document.NewSolution(true);
-            // Rhino's UI thread is known before the editor opens, so work that plug-ins hand to
-            // RhinoApp.InvokeOnUiThread from then on runs on it.
-            RhinoApp.RaiseIdle();
-            System.Windows.Forms.Application.Idle += delegate { RhinoApp.RaiseIdle(); };
-            // As in Rhino, the session outlives one editor window (a plug-in may reopen it); it
-            // ends once no editor is open.
-            System.Windows.Forms.Application.Idle += delegate { if (Instances.DocumentEditor == null) System.Windows.Forms.Application.ExitThread(); };
             Instances.LoadDocumentEditor(document).Show();
-            System.Windows.Forms.Application.Run();
+            // Runs while an editor is open, so one that is closed and reopened keeps the session.
+            System.Windows.Forms.ApplicationContext session = new System.Windows.Forms.ApplicationContext();
+            System.Windows.Forms.Application.Idle += delegate
+            {
+                RhinoApp.RaiseIdle();
+                if (Instances.DocumentEditor == null) session.ExitThread();
+            };
+            System.Windows.Forms.Application.Run(session);
         }
 
         /// <summary>

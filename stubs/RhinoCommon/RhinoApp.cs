@@ -6,7 +6,7 @@ using System.Windows.Forms;
 
 namespace Rhino
 {
-    public static class RhinoApp
+    public static partial class RhinoApp
     {
         private static Control _ui;
 
