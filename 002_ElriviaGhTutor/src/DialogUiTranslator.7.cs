@@ -156,8 +156,9 @@ namespace Elrivia.GhTutor
                     if (root == null || !root.HasDropDownItems) continue;
                     foreach (ToolStripItem item in root.DropDownItems)
                     {
-                        if (FindTutorialFile(item.Tag as string) == null
-                            || !HasTutorialHandler(item, typeof(ToolStripItem), "click", editor, open)) continue;
+                        // The handler is checked before the file, so only a tutorial item is hashed.
+                        if (!HasTutorialHandler(item, typeof(ToolStripItem), "click", editor, open)
+                            || FindTutorialFile(item.Tag as string) == null) continue;
                         binding = new TutorialMenuBinding(editor, help, root) { Mode = mode };
                         TutorialMenus.Add(editor, binding);
                         binding.Refresh();
@@ -168,8 +169,9 @@ namespace Elrivia.GhTutor
         }
 
         /// <summary>
-        /// Runs first in every timer pass: browsers that lost their shape are restored, and the
-        /// tutorial menus take the current mode.
+        /// Runs first in every timer pass: browsers that lost their shape are restored, and a
+        /// tutorial menu is refreshed only when the mode changed, since each refresh hashes its
+        /// files; otherwise the menu refreshes itself when it opens.
         /// </summary>
         private static void RefreshTutorialDisplays()
         {
@@ -177,6 +179,7 @@ namespace Elrivia.GhTutor
                 if (!browser.IsOwned()) browser.Dispose();
             foreach (TutorialMenuBinding menu in new List<TutorialMenuBinding>(TutorialMenus.Values))
             {
+                if (menu.Mode == _mode) continue;
                 menu.Mode = _mode;
                 menu.Refresh();
             }
