@@ -610,11 +610,17 @@ namespace Elrivia.GhTutor
                     Owner = control, Key = "Text", Original = text, Applied = text,
                     Get = () => property.GetValue(control, null) as string,
                     Set = value => property.SetValue(control, value, null),
-                    Translate = value => { string chinese; return value != null && SnappingViewTexts.TryGetValue(value, out chinese) ? chinese : null; } });
+                    Translate = TranslateSnappingText });
             BindSnappingTexts(ReadEtoProperty(control, "Content"), bindings, visited);
             IEnumerable children = ReadEtoProperty(control, "Controls") as IEnumerable;
             if (children != null)
                 foreach (object child in children) BindSnappingTexts(child, bindings, visited);
+        }
+
+        private static string TranslateSnappingText(string text)
+        {
+            string chinese;
+            return text != null && SnappingViewTexts.TryGetValue(text, out chinese) ? chinese : null;
         }
 
         private static void RestoreSnappingViews()
