@@ -120,6 +120,30 @@ namespace Elrivia.GhTutor
             return null;
         }
 
+        /// <summary>
+        /// Returns the document object whose balloon box holds the point, with that balloon's
+        /// level, or null with Blank. The boxes are in control pixels, like the tooltip point; the
+        /// last balloon drawn is on top, so the list is searched from its end.
+        /// </summary>
+        private static IGH_DocumentObject FindBalloonTarget(GH_MessageWidget widget, GH_Document document, Point point, out GH_RuntimeMessageLevel level)
+        {
+            level = GH_RuntimeMessageLevel.Blank;
+            IList boxes = widget == null || document == null ? null : BoxesField.GetValue(widget) as IList;
+            if (boxes == null) return null;
+            for (int index = boxes.Count - 1; index >= 0; index--)
+            {
+                object balloon = boxes[index];
+                if (balloon == null || balloon.GetType() != BalloonType) continue;
+                object box = BalloonBoxField.GetValue(balloon);
+                RectangleF bounds = box is Rectangle ? (Rectangle)box : box is RectangleF ? (RectangleF)box : RectangleF.Empty;
+                if (!bounds.Contains(point)) continue;
+                level = (GH_RuntimeMessageLevel)BalloonLevelField.GetValue(balloon);
+                object id = BalloonIdField.GetValue(balloon);
+                return id is Guid ? document.FindObject((Guid)id, true) : null;
+            }
+            return null;
+        }
+
         private static bool IsBalloonMessageLevel(GH_RuntimeMessageLevel level)
         {
             return level == GH_RuntimeMessageLevel.Error ||
