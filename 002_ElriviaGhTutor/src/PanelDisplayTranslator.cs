@@ -16,14 +16,15 @@ namespace Elrivia.GhTutor
             Dictionary<string, string> values = new Dictionary<string, string>(System.StringComparer.Ordinal);
             if (panel == null || panel.VolatileData == null) return values;
             HashSet<string> others = new HashSet<string>(System.StringComparer.Ordinal);
-            foreach (IGH_Goo goo in panel.VolatileData.AllData(true))
-            {
-                string text = goo.ToString();
-                if (string.IsNullOrEmpty(text)) continue;
-                if (!IsNativeDescriptionValue(goo)) { others.Add(text); continue; }
-                string translated = TranslateValue(goo, text, mode);
-                if (translated != text && !values.ContainsKey(text)) values.Add(text, translated);
-            }
+            for (int path = 0; path < panel.VolatileData.PathCount; path++)
+                foreach (IGH_Goo goo in panel.VolatileData.get_Branch(path))
+                {
+                    string text = goo == null ? null : goo.ToString();
+                    if (string.IsNullOrEmpty(text)) continue;
+                    if (!IsNativeDescriptionValue(goo)) { others.Add(text); continue; }
+                    string translated = TranslateValue(goo, text, mode);
+                    if (translated != text && !values.ContainsKey(text)) values.Add(text, translated);
+                }
             foreach (string text in others) values.Remove(text);
             return values;
         }

@@ -108,25 +108,15 @@ namespace Elrivia.GhTutor
         }
 
         /// <summary>
-        /// Adds one native row and its translation. One branch lists its items, "3. Closed
-        /// Curve" → "3. 闭合曲线"; many branches list their paths, "{0;1} (3 items)" →
-        /// "{0;1}（3 项）". Leading rows pad the item number to the widest before the arrow, so
-        /// " 0." lines up with "10."; the row after the arrow is not padded. Returns false for an
-        /// index the data no longer holds.
+        /// Adds one native row of a single branch and its translation: item 3 "3. Closed Curve"
+        /// becomes "3. 闭合曲线". Leading rows pad the number to the widest before the arrow, so
+        /// " 0." lines up with "10."; the row after the arrow is not padded. Returns false for rows
+        /// of several branches, which are not rebuilt, and for an item the data no longer holds.
         /// </summary>
         private static bool AppendRow(IGH_Structure data, int index, bool leading, LocalizationMode mode, List<string> english, List<string> chinese)
         {
-            if (data.PathCount != 1)
-            {
-                if (index < 0 || index >= data.PathCount) return false;
-                int count = data.get_Branch(index).Count;
-                string path = data.get_Path(index).ToString();
-                english.Add(path + " (" + count + (count == 1 ? " item)" : " items)"));
-                chinese.Add(path + "（" + count + " 项）");
-                return true;
-            }
-            System.Collections.IList branch = data.get_Branch(0);
-            if (index < 0 || index >= branch.Count) return false;
+            System.Collections.IList branch = data.PathCount == 1 ? data.get_Branch(0) : null;
+            if (branch == null || index < 0 || index >= branch.Count) return false;
             int shown = branch.Count > 12 ? 10 : branch.Count;
             string number = leading ? index.ToString().PadLeft((shown - 1).ToString().Length) : index.ToString();
             IGH_Goo goo = branch[index] as IGH_Goo;

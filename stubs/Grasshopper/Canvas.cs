@@ -151,7 +151,7 @@ namespace Grasshopper.GUI.Canvas
             foreach (IGH_Widget widget in Widgets)
             {
                 GH_MessageWidget messages = widget as GH_MessageWidget;
-                if (messages != null && messages.Visible && (args = messages.TooltipAt(_document, canvasPoint)) != null) break;
+                if (messages != null && messages.Visible && (args = messages.TooltipAt(_document, point)) != null) break;
             }
             if (args == null)
             {
@@ -216,7 +216,7 @@ namespace Grasshopper.GUI.Widgets
 
     /// <summary>
     /// Draws a balloon over each object with runtime messages; m_boxes keeps each Balloon's
-    /// object id, box (canvas coordinates) and level from the last paint.
+    /// object id, box (control pixels, like a tooltip's point) and level from the last paint.
     /// </summary>
     public partial class GH_MessageWidget : IGH_Widget
     {
@@ -239,20 +239,22 @@ namespace Grasshopper.GUI.Widgets
             {
                 IGH_ActiveObject active = obj as IGH_ActiveObject;
                 if (active == null || active.RuntimeMessageLevel == GH_RuntimeMessageLevel.Blank || obj.Attributes == null || !obj.Attributes.AllowMessageBalloon) continue;
-                RectangleF bounds = obj.Attributes.Bounds;
-                Balloon balloon = new Balloon { id = obj.InstanceGuid, box = new RectangleF(bounds.Right - 8, bounds.Top - 14, 16, 16), level = active.RuntimeMessageLevel };
+                RectangleF bounds = obj.Attributes.Bounds, drawn = new RectangleF(bounds.Right - 8, bounds.Top - 14, 16, 16);
+                float zoom = canvas.Viewport.Zoom;
+                PointF offset = canvas.Viewport.Offset;
+                Balloon balloon = new Balloon { id = obj.InstanceGuid, box = new RectangleF((drawn.X + offset.X) * zoom, (drawn.Y + offset.Y) * zoom, drawn.Width * zoom, drawn.Height * zoom), level = active.RuntimeMessageLevel };
                 boxes.Add(balloon);
                 Color colour = balloon.level == GH_RuntimeMessageLevel.Error ? Color.Red : balloon.level == GH_RuntimeMessageLevel.Warning ? Color.Orange : Color.SteelBlue;
-                using (Brush brush = new SolidBrush(colour)) canvas.Graphics.FillEllipse(brush, balloon.box);
+                using (Brush brush = new SolidBrush(colour)) canvas.Graphics.FillEllipse(brush, drawn);
             }
             m_boxes = boxes;
         }
 
-        internal GH_TooltipDisplayEventArgs TooltipAt(GH_Document document, PointF canvasPoint)
+        internal GH_TooltipDisplayEventArgs TooltipAt(GH_Document document, Point point)
         {
             foreach (Balloon balloon in m_boxes)
             {
-                if (!balloon.box.Contains(canvasPoint)) continue;
+                if (!balloon.box.Contains(point)) continue;
                 IGH_ActiveObject active = document.FindObject(balloon.id, true) as IGH_ActiveObject;
                 if (active == null) return null;
                 IList<string> errors = active.RuntimeMessages(GH_RuntimeMessageLevel.Error), warnings = active.RuntimeMessages(GH_RuntimeMessageLevel.Warning), remarks = active.RuntimeMessages(GH_RuntimeMessageLevel.Remark);

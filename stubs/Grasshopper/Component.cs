@@ -153,7 +153,7 @@ namespace Grasshopper.Kernel
             }
         }
 
-        /// <summary>The header and one row a value, "{0;0} 0: value"-style, the last rows elided past 12.</summary>
+        /// <summary>The header and one numbered row a value, " 0. value", the rows past the tenth elided but the last past 12.</summary>
         public virtual string VolatileDataDescription()
         {
             StringBuilder text = new StringBuilder(InstanceDescription);
@@ -161,8 +161,9 @@ namespace Grasshopper.Kernel
             System.Collections.IList branch = _data.get_Branch(0);
             int total = branch.Count;
             int first = total > 12 ? 10 : total;
-            for (int i = 0; i < first; i++) text.Append(Environment.NewLine).Append(Format((IGH_Goo)branch[i]));
-            if (total > 12) text.Append(Environment.NewLine).Append("   ↓").Append(Environment.NewLine).Append(Format((IGH_Goo)branch[total - 1]));
+            int width = (first - 1).ToString().Length;
+            for (int i = 0; i < first; i++) text.Append(Environment.NewLine).Append(i.ToString().PadLeft(width)).Append(". ").Append(Format((IGH_Goo)branch[i]));
+            if (total > 12) text.Append(Environment.NewLine).Append("   ↓").Append(Environment.NewLine).Append(total - 1).Append(". ").Append(Format((IGH_Goo)branch[total - 1]));
             return text.ToString();
         }
 
