@@ -125,7 +125,7 @@ namespace Elrivia.GhTutor
         /// level, or null with Blank. The boxes are in control pixels, like the tooltip point; the
         /// last balloon drawn is on top, so the list is searched from its end.
         /// </summary>
-        private static IGH_DocumentObject FindBalloonTarget(GH_MessageWidget widget, GH_Document document, Point point, out GH_RuntimeMessageLevel level)
+        internal static IGH_DocumentObject FindBalloonTarget(GH_MessageWidget widget, GH_Document document, Point point, out GH_RuntimeMessageLevel level)
         {
             level = GH_RuntimeMessageLevel.Blank;
             IList boxes = widget == null || document == null ? null : BoxesField.GetValue(widget) as IList;
