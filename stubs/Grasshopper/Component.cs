@@ -171,7 +171,7 @@ namespace Grasshopper.Kernel
             }
         }
 
-        /// <summary>The header and one numbered row a value, " 0. value", the rows past the tenth elided but the last past 12.</summary>
+        /// <summary>The header, then a numbered row a value (" 0. value"); past 12 values the first ten, an arrow and the last.</summary>
         public virtual string VolatileDataDescription()
         {
             StringBuilder text = new StringBuilder(InstanceDescription);
