@@ -107,6 +107,25 @@ namespace Elrivia.GhTutor
             return string.Join(Environment.NewLine, chinese);
         }
 
+        /// <summary>
+        /// Adds one native row of a single branch and its translation: item 3 "3. Closed Curve"
+        /// becomes "3. 闭合曲线". Leading rows pad the number to the widest before the arrow, so
+        /// " 0." lines up with "10."; the row after the arrow is not padded. Returns false for rows
+        /// of several branches, which are not rebuilt, and for an item the data no longer holds.
+        /// </summary>
+        private static bool AppendRow(IGH_Structure data, int index, bool leading, LocalizationMode mode, List<string> english, List<string> chinese)
+        {
+            System.Collections.IList branch = data.PathCount == 1 ? data.get_Branch(0) : null;
+            if (branch == null || index < 0 || index >= branch.Count) return false;
+            int shown = branch.Count > 12 ? 10 : branch.Count;
+            string number = leading ? index.ToString().PadLeft((shown - 1).ToString().Length) : index.ToString();
+            IGH_Goo goo = branch[index] as IGH_Goo;
+            string text = goo == null ? "<null>" : goo.ToString();
+            english.Add(number + ". " + text);
+            chinese.Add(number + ". " + (goo == null ? "<空>" : PanelDisplayTranslator.TranslateValue(goo, text, mode)));
+            return true;
+        }
+
         private static string Compose(string english, string chinese, LocalizationMode mode)
         {
             // Bilingual gives "中文 · English"; identical texts are shown once.
