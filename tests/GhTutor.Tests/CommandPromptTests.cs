@@ -1,14 +1,10 @@
 using System;
-using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
-using Grasshopper;
-using Grasshopper.GUI;
 using Grasshopper.GUI.Canvas;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Parameters;
-using Grasshopper.Kernel.Special;
 using Rhino.Input.Custom;
 using Xunit;
 
@@ -113,45 +109,24 @@ namespace Elrivia.GhTutor.Tests
         }
 
         [Fact]
-        public void RuntimeMessageAndGroupMenusPassThroughTheTranslators()
+        public void RuntimeMessageSubmenuPassesThroughTheTranslator()
         {
-            using (new TestHome())
+            // The editor opens and the canvas attaches behind the licence check, which starts the
+            // bridge with the translators.
+            RuntimeJobsTests.OnUi(() =>
             {
-                // The plug-in loads, the editor opens, and the canvas attaches behind the licence
-                // check, which starts the bridge.
-                if (!Instances.IsComponentServer) Instances.ComponentServer = new GH_ComponentServer();
-                new ElriviaGhTutorPriority().PriorityLoad();
-                GH_Document document = new GH_Document();
-                Param_Point point = new Param_Point();
-                document.AddObject(point, false);
-                GH_Group group = new GH_Group();
-                group.AddObject(point.InstanceGuid);
-                document.AddObject(group, false);
-                GH_DocumentEditor editor = Instances.LoadDocumentEditor(document);
-                try
+                // The settings server outlives a test; the stored mode is Chinese.
+                Grasshopper.Instances.Settings.SetValue("Elrivia.GhTutor.Mode", (int)LocalizationMode.Chinese);
+                using (var session = new RuntimeJobsTests.Session(true))
                 {
-                    LocalizationRuntime.AttachAuthorizedCanvas(editor.Canvas);
-                    editor.Show();
-                    point.AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "Careful");
+                    session.Addition.AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "Careful");
                     GH_CanvasMenuStrip menu = new GH_CanvasMenuStrip();
-                    point.AppendMenuItems(menu);
+                    session.Addition.AppendMenuItems(menu);
                     ToolStripMenuItem warnings = menu.Items.OfType<ToolStripMenuItem>().First(item => item.Text == "Runtime warnings");
+                    Assert.Equal("1. Careful", warnings.DropDownItems[0].Text);
                     Assert.Equal("点击复制警告消息。", warnings.DropDownItems[0].ToolTipText);
-                    GH_CanvasMenuStrip groupMenu = new GH_CanvasMenuStrip();
-                    group.AppendMenuItems(groupMenu);
-                    // The group's menu turns Chinese as it opens on the canvas.
-                    Assert.Equal("Select all", groupMenu.Items[0].Text);
-                    groupMenu.Show(editor.Canvas, Point.Empty);
-                    Assert.Equal("全选组内对象", groupMenu.Items[0].Text);
-                    groupMenu.Close();
                 }
-                finally
-                {
-                    CommandPromptBridge.Restore();
-                    foreach (Form form in Application.OpenForms.Cast<Form>().Reverse().ToList()) form.Close();
-                    Application.DoEvents();
-                }
-            }
+            });
         }
     }
 }

@@ -39,7 +39,7 @@ public class RuntimeJobsTests
         {
             using (var session = new Session(false))
             {
-                Assert.Equal(16, LocalizationRuntime.Catalog.EntryCount);
+                Assert.Equal(17, LocalizationRuntime.Catalog.EntryCount);
                 ToolStripMenuItem root = Root(session.Editor);
                 Assert.Equal("ActivationOnly", root.Tag);
                 Assert.EndsWith("（待授权）", root.Text);
@@ -129,8 +129,8 @@ public class RuntimeJobsTests
 
                 Assert.Contains(addition, Instances.ComponentServer.AliasTargets("加法"));
                 Assert.Contains(addition, Instances.ComponentServer.AliasTargets("求和"));
-                Assert.Contains(Dismissing(() => Item(root, "词库状态（本地安全）").PerformClick()), text => text.Contains("词条总数：16"));
-                Assert.Contains(Dismissing(() => Item(root, "兼容性诊断").PerformClick()), text => text.Contains("词库条目: 16"));
+                Assert.Contains(Dismissing(() => Item(root, "词库状态（本地安全）").PerformClick()), text => text.Contains("词条总数：17"));
+                Assert.Contains(Dismissing(() => Item(root, "兼容性诊断").PerformClick()), text => text.Contains("词库条目: 17"));
 
                 var toggles = new Dictionary<string, Func<bool>>
                 {
@@ -232,7 +232,7 @@ public class RuntimeJobsTests
     /// PriorityLoad, then the editor opened on a document holding Addition; authorized starts
     /// behind the licence check. Disposing closes every window, which detaches the canvas.
     /// </summary>
-    private sealed class Session : IDisposable
+    internal sealed class Session : IDisposable
     {
         public readonly GH_Document Document = new GH_Document();
         public readonly Component_Addition Addition = new Component_Addition();
@@ -324,7 +324,7 @@ public class RuntimeJobsTests
         }
     }
 
-    private static void OnUi(Action body)
+    internal static void OnUi(Action body)
     {
         ExceptionDispatchInfo error = null;
         Ui.Invoke((Action)(() =>
