@@ -8,8 +8,8 @@ namespace Elrivia.GhTutor.Prompts
 {
     /// <summary>
     /// Harmony prefixes on Rhino's command-line getters, so the prompts, options and default hints
-    /// that Grasshopper sets reach the command line through PromptTexts, and postfixes on the
-    /// Grasshopper places that show a tutorial's notes, the recent-file titles, a group's context
+    /// that Grasshopper sets reach the command line through PromptTexts, and postfixes and
+    /// transpilers on the Grasshopper places that show a tutorial's notes, the recent-file titles, a group's context
     /// menu and a component's runtime-message submenu, which call the delegates handed in. Only a
     /// target whose declaring assembly and signature match is patched, so a changed host is left
     /// alone.
@@ -25,7 +25,6 @@ namespace Elrivia.GhTutor.Prompts
         private static Func<object, int, IDisposable> _scribble;
         private static Action<object> _groupMenu;
         private static Action<object, object> _runtimeMenu;
-        public static string LastError { get; private set; }
 
         public static void ConfigureTutorialDisplay(Func<object, string, int, string> translate, Func<object, int, IDisposable> prepareScribble) { _tutorialText = translate; _scribble = prepareScribble; }
 
@@ -46,7 +45,6 @@ namespace Elrivia.GhTutor.Prompts
             _authorized = authorized;
             if (mode == 0 || authorized == null || !authorized() || grasshopper == null || Patched.Count > 0)
                 return Patched.Count;
-            LastError = null;
             // RhinoCommon is the one Grasshopper itself was built against.
             Assembly rhino = null;
             foreach (AssemblyName name in grasshopper.GetReferencedAssemblies())
@@ -83,7 +81,7 @@ namespace Elrivia.GhTutor.Prompts
             for (int index = Patched.Count - 1; index >= 0; index--)
             {
                 try { Patcher.Unpatch(Patched[index], HarmonyPatchType.All, Owner); Patched.RemoveAt(index); }
-                catch (Exception e) { LastError = Patched[index].Name + " restore: " + e.GetType().Name; }
+                catch (Exception) { }
             }
         }
 
@@ -100,7 +98,8 @@ namespace Elrivia.GhTutor.Prompts
                 Patcher.Patch(method, Hook(prefix), Hook(postfix));
                 Patched.Add(method);
             }
-            catch (Exception e) { LastError = name + ": " + e.GetType().Name; }
+            // A target that Harmony refuses is left alone and not counted.
+            catch (Exception) { }
         }
 
         /// <summary>
@@ -121,7 +120,7 @@ namespace Elrivia.GhTutor.Prompts
                 // The scribble's Render is listed once, for its prefix and its transpiler alike.
                 if (!Patched.Contains(method)) Patched.Add(method);
             }
-            catch (Exception e) { LastError = method.Name + ": " + e.GetType().Name; }
+            catch (Exception) { }
         }
 
         private static HarmonyMethod Hook(string name) { return name == null ? null : new HarmonyMethod(typeof(PromptHooks).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static)); }
