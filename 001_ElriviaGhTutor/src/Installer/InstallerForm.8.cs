@@ -770,9 +770,17 @@ namespace Elrivia.GhTutor.Installer
 
         private static string GetCurrentUserSid()
         {
-            using (var identity = WindowsIdentity.GetCurrent())
+            try
             {
-                return identity != null && identity.User != null ? identity.User.Value : "UNKNOWN";
+                using (var identity = WindowsIdentity.GetCurrent())
+                {
+                    return identity != null && identity.User != null ? identity.User.Value : "UNKNOWN";
+                }
+            }
+            catch
+            {
+                // As LicenseClockGuard does: an unreadable SID (Mono lacks WindowsIdentity.User) logs UNKNOWN.
+                return "UNKNOWN";
             }
         }
 
