@@ -12,7 +12,7 @@ using Xunit;
 /// </summary>
 internal sealed class TestHome : IDisposable
 {
-    private static readonly string[] ProductKeys = { @"Software\ElriviaTeacher", @"Software\McNeel" };
+    private static readonly string[] ProductKeys = { @"Software\ElriviaTeacher", @"Software\McNeel", @"Software\Microsoft\Windows\CurrentVersion\Uninstall\ElriviaGhTutorRhino8" };
     private readonly string _previousDirectory = Environment.CurrentDirectory;
     public readonly string Root = Path.Combine(Path.GetTempPath(), "elrivia-test-" + Guid.NewGuid().ToString("N"));
 
