@@ -139,10 +139,9 @@ namespace Elrivia.GhTutor.Installer.Tests
             using (var home = new TestHome())
             {
                 PointAtRhino8();
-                using (Stream package = typeof(InstallerForm).Assembly.GetManifestResourceStream("Elrivia.GhTutor.Installer.elrivia-gh-tutor-rh8.yak"))
-                using (var archive = new ZipArchive(package))
+                using (ZipArchive package = BundledPackage())
                 {
-                    archive.ExtractToDirectory(Path.Combine(PackageRoot(), "0.2.23"));
+                    package.ExtractToDirectory(Path.Combine(PackageRoot(), "0.2.23"));
                 }
                 Registry.CurrentUser.CreateSubKey(UninstallKey).Dispose();
 
@@ -265,10 +264,18 @@ namespace Elrivia.GhTutor.Installer.Tests
             return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "McNeel", "Rhinoceros", "packages", "8.0", "elrivia-gh-tutor");
         }
 
+        private static ZipArchive BundledPackage()
+        {
+            return new ZipArchive(typeof(InstallerForm).Assembly.GetManifestResourceStream("Elrivia.GhTutor.Installer.elrivia-gh-tutor-rh8.yak"));
+        }
+
         private static string BundledCatalogVersion()
         {
-            string catalog = File.ReadAllText(Path.Combine(RepoRoot, "build", "plugin", "translations.zh-CN.json"));
-            return Regex.Match(catalog, "\"version\"\\s*:\\s*\"([^\"]*)\"").Groups[1].Value;
+            using (ZipArchive package = BundledPackage())
+            using (var reader = new StreamReader(package.GetEntry("net48/translations.zh-CN.json").Open()))
+            {
+                return Regex.Match(reader.ReadToEnd(), "\"version\"\\s*:\\s*\"([^\"]*)\"").Groups[1].Value;
+            }
         }
 
         /// <summary>
