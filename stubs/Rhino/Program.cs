@@ -50,9 +50,11 @@ namespace Rhino.Host
             return 0;
         }
 
-        /// <summary>The plug-in's build output above this program, else the installed package folder.</summary>
+        /// <summary>The installed package folder once a package stands there, as Rhino loads it; else the plug-in's build output above this program.</summary>
         private static string FindPluginFolder()
         {
+            string installed = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "McNeel", "Rhinoceros", "packages", "8.0", "elrivia-gh-tutor", "0.2.23", "net48");
+            if (Directory.Exists(installed)) return installed;
             for (DirectoryInfo directory = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); directory != null; directory = directory.Parent)
             {
                 foreach (string configuration in new[] { "Debug", "Release" })
@@ -61,7 +63,7 @@ namespace Rhino.Host
                     if (Directory.Exists(output)) return output;
                 }
             }
-            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "McNeel", "Rhinoceros", "packages", "8.0", "elrivia-gh-tutor", "0.2.23", "net48");
+            return installed;
         }
 
         private static PlugIns.PlugIn LoadStartupPlugIn(string folder)
