@@ -280,11 +280,14 @@ namespace Elrivia.GhTutor.Installer.Tests
 
         /// <summary>
         /// Runs the form's message loop (so it is shown and its Shown work runs), answers every message box
-        /// with Yes/OK, and closes the form once done() holds; a form that closes itself ends the loop too.
+        /// with Yes/OK, and, once the form's own Shown work is done, closes it when done() holds; a form
+        /// that closes itself ends the loop too.
         /// </summary>
         private static void RunUntil(Form form, Func<bool> done)
         {
             var deadline = DateTime.UtcNow.AddSeconds(60);
+            bool shown = false;
+            form.Shown += delegate { shown = true; };
             using (var timer = new Timer { Interval = 100 })
             {
                 timer.Tick += delegate
@@ -293,7 +296,7 @@ namespace Elrivia.GhTutor.Installer.Tests
                     {
                         box.DialogResult = DialogResult.Yes;
                     }
-                    if (form.Visible && !form.IsDisposed && (done() || DateTime.UtcNow > deadline))
+                    if (shown && !form.IsDisposed && (done() || DateTime.UtcNow > deadline))
                     {
                         timer.Stop();
                         form.Close();
