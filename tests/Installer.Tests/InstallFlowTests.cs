@@ -8,6 +8,7 @@ using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Windows.Forms;
 using Elrivia.GhTutor.Licensing;
 using Microsoft.Win32;
@@ -281,14 +282,14 @@ namespace Elrivia.GhTutor.Installer.Tests
         /// <summary>
         /// Runs the form's message loop (so it is shown and its Shown work runs), answers every message box
         /// with Yes/OK, and, once the form's own Shown work is done, closes it when done() holds; a form
-        /// that closes itself ends the loop too.
+        /// that closes itself ends the loop too, and one still open after a minute is disposed.
         /// </summary>
         private static void RunUntil(Form form, Func<bool> done)
         {
             var deadline = DateTime.UtcNow.AddSeconds(60);
             bool shown = false;
             form.Shown += delegate { shown = true; };
-            using (var timer = new Timer { Interval = 100 })
+            using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
             {
                 timer.Tick += delegate
                 {
@@ -296,14 +297,23 @@ namespace Elrivia.GhTutor.Installer.Tests
                     {
                         box.DialogResult = DialogResult.Yes;
                     }
-                    if (shown && !form.IsDisposed && (done() || DateTime.UtcNow > deadline))
+                    if (DateTime.UtcNow > deadline)
+                    {
+                        timer.Stop();
+                        form.Dispose();
+                    }
+                    else if (shown && !form.IsDisposed && done())
                     {
                         timer.Stop();
                         form.Close();
                     }
                 };
                 timer.Start();
+                // The installer's awaits resume through this thread's message loop, as in the program.
+                SynchronizationContext previous = SynchronizationContext.Current;
+                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
                 Application.Run(form);
+                SynchronizationContext.SetSynchronizationContext(previous);
             }
             Assert.True(DateTime.UtcNow <= deadline, "the installer did not finish within a minute");
         }
