@@ -25,20 +25,19 @@ namespace Elrivia.GhTutor.Installer.Tests
         private const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\ElriviaGhTutorRhino8";
 
         private static readonly string RepoRoot = FindRepoRoot();
-        private static readonly string Rhino8 = Path.Combine(RepoRoot, "build", "Rhino 8");
 
         [Fact]
         public void DetectsStandInRhino8AndShowsBundledVersionsBeforeInstall()
         {
             using (var home = new TestHome())
             {
-                PointAtRhino8();
+                string system = LayOutRhino8(home);
                 using (var form = new InstallerForm())
                 {
                     RunUntil(form, () => true);
                     string environment = Field<Label>(form, "_environment").Text;
                     Assert.StartsWith("已检测到 Rhino 8.", environment);
-                    Assert.Contains(Path.Combine(Rhino8, "System", "Rhino.exe"), environment);
+                    Assert.Contains(Path.Combine(system, "Rhino.exe"), environment);
                     Assert.Equal("将安装版本：0.2.23    |    检测到的已安装版本：未安装\r\n安装包词库：" + BundledCatalogVersion() + "    |    已安装词库：未检测到",
                         Field<Label>(form, "_versionInfo").Text);
                     Assert.True(Field<Button>(form, "_install").Enabled);
@@ -51,7 +50,7 @@ namespace Elrivia.GhTutor.Installer.Tests
         {
             using (var home = new TestHome())
             {
-                PointAtRhino8();
+                LayOutRhino8(home);
                 using (var form = new InstallerForm())
                 using (var rsa = new RSACryptoServiceProvider(2048))
                 {
@@ -61,7 +60,7 @@ namespace Elrivia.GhTutor.Installer.Tests
                     bool clicked = false;
                     RunUntil(form, () =>
                     {
-                        if (!clicked) { clicked = true; Field<Button>(form, "_install").PerformClick(); return false; }
+                        if (!clicked) { clicked = true; form.BeginInvoke(new Action(Field<Button>(form, "_install").PerformClick)); return false; }
                         return !Field<bool>(form, "_busy");
                     });
                     Assert.Contains("授权验证失败：授权签名无效", Field<RichTextBox>(form, "_log").Text);
@@ -76,7 +75,7 @@ namespace Elrivia.GhTutor.Installer.Tests
         {
             using (var home = new TestHome())
             {
-                PointAtRhino8();
+                LayOutRhino8(home);
                 using (var form = new InstallerForm())
                 {
                     Call(form, "DetectEnvironment");
@@ -108,9 +107,8 @@ namespace Elrivia.GhTutor.Installer.Tests
         {
             using (var home = new TestHome())
             {
-                // Rhino 8 under the working directory this time, with a Yak that fails to install.
-                string system = Directory.CreateDirectory(Path.Combine(home.Root, "Rhino 8", "System")).FullName;
-                File.Copy(Path.Combine(Rhino8, "System", "Rhino.exe"), Path.Combine(system, "Rhino.exe"));
+                // A Yak that fails to install.
+                string system = LayOutRhino8(home);
                 File.WriteAllText(Path.Combine(system, "Yak.exe"),
                     "#!/bin/sh\nif [ \"$1\" = install ]; then echo 'Error: disk full' >&2; else echo \"$2 is not installed.\"; fi\nexit 1\n");
                 Process.Start("chmod", "+x \"" + Path.Combine(system, "Yak.exe") + "\"").WaitForExit();
@@ -139,7 +137,7 @@ namespace Elrivia.GhTutor.Installer.Tests
         {
             using (var home = new TestHome())
             {
-                PointAtRhino8();
+                LayOutRhino8(home);
                 using (ZipArchive package = BundledPackage())
                 {
                     package.ExtractToDirectory(Path.Combine(PackageRoot(), "0.2.23"));
@@ -228,7 +226,7 @@ namespace Elrivia.GhTutor.Installer.Tests
         {
             using (var home = new TestHome())
             {
-                PointAtRhino8();
+                LayOutRhino8(home);
                 string previous = Directory.CreateDirectory(Path.Combine(PackageRoot(), "0.2.22")).FullName;
                 File.WriteAllText(Path.Combine(previous, "manifest.yml"), "name: elrivia-gh-tutor\nversion: 0.2.22\n");
                 // An install that stopped after it had removed the old version and begun unpacking the new one.
@@ -251,13 +249,18 @@ namespace Elrivia.GhTutor.Installer.Tests
             }
         }
 
-        /// <summary>Points the installer at the stand-in Rhino 8 as the README does: Rhino 8's install key in the user's registry.</summary>
-        private static void PointAtRhino8()
+        /// <summary>
+        /// Lays the stand-in Rhino 8 of the build out as "Rhino 8" under the test's working directory, where the
+        /// installer looks as under Program Files (the README's start does the same from build/).
+        /// </summary>
+        private static string LayOutRhino8(TestHome home)
         {
-            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\McNeel\Rhinoceros\8.0\Install"))
+            string system = Directory.CreateDirectory(Path.Combine(home.Root, "Rhino 8", "System")).FullName;
+            foreach (string program in new[] { "Rhino.exe", "Yak.exe" })
             {
-                key.SetValue("Path", Rhino8);
+                File.Copy(Path.Combine(RepoRoot, "build", "Rhino 8", "System", program), Path.Combine(system, program));
             }
+            return system;
         }
 
         private static string PackageRoot()
