@@ -1699,7 +1699,7 @@ namespace Elrivia.GhTutor
             BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Static;
             // The private click-event key has a different field name in different WinForms
             // versions.
-            FieldInfo eventClick = typeof(ToolStripItem).GetField("EventClick", flags) ?? typeof(ToolStripItem).GetField("s_clickEvent", flags);
+            FieldInfo eventClick = typeof(ToolStripItem).GetField("EventClick", flags) ?? typeof(ToolStripItem).GetField("s_clickEvent", flags) ?? typeof(ToolStripItem).GetField("ClickEvent", flags);
             if (eventClick == null) return null;
             PropertyInfo events = typeof(System.ComponentModel.Component).GetProperty("Events", BindingFlags.Instance | BindingFlags.NonPublic);
             foreach (ToolStripItem item in items)

@@ -551,10 +551,11 @@ namespace Elrivia.GhTutor
                 || menu.Items.Count != MarkupDashEnglish.Length) return false;
             try
             {
-                // The static key for the Click event is looked up under both "EventClick" and
-                // "s_clickEvent". If neither field exists, the menu is not recognized.
+                // The static key for the Click event is looked up under "EventClick", "s_clickEvent"
+                // and "ClickEvent". If no such field exists, the menu is not recognized.
                 FieldInfo clickField = typeof(ToolStripItem).GetField("EventClick", BindingFlags.Static
                     | BindingFlags.NonPublic) ?? typeof(ToolStripItem).GetField("s_clickEvent",
+                    BindingFlags.Static | BindingFlags.NonPublic) ?? typeof(ToolStripItem).GetField("ClickEvent",
                     BindingFlags.Static | BindingFlags.NonPublic);
                 PropertyInfo eventsProperty = typeof(System.ComponentModel.Component)
                     .GetProperty("Events", BindingFlags.Instance | BindingFlags.NonPublic);
@@ -640,6 +641,8 @@ namespace Elrivia.GhTutor
                 FieldInfo clickField = typeof(ToolStripItem).GetField("EventClick",
                     BindingFlags.Static | BindingFlags.NonPublic)
                     ?? typeof(ToolStripItem).GetField("s_clickEvent",
+                        BindingFlags.Static | BindingFlags.NonPublic)
+                    ?? typeof(ToolStripItem).GetField("ClickEvent",
                         BindingFlags.Static | BindingFlags.NonPublic);
                 if (clickField == null) return false;
                 PropertyInfo eventsProperty = typeof(System.ComponentModel.Component)

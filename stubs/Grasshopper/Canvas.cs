@@ -1,7 +1,8 @@
 // Stand-in for Grasshopper 8 (Grasshopper.GUI.Canvas), a CAD host's plug-in that is not rebuilt:
 // the canvas paints its document's objects in channels and raises its paint events in order,
-// raises DocumentObjectMouseDown, shows an object's context menu on a right click and shows
-// tooltips through its GH_TooltipComponent.
+// raises DocumentObjectMouseDown, shows an object's context menu on a right click (as its
+// ContextMenuStrip, which also gives the menu its SourceControl under Mono) and shows tooltips
+// through its GH_TooltipComponent.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -46,7 +47,6 @@ namespace Grasshopper.GUI.Canvas
         private readonly GH_TooltipComponent _Tooltip;
         private readonly Timer _hover = new Timer { Interval = 500 };
         private Point _hoverPoint;
-        private IGH_DocumentObject _menuTarget;
 
         public GH_Canvas()
         {
@@ -108,28 +108,22 @@ namespace Grasshopper.GUI.Canvas
             base.OnMouseDown(e);
             Focus();
             _hover.Stop();
-            _menuTarget = null;
+            ContextMenuStrip = null;
             if (_document == null) return;
             GH_RelevantObjectData hit = _document.RelevantObjectAtPoint(Viewport.UnprojectPoint(e.Location));
             _document.Select(hit == null ? null : hit.TopLevelObject, false);
             Invalidate();
             if (hit == null) return;
-            _menuTarget = hit.Parameter ?? hit.TopLevelObject;
             DocumentObjectMouseDown?.Invoke(this, new GH_CanvasObjectMouseDownEventArgs(hit));
-        }
-
-        protected override void OnMouseUp(MouseEventArgs e)
-        {
-            base.OnMouseUp(e);
-            IGH_DocumentObject target = _menuTarget;
-            _menuTarget = null;
-            if (e.Button != MouseButtons.Right || target == null) return;
+            if (e.Button != MouseButtons.Right) return;
+            // WinForms opens the control's ContextMenuStrip when the right button comes up.
+            IGH_DocumentObject target = hit.Parameter ?? hit.TopLevelObject;
             GH_CanvasMenuStrip menu = new GH_CanvasMenuStrip();
             menu.Items.Add(new ToolStripTextBox { Text = target.NickName });
             menu.Items.Add(new ToolStripSeparator());
             ((GH_DocumentObject)target).AppendMenuItems(menu);
-            menu.Closed += delegate { BeginInvoke((MethodInvoker)menu.Dispose); };
-            menu.Show(this, e.Location);
+            menu.Closed += delegate { ContextMenuStrip = null; BeginInvoke((MethodInvoker)menu.Dispose); };
+            ContextMenuStrip = menu;
         }
 
         protected override void OnMouseMove(MouseEventArgs e)
