@@ -1,10 +1,12 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Grasshopper.GUI.Canvas;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Parameters;
+using Grasshopper.Kernel.Special;
 using Rhino.Input.Custom;
 using Xunit;
 
@@ -125,6 +127,36 @@ namespace Elrivia.GhTutor.Tests
                     ToolStripMenuItem warnings = menu.Items.OfType<ToolStripMenuItem>().First(item => item.Text == "Runtime warnings");
                     Assert.Equal("1. Careful", warnings.DropDownItems[0].Text);
                     Assert.Equal("点击复制警告消息。", warnings.DropDownItems[0].ToolTipText);
+                }
+            });
+        }
+
+        [Fact]
+        public void GroupMenuPassesThroughTheTranslator()
+        {
+            RuntimeJobsTests.OnUi(() =>
+            {
+                Grasshopper.Instances.Settings.SetValue("Elrivia.GhTutor.Mode", (int)LocalizationMode.Chinese);
+                Grasshopper.Instances.Settings.SetValue("Elrivia.GhTutor.LocalizeContextMenus", true);
+                using (var session = new RuntimeJobsTests.Session(true))
+                {
+                    GH_Group group = new GH_Group();
+                    group.AddObject(session.Addition.InstanceGuid);
+                    session.Document.AddObject(group, false);
+                    group.Attributes.PerformLayout();
+                    // A right click on the group's title strip, as the window system delivers it.
+                    GH_Canvas canvas = session.Editor.Canvas;
+                    IntPtr point = (IntPtr)(((int)group.Attributes.Bounds.Top + 4 << 16) | (int)group.Attributes.Bounds.Left + 4);
+                    MethodInfo wndProc = typeof(Control).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic);
+                    wndProc.Invoke(canvas, new object[] { Message.Create(canvas.Handle, 0x0204, (IntPtr)2, point) });
+                    wndProc.Invoke(canvas, new object[] { Message.Create(canvas.Handle, 0x0205, IntPtr.Zero, point) });
+                    ContextMenuStrip menu = canvas.ContextMenuStrip;
+                    Assert.True(menu.Visible);
+                    // The group's captions are pinned to the host's own group, so the stand-in's
+                    // stay English; the translator has taken the menu in all the same.
+                    object bindings = typeof(LocalizationRuntime).Assembly.GetType("Elrivia.GhTutor.ContextMenuTranslator").GetField("MenuBindings", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+                    Assert.True((bool)bindings.GetType().GetMethod("TryGetValue").Invoke(bindings, new object[] { menu, null }));
+                    menu.Close();
                 }
             });
         }
