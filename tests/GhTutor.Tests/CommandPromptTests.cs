@@ -157,6 +157,8 @@ namespace Elrivia.GhTutor.Tests
                     object bindings = typeof(LocalizationRuntime).Assembly.GetType("Elrivia.GhTutor.ContextMenuTranslator").GetField("MenuBindings", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
                     Assert.True((bool)bindings.GetType().GetMethod("TryGetValue").Invoke(bindings, new object[] { menu, null }));
                     menu.Close();
+                    // The runtime remembers the last clicked object for its help item; later tests start from none.
+                    typeof(LocalizationRuntime).GetField("_lastContextObject", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
                 }
             });
         }
