@@ -1,14 +1,11 @@
-using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
 
 namespace Elrivia.GhTutor
 {
     /// <summary>The product, the teacher's line and contact, and the version.</summary>
-    internal sealed class AboutForm : Form
+    internal sealed class AboutForm : OwnedFontForm
     {
-        private readonly List<Font> _fonts = new List<Font>();
-
         public AboutForm()
         {
             Text = "关于 · " + Branding.ProductName;
@@ -26,25 +23,6 @@ namespace Elrivia.GhTutor
             AddText(panel, "版本：" + Branding.Version, Font, Color.FromArgb(65, 75, 70));
             var close = new Button { Text = "确定", AutoSize = true, Padding = new Padding(14, 4, 14, 4), DialogResult = DialogResult.OK };
             panel.Controls.Add(close); AcceptButton = close; CancelButton = close;
-        }
-
-        private Font OwnFont(float size, FontStyle style)
-        {
-            var font = new Font("Microsoft YaHei UI", size, style, GraphicsUnit.Point);
-            _fonts.Add(font); return font;
-        }
-
-        internal static void AddText(Control parent, string text, Font font, Color color)
-        {
-            parent.Controls.Add(new Label { Text = text, Font = font, ForeColor = color, AutoSize = true, MaximumSize = new Size(420, 0), Margin = new Padding(0, 0, 0, 14), UseMnemonic = false });
-        }
-
-        protected override void Dispose(bool disposing)
-        {
-            base.Dispose(disposing);
-            if (!disposing) return;
-            foreach (var font in _fonts) font.Dispose();
-            _fonts.Clear();
         }
     }
 }

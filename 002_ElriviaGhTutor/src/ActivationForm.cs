@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
 using Elrivia.GhTutor.Licensing;
@@ -11,9 +10,8 @@ namespace Elrivia.GhTutor
     /// code is checked only by ActivationService.SaveToken; a refusal is shown and the form stays
     /// open.
     /// </summary>
-    internal sealed class ActivationForm : Form
+    internal sealed class ActivationForm : OwnedFontForm
     {
-        private readonly List<Font> _fonts = new List<Font>();
         private readonly TextBox _requestCode;
         private readonly TextBox _licenseCode;
         private readonly Label _status;
@@ -30,14 +28,14 @@ namespace Elrivia.GhTutor
             Font = OwnFont(10f, FontStyle.Regular);
             var panel = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, Padding = new Padding(22, 18, 22, 18) };
             Controls.Add(panel);
-            AboutForm.AddText(panel, "1. 把本机申请码发给老师（" + Branding.WeChat + "）：", OwnFont(10f, FontStyle.Bold), Color.FromArgb(26, 48, 39));
+            AddText(panel, "1. 把本机申请码发给老师（" + Branding.WeChat + "）：", OwnFont(10f, FontStyle.Bold), Color.FromArgb(26, 48, 39));
             var requestRow = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = new Padding(0, 0, 0, 14) };
             _requestCode = new TextBox { Name = "RequestCode", ReadOnly = true, Width = 380, Text = ActivationService.GetMachineRequestCode() };
             var copy = new Button { Name = "CopyRequestCode", Text = "复制", AutoSize = true };
             copy.Click += delegate { CopyRequestCode(); };
             requestRow.Controls.Add(_requestCode); requestRow.Controls.Add(copy);
             panel.Controls.Add(requestRow);
-            AboutForm.AddText(panel, "2. 粘贴老师发来的授权码：", OwnFont(10f, FontStyle.Bold), Color.FromArgb(26, 48, 39));
+            AddText(panel, "2. 粘贴老师发来的授权码：", OwnFont(10f, FontStyle.Bold), Color.FromArgb(26, 48, 39));
             _licenseCode = new TextBox { Name = "LicenseCode", Multiline = true, ScrollBars = ScrollBars.Vertical, Size = new Size(500, 120), Margin = new Padding(0, 0, 0, 10) };
             panel.Controls.Add(_licenseCode);
             _status = new Label { Name = "Status", AutoSize = true, MaximumSize = new Size(500, 0), ForeColor = Color.FromArgb(190, 40, 30), Margin = new Padding(0, 0, 0, 10), UseMnemonic = false };
@@ -94,20 +92,6 @@ namespace Elrivia.GhTutor
         {
             _status.ForeColor = Color.FromArgb(190, 40, 30);
             _status.Text = "授权码未通过：" + message;
-        }
-
-        private Font OwnFont(float size, FontStyle style)
-        {
-            var font = new Font("Microsoft YaHei UI", size, style, GraphicsUnit.Point);
-            _fonts.Add(font); return font;
-        }
-
-        protected override void Dispose(bool disposing)
-        {
-            base.Dispose(disposing);
-            if (!disposing) return;
-            foreach (var font in _fonts) font.Dispose();
-            _fonts.Clear();
         }
     }
 }
