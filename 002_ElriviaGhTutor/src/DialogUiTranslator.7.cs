@@ -28,7 +28,6 @@ namespace Elrivia.GhTutor
                 "OK\t确定\nCancel\t取消\n" +
                 // The palette painter reads these three keys with the indexer.
                 "Edge\t边框\nFill\t填充\nText\t文字\n" +
-                "Author:\t作者：\nDescription:\t说明：\n" +
                 "Number Slider\t数字滑块\nGrip\t滑块样式\nSimple\t简洁\nShape\t形状\nText Only\t仅文字\n" +
                 "Rounding\t取整方式\nValue\t数值\nSet value\t设置数值\n" +
                 "Drag the digits to change the value.\t拖动数字即可修改数值。");

@@ -1,8 +1,8 @@
 // Stand-in for Grasshopper 8 (Grasshopper.GUI.Canvas), a CAD host's plug-in that is not rebuilt:
 // the canvas paints its document's objects in channels and raises its paint events in order,
-// raises DocumentObjectMouseDown, shows an object's context menu on a right click (as its
-// ContextMenuStrip, which also gives the menu its SourceControl under Mono) and shows tooltips
-// through its GH_TooltipComponent.
+// raises DocumentObjectMouseDown, opens a number slider's popup on a double click, shows an
+// object's context menu on a right click (as its ContextMenuStrip, which also gives the menu its
+// SourceControl under Mono) and shows tooltips through its GH_TooltipComponent.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -124,6 +124,13 @@ namespace Grasshopper.GUI.Canvas
             ((GH_DocumentObject)target).AppendMenuItems(menu);
             menu.Closed += delegate { ContextMenuStrip = null; BeginInvoke((MethodInvoker)menu.Dispose); };
             ContextMenuStrip = menu;
+        }
+
+        protected override void OnMouseDoubleClick(MouseEventArgs e)
+        {
+            base.OnMouseDoubleClick(e);
+            GH_RelevantObjectData hit = _document == null ? null : _document.RelevantObjectAtPoint(Viewport.UnprojectPoint(e.Location));
+            if (hit != null && hit.TopLevelObject is GH_NumberSlider) new GH_NumberSliderPopup().Show(FindForm());
         }
 
         protected override void OnMouseMove(MouseEventArgs e)

@@ -52,23 +52,24 @@ namespace Grasshopper.GUI
         }
     }
 
-    /// <summary>The document's properties: author and description, confirmed or cancelled.</summary>
+    /// <summary>The document's properties: its name, copyright and description, confirmed or cancelled.</summary>
     public partial class GH_DocumentPropertiesEditor : Form
     {
-        private readonly Label lblAuthor = new Label { Name = "lblAuthor", Text = "Author:", Bounds = new Rectangle(12, 12, 90, 20) };
-        private readonly TextBox txtAuthor = new TextBox { Name = "txtAuthor", Bounds = new Rectangle(108, 12, 250, 20) };
-        private readonly Label lblDescription = new Label { Name = "lblDescription", Text = "Description:", Bounds = new Rectangle(12, 40, 90, 20) };
-        private readonly TextBox txtDescription = new TextBox { Name = "txtDescription", Bounds = new Rectangle(108, 40, 250, 60), Multiline = true };
-        private readonly Button btnOK = new Button { Name = "btnOK", Text = "OK", Bounds = new Rectangle(202, 110, 75, 26), DialogResult = DialogResult.OK };
-        private readonly Button btnCancel = new Button { Name = "btnCancel", Text = "Cancel", Bounds = new Rectangle(283, 110, 75, 26), DialogResult = DialogResult.Cancel };
+        private readonly Label blProjectName = new Label { Name = "blProjectName", Text = "Name", Location = new Point(12, 12), AutoSize = true };
+        private readonly Label Label1 = new Label { Name = "Label1", Text = "Copyright", Location = new Point(12, 40), AutoSize = true };
+        private readonly Label Label2 = new Label { Name = "Label2", Text = "Description", Location = new Point(12, 68), AutoSize = true };
+        private readonly Button btnOK = new Button { Name = "btnOK", Text = "OK", Bounds = new Rectangle(164, 110, 95, 26), DialogResult = DialogResult.OK };
+        private readonly Button btnCancel = new Button { Name = "btnCancel", Text = "Cancel", Bounds = new Rectangle(263, 110, 95, 26), DialogResult = DialogResult.Cancel };
 
         public GH_DocumentPropertiesEditor(string fileName)
         {
             Text = "Properties for " + fileName;
             ClientSize = new Size(370, 146);
-            Controls.AddRange(new Control[] { lblAuthor, txtAuthor, lblDescription, txtDescription, btnOK, btnCancel });
+            Controls.AddRange(new Control[] { blProjectName, Label1, Label2, btnOK, btnCancel });
             AcceptButton = btnOK;
             CancelButton = btnCancel;
+            btnOK.Click += delegate { Close(); };
+            btnCancel.Click += delegate { Close(); };
         }
     }
 
@@ -78,15 +79,15 @@ namespace Grasshopper.GUI
     /// </summary>
     public partial class GH_NumberSliderPopup : Form
     {
-        private readonly Label lblGrip = new Label { Name = "lblGrip", Text = "Grip", Bounds = new Rectangle(12, 12, 60, 20) };
-        private readonly ComboBox cmbGripStyle = new ComboBox { Name = "cmbGripStyle", DropDownStyle = ComboBoxStyle.DropDownList, Bounds = new Rectangle(78, 10, 140, 22) };
-        private readonly Label lblRounding = new Label { Name = "lblRounding", Text = "Rounding", Bounds = new Rectangle(12, 44, 60, 20) };
+        private readonly Label lblGrip = new Label { Name = "lblGrip", Text = "Grip", Location = new Point(12, 14), AutoSize = true };
+        private readonly ComboBox cmbGripStyle = new ComboBox { Name = "cmbGripStyle", DropDownStyle = ComboBoxStyle.DropDownList, Bounds = new Rectangle(138, 10, 140, 22) };
+        private readonly Label lblRounding = new Label { Name = "lblRounding", Text = "Rounding", Location = new Point(12, 46), AutoSize = true };
         private Bitmap m_iconR = Icon("R"), m_iconN = Icon("N"), m_iconE = Icon("E"), m_iconO = Icon("O");
 
         public GH_NumberSliderPopup()
         {
             Text = "Number Slider";
-            ClientSize = new Size(230, 76);
+            ClientSize = new Size(290, 76);
             cmbGripStyle.Items.AddRange(new object[] { "Simple", "Shape", "Text Only" });
             cmbGripStyle.SelectedIndex = 0;
             Controls.AddRange(new Control[] { lblGrip, cmbGripStyle, lblRounding });
@@ -105,7 +106,7 @@ namespace Grasshopper.GUI
         {
             base.OnPaint(e);
             Bitmap[] icons = { m_iconR, m_iconN, m_iconE, m_iconO };
-            for (int index = 0; index < icons.Length; index++) e.Graphics.DrawImage(icons[index], 78 + index * 20, 46);
+            for (int index = 0; index < icons.Length; index++) e.Graphics.DrawImage(icons[index], 138 + index * 20, 46);
         }
     }
 

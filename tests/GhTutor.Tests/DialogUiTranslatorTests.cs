@@ -23,7 +23,7 @@ public class DialogUiTranslatorTests
             log.Show();
             protect.Show();
             properties.Show();
-            Control load = protect.Controls["ButtonLoad"], author = properties.Controls["lblAuthor"], ok = properties.Controls["btnOK"];
+            Control load = protect.Controls["ButtonLoad"], ok = properties.Controls["btnOK"];
             try
             {
                 DialogUiTranslator.Update(LocalizationMode.Chinese);
@@ -31,7 +31,6 @@ public class DialogUiTranslatorTests
                 Assert.Equal("Grasshopper 插件加载保护", protect.Text);
                 Assert.Equal("仅本次加载 Foo.gha", load.Text);
                 Assert.Equal("文档属性：a.gh", properties.Text);
-                Assert.Equal("作者：", author.Text);
 
                 DialogUiTranslator.Update(LocalizationMode.Bilingual);
                 Assert.Equal("Grasshopper 调试日志 · Grasshopper Debug Log", log.Text);
@@ -46,7 +45,6 @@ public class DialogUiTranslatorTests
                 Assert.Equal("确定", ok.Text);
                 DialogUiTranslator.Restore();
                 Assert.Equal("OK", ok.Text);
-                Assert.Equal("Author:", author.Text);
                 Assert.Equal("Grasshopper Plug-in Load Protection", protect.Text);
             }
             finally { DialogUiTranslator.Restore(); }
@@ -213,7 +211,7 @@ public class DialogUiTranslatorTests
         return bitmap;
     }
 
-    private static bool SamePixels(Bitmap first, Bitmap second)
+    internal static bool SamePixels(Bitmap first, Bitmap second)
     {
         for (int y = 0; y < first.Height; y++)
             for (int x = 0; x < first.Width; x++)

@@ -157,6 +157,56 @@ public class RuntimeJobsTests
     }
 
     [Fact]
+    public void AuthorizedPreferencesAndDocumentPropertiesFromFileMenuFollowTheMode()
+    {
+        OnUi(() =>
+        {
+            using (var session = new Session(true))
+            {
+                ToolStripMenuItem root = Root(session.Editor);
+                var file = (ToolStripMenuItem)session.Editor.MainMenuStrip.Items["mnuFile"];
+                session.Document.FilePath = Path.Combine(Path.GetTempPath(), "Wall.gh");
+                Item(root, "中文优先").PerformClick();
+                file.DropDownItems["mnuPreferences"].PerformClick();
+                file.DropDownItems["mnuDocumentProperties"].PerformClick();
+                GH_SettingsGUI settings = OpenForm<GH_SettingsGUI>();
+                GH_DocumentPropertiesEditor properties = OpenForm<GH_DocumentPropertiesEditor>();
+                Control show = Descendants(settings).OfType<Grasshopper.GUI.SettingsControls.GH_MessageWidgetFrontEnd>().Single().Controls["checkShow"];
+                Control description = properties.Controls["Label2"], ok = properties.Controls["btnOK"];
+                Rectangle solver = NameBox(settings, "Solver");
+                Assert.Equal("Grasshopper 设置", settings.Text);
+                Assert.Contains(Descendants(settings), control => control is GroupBox && control.Text == "消息");
+                Assert.Equal("显示消息小工具", show.Text);
+                Assert.Equal("文档属性：Wall.gh", properties.Text);
+                Assert.Equal("说明", description.Text);
+                Assert.Equal("确定", ok.Text);
+                using (Bitmap painted = PaintCategories(settings, solver), expected = ExpectedCategory(settings, solver, "求解器"))
+                    Assert.True(DialogUiTranslatorTests.SamePixels(painted, expected));
+
+                Item(root, "中英双语（推荐）").PerformClick();
+                Assert.Equal("Grasshopper 设置 · Grasshopper Settings", settings.Text);
+                Assert.Equal("显示消息小工具 · Show Messages widget", show.Text);
+                Assert.Equal("说明 · Description", description.Text);
+                using (Bitmap painted = PaintCategories(settings, solver), expected = ExpectedCategory(settings, solver, "求解器 · Solver"))
+                    Assert.True(DialogUiTranslatorTests.SamePixels(painted, expected));
+
+                Item(root, "英文原版").PerformClick();
+                Assert.Equal("Grasshopper Settings", settings.Text);
+                Assert.Contains(Descendants(settings), control => control is GroupBox && control.Text == "Messages");
+                Assert.Equal("Show Messages widget", show.Text);
+                Assert.Equal("Properties for Wall.gh", properties.Text);
+                Assert.Equal("Description", description.Text);
+                Assert.Equal("OK", ok.Text);
+                // A second window, opened in English, paints the host's own category names.
+                file.DropDownItems["mnuPreferences"].PerformClick();
+                GH_SettingsGUI english = Application.OpenForms.OfType<GH_SettingsGUI>().Single(form => form != settings);
+                using (Bitmap painted = PaintCategories(settings, Rectangle.Empty), expected = PaintCategories(english, Rectangle.Empty))
+                    Assert.True(DialogUiTranslatorTests.SamePixels(painted, expected));
+            }
+        });
+    }
+
+    [Fact]
     public void AuthorizedRestartReopensEditorOnSameDocument()
     {
         OnUi(() =>
@@ -268,6 +318,46 @@ public class RuntimeJobsTests
             .GetValue(session.Editor.Canvas);
         tooltip.ShowTooltip(args);
         return args;
+    }
+
+    private static Rectangle NameBox(Form settings, string name)
+    {
+        var categories = (System.Collections.IEnumerable)settings.GetType().GetField("m_categories", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(settings);
+        foreach (object category in categories)
+            if ((string)category.GetType().GetProperty("Name").GetValue(category) == name)
+                return (Rectangle)category.GetType().GetProperty("NameBox").GetValue(category);
+        throw new ArgumentException(name);
+    }
+
+    /// <summary>The categories panel as it paints itself, cut to the box (all of it for an empty box).</summary>
+    private static Bitmap PaintCategories(Form settings, Rectangle box)
+    {
+        Control panel = settings.Controls["PanelCategories"];
+        if (box.IsEmpty) box = panel.ClientRectangle;
+        using (var whole = new Bitmap(panel.Width, panel.Height))
+        {
+            using (Graphics graphics = Graphics.FromImage(whole))
+            {
+                graphics.Clear(settings.BackColor);
+                typeof(Control).GetMethod("OnPaint", BindingFlags.Instance | BindingFlags.NonPublic)
+                    .Invoke(panel, new object[] { new PaintEventArgs(graphics, panel.ClientRectangle) });
+            }
+            return whole.Clone(box, whole.PixelFormat);
+        }
+    }
+
+    private static Bitmap ExpectedCategory(Form settings, Rectangle box, string text)
+    {
+        using (var whole = new Bitmap(box.Right, box.Bottom))
+        {
+            using (Graphics graphics = Graphics.FromImage(whole))
+            using (var format = new StringFormat { LineAlignment = StringAlignment.Center, Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap })
+            {
+                graphics.Clear(settings.BackColor);
+                graphics.DrawString(text, settings.Font, SystemBrushes.ControlText, box, format);
+            }
+            return whole.Clone(box, whole.PixelFormat);
+        }
     }
 
     private static ToolStripMenuItem Root(GH_DocumentEditor editor)
