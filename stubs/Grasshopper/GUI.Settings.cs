@@ -48,7 +48,6 @@ namespace Grasshopper.GUI
         private readonly List<Category> m_categories = new List<Category>();
         private Category m_activeCategory, m_hoverCategory;
         private readonly Panel PanelCategories = new Panel { Name = "PanelCategories", Dock = DockStyle.Left, Width = 150 };
-        private readonly Panel PanelSettings = new Panel { Name = "PanelSettings", Dock = DockStyle.Fill, AutoScroll = true };
         private readonly Button btnOK = new Button { Name = "btnOK", Text = "OK", Dock = DockStyle.Bottom, DialogResult = DialogResult.OK };
 
         private sealed class Setting
@@ -85,7 +84,9 @@ namespace Grasshopper.GUI
             PanelCategories.MouseLeave += delegate { m_hoverCategory = null; PanelCategories.Invalidate(); };
             PanelCategories.MouseClick += delegate(object sender, MouseEventArgs e) { Category clicked = CategoryAt(e.Location); if (clicked != null) ShowCategory(clicked); };
             btnOK.Click += delegate { Close(); };
-            Controls.AddRange(new Control[] { PanelSettings, PanelCategories, btnOK });
+            // Docked to the top, the first added stands lowest, so the settings go in reverse.
+            for (int index = m_settings.Count - 1; index >= 0; index--) Controls.Add(m_settings[index].m_group);
+            Controls.AddRange(new Control[] { PanelCategories, btnOK });
             AcceptButton = btnOK;
             ShowCategory(m_categories[0]);
         }
@@ -95,10 +96,7 @@ namespace Grasshopper.GUI
         private void ShowCategory(Category category)
         {
             m_activeCategory = category;
-            PanelSettings.Controls.Clear();
-            // Docked to the top, the last added stands highest, so the settings go in reverse.
-            for (int index = m_settings.Count - 1; index >= 0; index--)
-                if (m_settings[index].m_setting.Category == category.Name) PanelSettings.Controls.Add(m_settings[index].m_group);
+            foreach (Setting setting in m_settings) setting.m_group.Visible = setting.m_setting.Category == category.Name;
             PanelCategories.Invalidate();
         }
 
