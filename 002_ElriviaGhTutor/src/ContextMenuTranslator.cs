@@ -590,7 +590,8 @@ namespace Elrivia.GhTutor
         }
 
         /// <summary>
-        /// The live menu list comes from the private ToolStripManager.ToolStrips property. It is
+        /// The live menu list comes from the private ToolStripManager.ToolStrips property (under
+        /// Mono, the private toolstrips field). It is
         /// filtered to Grasshopper's own canvas menu type by assembly and full name, not disposed,
         /// visible, and opened from this canvas. On failure an empty list is returned and the
         /// failure is logged once.
@@ -603,6 +604,14 @@ namespace Elrivia.GhTutor
                 PropertyInfo toolStrips = typeof(ToolStripManager).GetProperty(
                     "ToolStrips", BindingFlags.NonPublic | BindingFlags.Static);
                 IList all = toolStrips == null ? null : toolStrips.GetValue(null, null) as IList;
+                // Mono has no such property: it keeps the live strips as weak references in its
+                // private static "toolstrips" field.
+                FieldInfo monoStrips = toolStrips == null ? typeof(ToolStripManager).GetField("toolstrips", BindingFlags.NonPublic | BindingFlags.Static) : null;
+                if (monoStrips != null && monoStrips.GetValue(null) is IList references)
+                {
+                    all = new List<object>();
+                    foreach (object reference in references) all.Add(reference is WeakReference weak ? weak.Target : null);
+                }
                 if (all == null)
                 {
                     ReportManagerUnavailable();

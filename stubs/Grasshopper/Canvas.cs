@@ -2,7 +2,8 @@
 // the canvas paints its document's objects in channels and raises its paint events in order,
 // raises DocumentObjectMouseDown, opens a number slider's popup on a double click, shows an
 // object's context menu on a right click (as its ContextMenuStrip, which also gives the menu its
-// SourceControl under Mono) and shows tooltips through its GH_TooltipComponent.
+// SourceControl under Mono), opens the canvas menu with the radial menu around the point on a
+// right click on empty canvas, and shows tooltips through its GH_TooltipComponent.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -94,6 +95,7 @@ namespace Grasshopper.GUI.Canvas
                 CanvasPostPaintOverlay?.Invoke(this);
                 foreach (IGH_Widget widget in Widgets) if (widget.Visible) widget.Render(this);
                 Graphics.ResetTransform();
+                (ActiveInteraction as GH_RadialMenuInteraction)?.Render(Graphics);
                 CanvasPostPaintWidgets?.Invoke(this);
             }
             finally
@@ -113,7 +115,7 @@ namespace Grasshopper.GUI.Canvas
             GH_RelevantObjectData hit = _document.RelevantObjectAtPoint(Viewport.UnprojectPoint(e.Location));
             _document.Select(hit == null ? null : hit.TopLevelObject, false);
             Invalidate();
-            if (hit == null) return;
+            if (hit == null) { if (e.Button == MouseButtons.Right) ShowCanvasMenu(e.Location); return; }
             DocumentObjectMouseDown?.Invoke(this, new GH_CanvasObjectMouseDownEventArgs(hit));
             if (e.Button != MouseButtons.Right) return;
             // WinForms opens the control's ContextMenuStrip when the right button comes up.
@@ -123,6 +125,18 @@ namespace Grasshopper.GUI.Canvas
             menu.Items.Add(new ToolStripSeparator());
             ((GH_DocumentObject)target).AppendMenuItems(menu);
             menu.Closed += delegate { ContextMenuStrip = null; BeginInvoke((MethodInvoker)menu.Dispose); };
+            ContextMenuStrip = menu;
+        }
+
+        /// <summary>The commands of the empty canvas; the radial menu stands around the point while the menu is open.</summary>
+        private void ShowCanvasMenu(Point point)
+        {
+            GH_CanvasMenuStrip menu = new GH_CanvasMenuStrip();
+            foreach (string text in new[] { "Preview On", "Preview Off", "Enable", "Disable", "-", "Bake", "Zoom", "-", "Group", "Cluster", "-", "Recompute", "Lock Solver", "-", "Preferences…", "Navigate", "Find" })
+                menu.Items.Add(text == "-" ? (ToolStripItem)new ToolStripSeparator() : new ToolStripMenuItem(text));
+            menu.Items[14].Click += delegate { new GH_SettingsGUI().Show(FindForm()); };
+            ActiveInteraction = new GH_RadialMenuInteraction(point);
+            menu.Closed += delegate { ActiveInteraction = null; ContextMenuStrip = null; Invalidate(); BeginInvoke((MethodInvoker)menu.Dispose); };
             ContextMenuStrip = menu;
         }
 
@@ -148,9 +162,10 @@ namespace Grasshopper.GUI.Canvas
         {
             if (_document == null || !Visible) return;
             PointF canvasPoint = Viewport.UnprojectPoint(point);
-            GH_TooltipDisplayEventArgs args = null;
+            GH_TooltipDisplayEventArgs args = (ActiveInteraction as GH_RadialMenuInteraction)?.TooltipAt(point);
             foreach (IGH_Widget widget in Widgets)
             {
+                if (args != null) break;
                 GH_MessageWidget messages = widget as GH_MessageWidget;
                 if (messages != null && messages.Visible && (args = messages.TooltipAt(_document, point)) != null) break;
             }
@@ -192,7 +207,7 @@ namespace Grasshopper.GUI.Canvas
         }
     }
 
-    /// <summary>The context menu the canvas shows for an object.</summary>
+    /// <summary>The context menu the canvas shows for an object or for the empty canvas.</summary>
     public partial class GH_CanvasMenuStrip : ContextMenuStrip { }
 }
 
@@ -200,8 +215,50 @@ namespace Grasshopper.GUI.Canvas.Interaction
 {
     public partial interface IGH_MouseInteraction { }
 
-    /// <summary>Named by the plug-in by type; the stand-in canvas never starts it.</summary>
-    public partial class GH_RadialMenuInteraction : IGH_MouseInteraction { }
+    /// <summary>
+    /// The radial menu around the point of a right click on empty canvas, while the canvas menu is
+    /// open: its items as labelled boxes on an ellipse (control pixels), each with a tooltip.
+    /// </summary>
+    public partial class GH_RadialMenuInteraction : IGH_MouseInteraction
+    {
+        private static readonly string[,] Items =
+        {
+            { "Enable Preview", "Enable preview for all selected objects" }, { "Disable Preview", "Disable preview for all selected objects" },
+            { "Enable", "Enable all selected objects" }, { "Disable", "Disable all selected objects" },
+            { "Bake", "Bake geometry in all selected objects" }, { "Zoom", "Zoom to preview geometry of all selected objects" },
+            { "Group", "Create a group containing all selected objects" }, { "Cluster", "Convert all selected objects into a cluster" },
+            { "Find", "Search the document for components and parameters" }, { "Navigate", "Navigate the document using a scaled down map" },
+            { "Disable Solver", "Disable the global Grasshopper solver" }, { "Enable Solver", "Enable the global Grasshopper solver" },
+            { "Recompute", "Force all objects in the document to recompute" }, { "Preferences", "Show the Grasshopper preferences window" }
+        };
+        private readonly Point _centre;
+
+        public GH_RadialMenuInteraction(Point centre) { _centre = centre; }
+
+        private Rectangle ItemBox(int index)
+        {
+            double angle = 2 * Math.PI * (index + 0.5) / Items.GetLength(0) - Math.PI / 2;
+            return new Rectangle(_centre.X + (int)(230 * Math.Cos(angle)) - 50, _centre.Y + (int)(130 * Math.Sin(angle)) - 10, 100, 20);
+        }
+
+        internal void Render(Graphics graphics)
+        {
+            for (int index = 0; index < Items.GetLength(0); index++)
+            {
+                Rectangle box = ItemBox(index);
+                graphics.FillRectangle(Brushes.WhiteSmoke, box);
+                graphics.DrawRectangle(Pens.DimGray, box);
+                TextRenderer.DrawText(graphics, Items[index, 0], Kernel.GH_FontServer.Standard, box, Color.Black, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+            }
+        }
+
+        internal GH_TooltipDisplayEventArgs TooltipAt(Point point)
+        {
+            for (int index = 0; index < Items.GetLength(0); index++)
+                if (ItemBox(index).Contains(point)) return new GH_TooltipDisplayEventArgs { Title = Items[index, 0], Text = Items[index, 1] };
+            return null;
+        }
+    }
 }
 
 namespace Grasshopper.GUI.Widgets

@@ -1,9 +1,10 @@
 // Stand-in for Grasshopper 8, a CAD host's plug-in that is not rebuilt: a point or a curve set on
-// a parameter by asking on Rhino's command line through Rhino's getters, a group's own
-// context-menu items, and the component's submenus of runtime messages.
+// a parameter by asking on Rhino's command line through Rhino's getters, the own context-menu
+// items of a group, a panel and a number slider, and the component's submenus of runtime messages.
 using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
+using Grasshopper.GUI;
 using Grasshopper.Kernel.Types;
 using Rhino.Input;
 using Rhino.Input.Custom;
@@ -124,6 +125,31 @@ namespace Grasshopper.Kernel.Special
         {
             GH_Document document = OnPingDocument();
             if (document != null) foreach (IGH_DocumentObject obj in document.SelectedObjects()) ObjectIDs.Remove(obj.InstanceGuid);
+        }
+    }
+
+    public partial class GH_Panel
+    {
+        public override void AppendMenuItems(ToolStripDropDown menu)
+        {
+            base.AppendMenuItems(menu);
+            Menu_AppendItem(menu, "Edit Notes…", null, false);
+            Menu_AppendItem(menu, "Multiline Data", delegate { Properties.Multiline = !Properties.Multiline; Instances.RedrawCanvas(); }, Properties.Multiline);
+            Menu_AppendItem(menu, "Wrap Items", null, false);
+        }
+    }
+
+    /// <summary>Its type (unused by the stand-in), its popup, and its value in a hosted value editor.</summary>
+    public partial class GH_NumberSlider
+    {
+        public override void AppendMenuItems(ToolStripDropDown menu)
+        {
+            base.AppendMenuItems(menu);
+            ToolStripMenuItem type = Menu_AppendItem(menu, "Slider type", null, false);
+            foreach (string name in new[] { "Floating point", "Integers", "Even numbers", "Odd numbers" }) type.DropDownItems.Add(name);
+            Menu_AppendItem(menu, "Edit…", delegate { new GH_NumberSliderPopup().Show(Instances.DocumentEditor); }, false);
+            ToolStripMenuItem values = Menu_AppendItem(menu, "Values", null, false);
+            values.DropDownItems.Add(new ToolStripControlHost(new GH_NumericScrollerValueEditor { Value = (decimal)Value }));
         }
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for Grasshopper 8 (Grasshopper.Kernel.Special), a CAD host's plug-in that is not
 // rebuilt: groups, panels, sliders and the other special objects the plug-in names, with
-// invented ids.
+// invented ids, except the ids of the group, panel and number slider, which the plug-in's own
+// SpecialContextMenuTranslations names.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -15,7 +16,7 @@ namespace Grasshopper.Kernel.Special
     public partial class GH_Group : GH_DocumentObject
     {
         public GH_Group() : base("Group", "Group", "A group of objects", "Params", "Util") { NickName = string.Empty; ObjectIDs = new List<Guid>(); }
-        public override Guid ComponentGuid { get { return new Guid("5960c5cc-fbdf-4cff-9bf0-b4395ba1b0c6"); } }
+        public override Guid ComponentGuid { get { return new Guid("c552a431-af5b-46a9-a8a4-0fcbc27ef596"); } }
         public List<Guid> ObjectIDs { get; private set; }
         public void AddObject(Guid id) { if (!ObjectIDs.Contains(id)) ObjectIDs.Add(id); }
         public override void CreateAttributes() { Attributes = new GH_GroupAttributes(this); }
@@ -82,7 +83,7 @@ namespace Grasshopper.Kernel.Special
             Properties = new GH_PanelProperties();
         }
 
-        public override Guid ComponentGuid { get { return new Guid("906bb77a-8a59-4793-8392-3130ac019ac8"); } }
+        public override Guid ComponentGuid { get { return new Guid("59e0b89a-e487-49f8-bab8-b5bab16be14c"); } }
         public string UserText { get; set; }
         public GH_PanelProperties Properties { get; private set; }
         public override void CreateAttributes() { Attributes = new GH_PanelAttributes(this); }
@@ -150,7 +151,7 @@ namespace Grasshopper.Kernel.Special
             Minimum = 0; Maximum = 10; Value = 0.25;
         }
 
-        public override Guid ComponentGuid { get { return new Guid("0ea433b1-b424-4b10-b9b8-158b33affaee"); } }
+        public override Guid ComponentGuid { get { return new Guid("57da07bd-ecab-415d-9d86-af36d7073abc"); } }
         public double Minimum { get; set; }
         public double Maximum { get; set; }
         public double Value { get; set; }

@@ -144,18 +144,10 @@ namespace Elrivia.GhTutor.Tests
                     group.AddObject(session.Addition.InstanceGuid);
                     session.Document.AddObject(group, false);
                     group.Attributes.PerformLayout();
-                    // A right click on the group's title strip, as the window system delivers it.
-                    GH_Canvas canvas = session.Editor.Canvas;
-                    IntPtr point = (IntPtr)(((int)group.Attributes.Bounds.Top + 4 << 16) | (int)group.Attributes.Bounds.Left + 4);
-                    MethodInfo wndProc = typeof(Control).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic);
-                    wndProc.Invoke(canvas, new object[] { Message.Create(canvas.Handle, 0x0204, (IntPtr)2, point) });
-                    wndProc.Invoke(canvas, new object[] { Message.Create(canvas.Handle, 0x0205, IntPtr.Zero, point) });
-                    ContextMenuStrip menu = canvas.ContextMenuStrip;
+                    // A right click on the group's title strip.
+                    ContextMenuStrip menu = RuntimeJobsTests.RightClick(session.Editor.Canvas, new System.Drawing.PointF(group.Attributes.Bounds.Left + 4, group.Attributes.Bounds.Top + 4));
                     Assert.True(menu.Visible);
-                    // The group's captions are pinned to the host's own group, so the stand-in's
-                    // stay English; the translator has taken the menu in all the same.
-                    object bindings = typeof(LocalizationRuntime).Assembly.GetType("Elrivia.GhTutor.ContextMenuTranslator").GetField("MenuBindings", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-                    Assert.True((bool)bindings.GetType().GetMethod("TryGetValue").Invoke(bindings, new object[] { menu, null }));
+                    Assert.Equal(new[] { "全选组内对象", "添加到群组", "从群组移除" }, menu.Items.OfType<ToolStripMenuItem>().Select(item => item.Text));
                     menu.Close();
                     // The runtime remembers the last clicked object for its help item; later tests start from none.
                     typeof(LocalizationRuntime).GetField("_lastContextObject", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);

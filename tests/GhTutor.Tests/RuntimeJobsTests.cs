@@ -18,6 +18,7 @@ using Grasshopper.GUI;
 using Grasshopper.GUI.Canvas;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Components;
+using Grasshopper.Kernel.Special;
 using Rhino;
 using Xunit;
 
@@ -207,6 +208,69 @@ public class RuntimeJobsTests
     }
 
     [Fact]
+    public void AuthorizedObjectMenusFollowTheMode()
+    {
+        OnUi(() =>
+        {
+            Instances.Settings.SetValue("Elrivia.GhTutor.LocalizeContextMenus", true);
+            using (var session = new Session(true))
+            {
+                var slider = new GH_NumberSlider();
+                slider.Attributes.Pivot = new PointF(60, 200);
+                session.Document.AddObject(slider, false);
+                session.Addition.AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "Careful");
+                var expected = new[]
+                {
+                    new[] { "中文优先", "预览", "运行警告", "滑块类型", "浮点数", "编辑…", "设置数值" },
+                    new[] { "中英双语（推荐）", "预览 · Preview", "运行警告 · Runtime warnings", "滑块类型 · Slider type", "浮点数 · Floating point", "编辑… · Edit…", "设置数值 · Set value" },
+                    new[] { "英文原版", "Preview", "Runtime warnings", "Slider type", "Floating point", "Edit…", "Set value" }
+                };
+                foreach (string[] texts in expected)
+                {
+                    Item(Root(session.Editor), texts[0]).PerformClick();
+                    ContextMenuStrip menu = RightClick(session.Editor.Canvas, session.Addition);
+                    Assert.Equal(texts[1], menu.Items[2].Text);
+                    Assert.Contains(menu.Items.OfType<ToolStripMenuItem>(), item => item.Text == texts[2]);
+                    menu.Close();
+                    menu = RightClick(session.Editor.Canvas, slider);
+                    var items = menu.Items.OfType<ToolStripMenuItem>().ToList();
+                    ToolStripMenuItem type = items[items.Count - 3], values = items[items.Count - 1];
+                    Assert.Equal(new[] { texts[3], texts[4], texts[5] }, new[] { type.Text, type.DropDownItems[0].Text, items[items.Count - 2].Text });
+                    Control editor = ((ToolStripControlHost)values.DropDownItems[0]).Control;
+                    Assert.Equal(texts[6], editor.Controls["_set"].Text);
+                    menu.Close();
+                }
+            }
+        });
+    }
+
+    [Fact]
+    public void AuthorizedEmptyCanvasMenuAndRadialTooltipAreChinese()
+    {
+        OnUi(() =>
+        {
+            Instances.Settings.SetValue("Elrivia.GhTutor.LocalizeContextMenus", true);
+            using (var session = new Session(true))
+            {
+                Item(Root(session.Editor), "中文优先").PerformClick();
+                GH_Canvas canvas = session.Editor.Canvas;
+                ContextMenuStrip menu = RightClick(canvas, new PointF(500, 320));
+                Assert.Equal(new[] { "开启预览", "关闭预览", "启用", "禁用" }, menu.Items.Cast<ToolStripItem>().Take(4).Select(item => item.Text));
+                Assert.Equal("首选项…", menu.Items[14].Text);
+                // Hovering the radial menu's first item, "Enable Preview", shows its tooltip.
+                Rectangle first = (Rectangle)canvas.ActiveInteraction.GetType().GetMethod("ItemBox", BindingFlags.Instance | BindingFlags.NonPublic)
+                    .Invoke(canvas.ActiveInteraction, new object[] { 0 });
+                WndProc(canvas, 0x0200, 0, new PointF(first.X + 4, first.Y + 4));
+                var tooltip = (GH_TooltipComponent)typeof(GH_Canvas).GetField("_Tooltip", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(canvas);
+                var tip = (ToolTip)typeof(GH_TooltipComponent).GetField("_tip", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(tooltip);
+                Assert.True(Pump(() => tip.ToolTipTitle == "开启预览"));
+                menu.Close();
+                Assert.Null(canvas.ActiveInteraction);
+            }
+        });
+    }
+
+    [Fact]
     public void AuthorizedRestartReopensEditorOnSameDocument()
     {
         OnUi(() =>
@@ -358,6 +422,32 @@ public class RuntimeJobsTests
             }
             return whole.Clone(box, whole.PixelFormat);
         }
+    }
+
+    /// <summary>A right click on the object's middle, as the window system delivers it; the menu it opened, once posted work has run.</summary>
+    internal static ContextMenuStrip RightClick(GH_Canvas canvas, IGH_DocumentObject target)
+    {
+        target.Attributes.PerformLayout();
+        RectangleF bounds = target.Attributes.Bounds;
+        return RightClick(canvas, new PointF(bounds.X + bounds.Width / 2, bounds.Y + bounds.Height / 2));
+    }
+
+    internal static ContextMenuStrip RightClick(GH_Canvas canvas, PointF point)
+    {
+        // Mono's X11 driver keeps the pressed buttons, which Control.MouseButtons reads, beside the messages.
+        FieldInfo pressed = typeof(Control).Assembly.GetType("System.Windows.Forms.XplatUIX11").GetField("MouseState", BindingFlags.Static | BindingFlags.NonPublic);
+        pressed.SetValue(null, MouseButtons.Right);
+        WndProc(canvas, 0x0204, 2, point);
+        pressed.SetValue(null, MouseButtons.None);
+        WndProc(canvas, 0x0205, 0, point);
+        Application.DoEvents();
+        return canvas.ContextMenuStrip;
+    }
+
+    private static void WndProc(Control control, int message, int buttons, PointF point)
+    {
+        typeof(Control).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic)
+            .Invoke(control, new object[] { Message.Create(control.Handle, message, (IntPtr)buttons, (IntPtr)(((int)point.Y << 16) | (int)point.X)) });
     }
 
     private static ToolStripMenuItem Root(GH_DocumentEditor editor)
