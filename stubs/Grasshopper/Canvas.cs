@@ -3,7 +3,8 @@
 // raises DocumentObjectMouseDown, opens a number slider's popup on a double click, shows an
 // object's context menu on a right click (as its ContextMenuStrip, which also gives the menu its
 // SourceControl under Mono), opens the canvas menu with the radial menu around the point on a
-// right click on empty canvas, and shows tooltips through its GH_TooltipComponent.
+// right click on empty canvas, opens a search box on a double click there, and shows tooltips
+// through its GH_TooltipComponent.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -145,6 +146,35 @@ namespace Grasshopper.GUI.Canvas
             base.OnMouseDoubleClick(e);
             GH_RelevantObjectData hit = _document == null ? null : _document.RelevantObjectAtPoint(Viewport.UnprojectPoint(e.Location));
             if (hit != null && hit.TopLevelObject is GH_NumberSlider) new GH_NumberSliderPopup().Show(FindForm());
+            if (hit == null && _document != null) ShowSearch(e.Location);
+        }
+
+        /// <summary>
+        /// A one-line search box at the point. Enter places there a new object whose name or
+        /// nickname is the text, or else one that the text is an alias of; Escape places nothing.
+        /// </summary>
+        private void ShowSearch(Point point)
+        {
+            TextBox search = new TextBox { Location = point, Width = 200 };
+            search.KeyDown += (sender, e) =>
+            {
+                if (e.KeyCode != Keys.Enter && e.KeyCode != Keys.Escape) return;
+                e.SuppressKeyPress = true;
+                string text = search.Text.Trim();
+                Controls.Remove(search);
+                BeginInvoke((MethodInvoker)search.Dispose);
+                if (e.KeyCode == Keys.Escape || text.Length == 0) return;
+                GH_ComponentServer server = Instances.ComponentServer;
+                IGH_ObjectProxy proxy = server.FindObjectByName(text) ?? server.ObjectProxies.Find(candidate => string.Equals(candidate.Desc.NickName, text, StringComparison.OrdinalIgnoreCase));
+                foreach (Guid target in server.AliasTargets(text)) proxy = proxy ?? server.ObjectProxies.Find(candidate => candidate.Guid == target);
+                if (proxy == null) return;
+                IGH_DocumentObject obj = proxy.CreateInstance();
+                obj.Attributes.Pivot = Viewport.UnprojectPoint(point);
+                _document.AddObject(obj, false);
+                _document.NewSolution(false);
+            };
+            Controls.Add(search);
+            search.Focus();
         }
 
         protected override void OnMouseMove(MouseEventArgs e)

@@ -81,7 +81,7 @@ namespace Grasshopper.Kernel
             return attributes == null ? null : new GH_RelevantObjectData(attributes);
         }
 
-        /// <summary>Solves every object in document order: params and components read their sources.</summary>
+        /// <summary>Solves every object in document order: params and components read their sources; then redraws the canvas.</summary>
         public void NewSolution(bool expireAll)
         {
             foreach (IGH_DocumentObject obj in _objects)
@@ -92,6 +92,7 @@ namespace Grasshopper.Kernel
                 if (component != null) foreach (IGH_Param input in component.Params.Input) ((GH_ActiveObject)input).Solve();
                 active.Solve();
             }
+            Instances.RedrawCanvas();
         }
     }
 

@@ -98,11 +98,13 @@ namespace Grasshopper.Kernel.Special
 
     /// <summary>
     /// The panel's box. m_stack holds the lines painted, built by CreateStack: a PanelEntryItem a
-    /// value, or one PanelFillItem with the placeholder when there is nothing to show.
+    /// value, or one PanelFillItem with the placeholder when there is nothing to show. A paint
+    /// builds it again only when there is none or the text, data or size it was built from changed.
     /// </summary>
     public partial class GH_PanelAttributes : GH_Attributes<GH_Panel>
     {
         private GH_StringList<GH_FormattedListItem> m_stack;
+        private string m_stackSource;
 
         public GH_PanelAttributes(GH_Panel owner) : base(owner) { }
 
@@ -118,6 +120,13 @@ namespace Grasshopper.Kernel.Special
             else if (Owner.VolatileData.IsEmpty) m_stack.Add(new PanelFillItem("No data was collected…"));
             else foreach (object value in Owner.VolatileData.get_Branch(0)) m_stack.Add(new PanelEntryItem(value == null ? "<null>" : value.ToString()));
             m_stack.BuildCache(ContentBounds);
+            m_stackSource = StackSource();
+        }
+
+        private string StackSource()
+        {
+            string data = Owner.VolatileData.IsEmpty ? string.Empty : string.Join("\n", (IEnumerable<object>)Owner.VolatileData.get_Branch(0));
+            return Owner.SourceCount + "\n" + Owner.UserText + "\n" + ContentBounds.Size + "\n" + data;
         }
 
         protected override void Layout()
@@ -130,7 +139,7 @@ namespace Grasshopper.Kernel.Special
         {
             if (channel != GH_CanvasChannel.Objects) return;
             DrawBox(graphics, Bounds, Color.FromArgb(255, 250, 90), Selected);
-            CreateStack();
+            if (m_stack == null || m_stackSource != StackSource()) CreateStack();
             m_stack.Render(graphics);
         }
     }

@@ -33,14 +33,16 @@ namespace Rhino.Host
         }
 
         /// <summary>
-        /// One object a line: a component's English name, "panel: text", or "group: name", which
-        /// groups the objects since the last group. Objects go left to right, a row a group.
+        /// One object a line: a component's English name, "panel: text", "panel: &lt;" (a panel fed by
+        /// the first output of the object on the line before), or "group: name", which groups the
+        /// objects since the last group. Objects go left to right, a row a group.
         /// </summary>
         private static GH_Document Read(GH_ComponentServer server, string file)
         {
             GH_Document document = new GH_Document { FilePath = Path.GetFullPath(file) };
             GH_Group open = new GH_Group();
             PointF next = new PointF(60, 60);
+            IGH_DocumentObject previous = null;
             foreach (string raw in File.ReadAllLines(file))
             {
                 string line = raw.Trim();
@@ -57,7 +59,8 @@ namespace Rhino.Host
                 if (line.StartsWith("panel:", StringComparison.OrdinalIgnoreCase))
                 {
                     GH_Panel panel = new GH_Panel();
-                    if (line.Substring(6).Trim().Length > 0) panel.UserText = line.Substring(6).Trim();
+                    if (line.Substring(6).Trim() == "<") panel.AddSource(previous is IGH_Component component ? component.Params.Output[0] : previous as IGH_Param);
+                    else if (line.Substring(6).Trim().Length > 0) panel.UserText = line.Substring(6).Trim();
                     obj = panel;
                 }
                 else
@@ -70,6 +73,7 @@ namespace Rhino.Host
                 next = new PointF(next.X + 220, next.Y);
                 document.AddObject(obj, false);
                 open.AddObject(obj.InstanceGuid);
+                previous = obj;
             }
             document.IsModified = false;
             return document;

@@ -271,6 +271,53 @@ public class RuntimeJobsTests
     }
 
     [Fact]
+    public void AuthorizedPanelsPaintTheirNoteAndDataInTheMode()
+    {
+        OnUi(() =>
+        {
+            using (var session = new Session(true))
+            {
+                var note = new GH_Panel();
+                var line = new Component_Line();
+                var fed = new GH_Panel();
+                note.Attributes.Pivot = new PointF(300, 60);
+                line.Attributes.Pivot = new PointF(60, 200);
+                fed.Attributes.Pivot = new PointF(300, 200);
+                fed.AddSource(line.Params.Output[0]);
+                foreach (IGH_DocumentObject obj in new IGH_DocumentObject[] { note, line, fed }) session.Document.AddObject(obj, false);
+                ((Grasshopper.Kernel.Parameters.Param_Point)line.Params.Input[0]).PersistentData.Add(new Grasshopper.Kernel.Types.GH_Point(new Rhino.Geometry.Point3d(0, 0, 0)));
+                ((Grasshopper.Kernel.Parameters.Param_Point)line.Params.Input[1]).PersistentData.Add(new Grasshopper.Kernel.Types.GH_Point(new Rhino.Geometry.Point3d(3, 4, 0)));
+                session.Document.NewSolution(true);
+                ToolStripMenuItem root = Root(session.Editor);
+                Item(root, "中文优先").PerformClick();
+                Assert.Equal(new[] { "双击编辑面板内容…" }, PaintedPanel(session, note));
+                Assert.Equal(new[] { "直线 (长度:5)" }, PaintedPanel(session, fed));
+                Item(root, "英文原版").PerformClick();
+                Assert.Equal(new[] { "Double click to edit panel content…" }, PaintedPanel(session, note));
+            }
+        });
+    }
+
+    [Fact]
+    public void AuthorizedSearchBoxFindsAChineseAlias()
+    {
+        OnUi(() =>
+        {
+            using (var session = new Session(true))
+            {
+                GH_Canvas canvas = session.Editor.Canvas;
+                // A double click on empty canvas, as the window system delivers it: down, up, double click, up.
+                foreach (int message in new[] { 0x0201, 0x0202, 0x0203, 0x0202 }) WndProc(canvas, message, message == 0x0202 ? 0 : 1, new PointF(400, 300));
+                TextBox search = canvas.Controls.OfType<TextBox>().Single();
+                search.Text = "相加";
+                WndProc(search, 0x0100, 0x0D, PointF.Empty);
+                Assert.Empty(canvas.Controls.OfType<TextBox>());
+                Assert.Equal(2, session.Document.Objects.OfType<Component_Addition>().Count());
+            }
+        });
+    }
+
+    [Fact]
     public void AuthorizedRestartReopensEditorOnSameDocument()
     {
         OnUi(() =>
@@ -444,10 +491,22 @@ public class RuntimeJobsTests
         return canvas.ContextMenuStrip;
     }
 
-    private static void WndProc(Control control, int message, int buttons, PointF point)
+    private static void WndProc(Control control, int message, int wParam, PointF point)
     {
         typeof(Control).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic)
-            .Invoke(control, new object[] { Message.Create(control.Handle, message, (IntPtr)buttons, (IntPtr)(((int)point.Y << 16) | (int)point.X)) });
+            .Invoke(control, new object[] { Message.Create(control.Handle, message, (IntPtr)wParam, (IntPtr)(((int)point.Y << 16) | (int)point.X)) });
+    }
+
+    /// <summary>The lines of the panel's stack as its paint leaves them, in the midst of a canvas paint.</summary>
+    private static string[] PaintedPanel(Session session, GH_Panel panel)
+    {
+        string[] lines = null;
+        GH_CanvasPaintEventHandler read = canvas => lines = ((System.Collections.IEnumerable)typeof(GH_PanelAttributes)
+            .GetField("m_stack", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(panel.Attributes)).Cast<object>().Select(item => item.ToString()).ToArray();
+        session.Editor.Canvas.CanvasPostPaintObjects += read;
+        session.Editor.Canvas.Refresh();
+        session.Editor.Canvas.CanvasPostPaintObjects -= read;
+        return lines;
     }
 
     private static ToolStripMenuItem Root(GH_DocumentEditor editor)
