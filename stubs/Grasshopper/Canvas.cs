@@ -122,7 +122,7 @@ namespace Grasshopper.GUI.Canvas
             // WinForms opens the control's ContextMenuStrip when the right button comes up.
             IGH_DocumentObject target = hit.Parameter ?? hit.TopLevelObject;
             GH_CanvasMenuStrip menu = new GH_CanvasMenuStrip();
-            menu.Items.Add(new ToolStripTextBox { Text = target.NickName });
+            menu.Items.Add(((GH_DocumentObject)target).Menu_NameItem());
             menu.Items.Add(new ToolStripSeparator());
             ((GH_DocumentObject)target).AppendMenuItems(menu);
             menu.Closed += delegate { ContextMenuStrip = null; BeginInvoke((MethodInvoker)menu.Dispose); };

@@ -94,6 +94,16 @@ namespace Grasshopper.Kernel
         /// <summary>The object's own items of the canvas context menu, below its name.</summary>
         public virtual void AppendMenuItems(System.Windows.Forms.ToolStripDropDown menu) { }
 
+        /// <summary>The name editor at the top of the context menu: typing in it renames the object.</summary>
+        internal System.Windows.Forms.ToolStripTextBox Menu_NameItem()
+        {
+            System.Windows.Forms.ToolStripTextBox editor = new System.Windows.Forms.ToolStripTextBox { Name = NickName, Tag = NickName, Text = NickName };
+            editor.TextChanged += Menu_NameItemTextChanged;
+            return editor;
+        }
+
+        private void Menu_NameItemTextChanged(object sender, EventArgs e) { NickName = ((System.Windows.Forms.ToolStripItem)sender).Text; }
+
         public override string ToString() { return Name; }
     }
 

@@ -216,19 +216,25 @@ public class RuntimeJobsTests
             using (var session = new Session(true))
             {
                 var slider = new GH_NumberSlider();
+                var line = new Component_Line();
                 slider.Attributes.Pivot = new PointF(60, 200);
+                line.Attributes.Pivot = new PointF(300, 200);
                 session.Document.AddObject(slider, false);
+                session.Document.AddObject(line, false);
                 session.Addition.AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "Careful");
                 var expected = new[]
                 {
-                    new[] { "中文优先", "预览", "运行警告", "滑块类型", "浮点数", "编辑…", "设置数值" },
-                    new[] { "中英双语（推荐）", "预览 · Preview", "运行警告 · Runtime warnings", "滑块类型 · Slider type", "浮点数 · Floating point", "编辑… · Edit…", "设置数值 · Set value" },
-                    new[] { "英文原版", "Preview", "Runtime warnings", "Slider type", "Floating point", "Edit…", "Set value" }
+                    new[] { "中文优先", "预览", "运行警告", "滑块类型", "浮点数", "编辑…", "设置数值", "加法", "设置一个点" },
+                    new[] { "中英双语（推荐）", "预览 · Preview", "运行警告 · Runtime warnings", "滑块类型 · Slider type", "浮点数 · Floating point", "编辑… · Edit…", "设置数值 · Set value", "加法 · A+B", "设置一个点 · Set one Point" },
+                    new[] { "英文原版", "Preview", "Runtime warnings", "Slider type", "Floating point", "Edit…", "Set value", "A+B", "Set one Point" }
                 };
                 foreach (string[] texts in expected)
                 {
                     Item(Root(session.Editor), texts[0]).PerformClick();
                     ContextMenuStrip menu = RightClick(session.Editor.Canvas, session.Addition);
+                    // The name editor shows the default nickname in the mode; the object keeps its own.
+                    Assert.Equal(texts[7], menu.Items[0].Text);
+                    Assert.Equal("A+B", session.Addition.NickName);
                     Assert.Equal(texts[1], menu.Items[2].Text);
                     Assert.Contains(menu.Items.OfType<ToolStripMenuItem>(), item => item.Text == texts[2]);
                     menu.Close();
@@ -238,6 +244,10 @@ public class RuntimeJobsTests
                     Assert.Equal(new[] { texts[3], texts[4], texts[5] }, new[] { type.Text, type.DropDownItems[0].Text, items[items.Count - 2].Text });
                     Control editor = ((ToolStripControlHost)values.DropDownItems[0]).Control;
                     Assert.Equal(texts[6], editor.Controls["_set"].Text);
+                    menu.Close();
+                    // A port's menu is the parameter's, found through its name editor.
+                    menu = RightClick(session.Editor.Canvas, line.Params.Input[0]);
+                    Assert.Equal(texts[8], menu.Items[menu.Items.Count - 1].Text);
                     menu.Close();
                 }
             }
