@@ -59,8 +59,9 @@ namespace Rhino.Host
                 if (line.StartsWith("panel:", StringComparison.OrdinalIgnoreCase))
                 {
                     GH_Panel panel = new GH_Panel();
-                    if (line.Substring(6).Trim() == "<") panel.AddSource(previous is IGH_Component component ? component.Params.Output[0] : previous as IGH_Param);
-                    else if (line.Substring(6).Trim().Length > 0) panel.UserText = line.Substring(6).Trim();
+                    string text = line.Substring(6).Trim();
+                    if (text == "<") panel.AddSource(previous is IGH_Component component ? component.Params.Output[0] : previous as IGH_Param);
+                    else if (text.Length > 0) panel.UserText = text;
                     obj = panel;
                 }
                 else
