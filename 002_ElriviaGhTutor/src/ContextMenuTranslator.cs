@@ -745,7 +745,7 @@ namespace Elrivia.GhTutor
                     {
                         item.ToolTipText = request.Mode == LocalizationMode.Bilingual
                             ? toolTip + "\r\n\r\n英文：" + original.ToolTipText
-                            : toolTip;
+                            : request.Mode == LocalizationMode.English ? original.ToolTipText : toolTip;
                     }
                 }
                 // Submenus that Grasshopper fills lazily are translated when they open through

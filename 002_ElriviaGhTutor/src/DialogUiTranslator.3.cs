@@ -71,7 +71,7 @@ namespace Elrivia.GhTutor
         /// RemoteButtonFields, RemoteButtonEnglish and RemoteButtonChinese are parallel by index.
         /// </summary>
         private static readonly string[] RemoteButtonFields=new[]{"_PreviewOffButton","_PreviewWireframeButton","_PreviewShadedButton","_EditModeButton","_AddGroupButton","_AddLabelButton","_AddSeparatorButton"};
-        private static readonly string[] RemoteButtonEnglish=new[]{"Preview Off","Preview Wireframe","Preview Shaded","Edit Panel","Add Group","Add Group","Add Separator"};
+        private static readonly string[] RemoteButtonEnglish=new[]{"Preview Off","Preview Wireframe","Preview Shaded","Edit Panel","Add Group","Add Label","Add Separator"};
         private static readonly string[] RemoteButtonChinese=new[]{"关闭预览","线框预览","着色预览","编辑面板","添加组","添加标签","添加分隔线"};
         private static readonly Dictionary<Form,ServerBrowserBinding> ServerBrowsers=new Dictionary<Form,ServerBrowserBinding>();
         private static readonly Dictionary<object,Dictionary<object,TextBinding>> SnappingViews=new Dictionary<object,Dictionary<object,TextBinding>>();

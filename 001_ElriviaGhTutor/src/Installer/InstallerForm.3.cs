@@ -563,7 +563,9 @@ namespace Elrivia.GhTutor.Installer
         {
             try
             {
-                return Process.GetProcessesByName("Rhino").Length > 0;
+                Process[] processes = Process.GetProcessesByName("Rhino");
+                foreach (Process process in processes) process.Dispose();
+                return processes.Length > 0;
             }
             catch
             {

@@ -61,12 +61,14 @@ namespace Elrivia.GhTutor.Installer
 
                 // One-shot injection, since the flag is cleared here. It adds a changed copy of
                 // the first quarantined key to the live state, as a concurrent writer would. A
-                // non-string first value is unboxed as int and incremented.
+                // DWord first value is incremented; beside a first value of another kind, a
+                // string value is added.
                 if (InjectRestoreConflictEnabled && quarantined.Keys.Count != 0)
                 {
                     InjectRestoreConflictEnabled = false;
                     LegacyRhiRegistryKeySnapshot conflicting = CloneLegacyRhiRegistryKey(quarantined.Keys[0]);
-                    if (conflicting.Values.Count == 0)
+                    if (conflicting.Values.Count == 0
+                        || (conflicting.Values[0].Kind != RegistryValueKind.String && !(conflicting.Values[0].Value is int)))
                     {
                         conflicting.Values.Add(new LegacyRhiRegistryValueSnapshot
                         {
