@@ -59,7 +59,7 @@ namespace Rhino.Host
             {
                 foreach (string configuration in new[] { "Debug", "Release" })
                 {
-                    string output = Path.Combine(directory.FullName, "002_ElriviaGhTutor", "bin", configuration, "net48");
+                    string output = Path.Combine(directory.FullName, "Elrivia.GhTutor", "bin", configuration, "net48");
                     if (Directory.Exists(output)) return output;
                 }
             }
