@@ -137,8 +137,8 @@ namespace Elrivia.GhTutor.Prompts
             }
             int end = code.Count;
             return background == 2 && foreground == 1 && title == 1 && version == 1 && copyright == 1 && end >= 10 &&
-                   code[end - 1].opcode == OpCodes.Ret && NativeName(code[end - 2], method.DeclaringType, "DrawCopyrightText") &&
-                   NativeName(code[end - 5], method.DeclaringType, "DrawVersionText") && NativeName(code[end - 8], method.DeclaringType, "DrawTitleText");
+                   code[end - 1].opcode == OpCodes.Ret && IsDirectCall(code[end - 2], method.DeclaringType, "DrawCopyrightText") &&
+                   IsDirectCall(code[end - 5], method.DeclaringType, "DrawVersionText") && IsDirectCall(code[end - 8], method.DeclaringType, "DrawTitleText");
         }
 
         /// <summary>
@@ -182,7 +182,7 @@ namespace Elrivia.GhTutor.Prompts
             return method.ReturnType == typeof(void) && parameters.Length == 1 && parameters[0].ParameterType.FullName == "System.Drawing.Graphics";
         }
 
-        private static bool NativeName(CodeInstruction instruction, Type type, string name)
+        private static bool IsDirectCall(CodeInstruction instruction, Type type, string name)
         {
             MethodInfo method = instruction.operand as MethodInfo;
             // Only Call matches, not Callvirt, so a virtual dispatch at the tail does not count.
