@@ -129,12 +129,12 @@ namespace Elrivia.GhTutor.Prompts
         {
             if (type == null) return null;
             foreach (MethodInfo method in type.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly))
-                if (method.Name == name && method.ReturnType.FullName == returns && !method.ContainsGenericParameters && method.GetMethodBody() != null && Shape(method.GetParameters(), parameters))
+                if (method.Name == name && method.ReturnType.FullName == returns && !method.ContainsGenericParameters && method.GetMethodBody() != null && ParametersMatch(method.GetParameters(), parameters))
                     return method;
             return null;
         }
 
-        private static bool Shape(ParameterInfo[] actual, string[] expected)
+        private static bool ParametersMatch(ParameterInfo[] actual, string[] expected)
         {
             if (actual.Length != expected.Length) return false;
             for (int i = 0; i < actual.Length; i++)
