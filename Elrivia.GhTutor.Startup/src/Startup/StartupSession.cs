@@ -28,8 +28,8 @@ namespace Elrivia.GhTutor.Startup
                 // Framework 4.x reports major version 4; .NET 5 and later report 5 or more, which
                 // changes where RhinoCommon is expected.
                 bool coreRuntime = Environment.Version.Major >= 5;
-                string commonPath = StartupIdentity.RhinoCommonPath(rhinoPath, coreRuntime);
-                if (!StartupIdentity.MatchesRhinoCommon(rhinoCommon.GetName(), rhinoCommon.Location, AssemblyName.GetAssemblyName(commonPath), rhinoPath, coreRuntime))
+                string rhinoCommonPath = StartupIdentity.RhinoCommonPath(rhinoPath, coreRuntime);
+                if (!StartupIdentity.MatchesRhinoCommon(rhinoCommon.GetName(), rhinoCommon.Location, AssemblyName.GetAssemblyName(rhinoCommonPath), rhinoPath, coreRuntime))
                     throw new StartupRejectedException("当前 Rhino 运行库身份不匹配。");
                 Assembly currentAssembly = typeof(StartupSession).Assembly;
                 _version = currentAssembly.GetName().Version;
