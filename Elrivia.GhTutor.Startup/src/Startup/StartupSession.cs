@@ -22,7 +22,7 @@ namespace Elrivia.GhTutor.Startup
         {
             try
             {
-                string rhinoPath = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
+                string rhinoPath = Process.GetCurrentProcess().MainModule.FileName;
                 _grasshopperPath = StartupIdentity.GrasshopperPath(rhinoPath);
                 Assembly rhinoCommon = typeof(Rhino.RhinoApp).Assembly;
                 // Framework 4.x reports major version 4; .NET 5 and later report 5 or more, which
