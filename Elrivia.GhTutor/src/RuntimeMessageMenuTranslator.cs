@@ -37,11 +37,11 @@ namespace Elrivia.GhTutor
         internal static void Prepare(object owner, object value)
         {
             IGH_ActiveObject active = owner as IGH_ActiveObject;
-            IGH_DocumentObject obj = owner as IGH_DocumentObject;
+            IGH_DocumentObject documentObject = owner as IGH_DocumentObject;
             ToolStripDropDown root = value as ToolStripDropDown;
-            if (active == null || obj == null || root == null ||
+            if (active == null || documentObject == null || root == null ||
                 LocalizationRuntime.Catalog == null || !LocalizationRuntime.IsCanvasAuthorized) return;
-            ComponentTranslation translation = LocalizationRuntime.Catalog.Resolve(obj);
+            ComponentTranslation translation = LocalizationRuntime.Catalog.Resolve(documentObject);
             // Re-applies the current mode to earlier items and drops dead ones before new items
             // are registered.
             Refresh(LocalizationRuntime.Mode);
@@ -50,7 +50,7 @@ namespace Elrivia.GhTutor
                 ToolStripMenuItem parent = parentItem as ToolStripMenuItem;
                 if (parent == null) continue;
                 GH_RuntimeMessageLevel level;
-                string tooltip, translatedTip, furtherText, furtherTip;
+                string tooltip, translatedTip, furtherText, translatedFurtherText;
                 // Submenus are found by their exact English header. Any other top-level item is
                 // skipped.
                 switch (parent.Text)
@@ -58,17 +58,17 @@ namespace Elrivia.GhTutor
                     case "Runtime errors":
                         level = GH_RuntimeMessageLevel.Error; translatedTip = "点击复制错误消息。";
                         tooltip = "Click to copy error text to clipboard."; furtherText = "Further errors not shown...";
-                        furtherTip = "其余错误未显示…";
+                        translatedFurtherText = "其余错误未显示…";
                         break;
                     case "Runtime warnings":
                         level = GH_RuntimeMessageLevel.Warning; translatedTip = "点击复制警告消息。";
                         tooltip = "Click to copy warning text to clipboard."; furtherText = "Further warnings not shown...";
-                        furtherTip = "其余警告未显示…";
+                        translatedFurtherText = "其余警告未显示…";
                         break;
                     case "Runtime remarks":
                         level = GH_RuntimeMessageLevel.Remark; translatedTip = "点击复制提示消息。";
                         tooltip = "Click to copy remark text to clipboard."; furtherText = "Further remarks not shown...";
-                        furtherTip = "其余提示未显示…";
+                        translatedFurtherText = "其余提示未显示…";
                         break;
                     default: continue;
                 }
@@ -80,7 +80,7 @@ namespace Elrivia.GhTutor
                 {
                     // The disabled overflow entry gets Chinese text but keeps its current tooltip
                     // as the "Chinese" tip.
-                    if (child.Text == furtherText && !child.Enabled) Register(child, furtherTip, child.ToolTipText);
+                    if (child.Text == furtherText && !child.Enabled) Register(child, translatedFurtherText, child.ToolTipText);
                     else if (index < messages.Count && child.ToolTipText == tooltip && child.Text == (index + 1) + ". " + messages[index])
                     {
                         string translatedMessage = RuntimeMessageTooltipTranslator.TranslateRuntimeMessage(
