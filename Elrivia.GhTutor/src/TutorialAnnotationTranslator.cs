@@ -53,12 +53,12 @@ namespace Elrivia.GhTutor
                 else if (owner.InstanceGuid == TutorialHeightOwner) { english = "Height"; chinese = "高度"; }
                 else return null;
                 Type concreteType = owner.GetType();
-                string distanceTube = Path.Combine(Path.GetDirectoryName(OfficialAssembly.Location), "Components", "VectorComponents.gha");
+                string vectorComponentsPath = Path.Combine(Path.GetDirectoryName(OfficialAssembly.Location), "Components", "VectorComponents.gha");
                 // The type name, the load path of VectorComponents.gha,
                 // TranslationCatalog.IsTrustedOfficialCoreType and every name and shape check must
                 // all pass, or null is returned.
                 if (concreteType.FullName != "VectorComponents.PointComponents.Component_Distance"
-                    || !string.Equals(Path.GetFullPath(concreteType.Assembly.Location), Path.GetFullPath(distanceTube), StringComparison.OrdinalIgnoreCase)
+                    || !string.Equals(Path.GetFullPath(concreteType.Assembly.Location), Path.GetFullPath(vectorComponentsPath), StringComparison.OrdinalIgnoreCase)
                     || !TranslationCatalog.IsTrustedOfficialCoreType(concreteType)
                     || owner.ComponentGuid != DistanceComponent || owner.Name != "Distance" || owner.NickName != "Dist"
                     || owner.Params.Input.Count != 2 || owner.Params.Output.Count != 1 || owner.Params.Output[0] != parameter
@@ -119,12 +119,12 @@ namespace Elrivia.GhTutor
 
         private static Annotation Find(object target, string original)
         {
-            IGH_DocumentObject obj = target as IGH_DocumentObject;
-            if (obj == null || string.IsNullOrEmpty(original) || target.GetType().Assembly != OfficialAssembly) return null;
+            IGH_DocumentObject documentObject = target as IGH_DocumentObject;
+            if (documentObject == null || string.IsNullOrEmpty(original) || target.GetType().Assembly != OfficialAssembly) return null;
             Type type = target.GetType();
             // This relay has an empty nickname and shows "Outline" inherited from its single
             // source.
-            if (type == typeof(GH_Relay) && obj.InstanceGuid == InheritedOutlineRelay) return FindInheritedOutline((GH_Relay)obj, original);
+            if (type == typeof(GH_Relay) && documentObject.InstanceGuid == InheritedOutlineRelay) return FindInheritedOutline((GH_Relay)documentObject, original);
             string property;
             if (type == typeof(GH_Scribble))
             {
@@ -137,15 +137,15 @@ namespace Elrivia.GhTutor
             else if (type == typeof(GH_Group) || type == typeof(GH_NumberSlider) || type == typeof(GH_Panel) || type == typeof(GH_Relay))
             {
                 property = "Container/NickName";
-                if (!string.Equals(obj.NickName, original, StringComparison.Ordinal)) return null;
+                if (!string.Equals(documentObject.NickName, original, StringComparison.Ordinal)) return null;
             }
             else return null;
-            TutorialFile file = FindFile(obj);
+            TutorialFile file = FindFile(documentObject);
             if (file == null) return null;
             Annotation annotation;
             // Type, component GUID, property and source text must all match the entry. Edited text
             // falls back to the original.
-            if (!file.Annotations.TryGetValue(obj.InstanceGuid, out annotation) || annotation.Type != type || annotation.ComponentId != obj.ComponentGuid || annotation.Property != property || !string.Equals(annotation.Source, original, StringComparison.Ordinal)) return null;
+            if (!file.Annotations.TryGetValue(documentObject.InstanceGuid, out annotation) || annotation.Type != type || annotation.ComponentId != documentObject.ComponentGuid || annotation.Property != property || !string.Equals(annotation.Source, original, StringComparison.Ordinal)) return null;
             return annotation;
         }
 
@@ -166,12 +166,12 @@ namespace Elrivia.GhTutor
             return annotation;
         }
 
-        private static TutorialFile FindFile(IGH_DocumentObject obj)
+        private static TutorialFile FindFile(IGH_DocumentObject documentObject)
         {
-            GH_Document document = obj.OnPingDocument();
+            GH_Document document = documentObject.OnPingDocument();
             // The object must be the one its own document returns for its instance GUID, and the
             // document must be exactly GH_Document.
-            if (document == null || document.GetType() != typeof(GH_Document) || document.FindObject(obj.InstanceGuid, false) != obj) return null;
+            if (document == null || document.GetType() != typeof(GH_Document) || document.FindObject(documentObject.InstanceGuid, false) != documentObject) return null;
             string path = document.FilePath;
             // When FilePath is empty, the private archive location is read through reflection, but
             // only if that field exists and is a string.
@@ -184,8 +184,8 @@ namespace Elrivia.GhTutor
             // The lookup is by file name only. The full path must also be the Tutorials folder
             // beside the Grasshopper assembly, and the document id must match.
             if (!Files.TryGetValue(Path.GetFileName(path), out file) || document.DocumentID != file.DocumentId) return null;
-            string tree = Path.Combine(Path.GetDirectoryName(OfficialAssembly.Location), "Tutorials", file.Name);
-            if (!string.Equals(path, tree, StringComparison.OrdinalIgnoreCase)) return null;
+            string tutorialPath = Path.Combine(Path.GetDirectoryName(OfficialAssembly.Location), "Tutorials", file.Name);
+            if (!string.Equals(path, tutorialPath, StringComparison.OrdinalIgnoreCase)) return null;
             // Evidence is cached per document, so the SHA-256 is only recomputed when the path,
             // the catalog entry, the length or either file timestamp changes.
             if (!Evidence.GetValue(document, unused => new DocumentEvidence()).Matches(path, file)) return null;
