@@ -37,8 +37,8 @@ namespace Elrivia.GhTutor
             // not reproduce.
             if (parameter == null || string.IsNullOrEmpty(original) || mode == LocalizationMode.Off) return original;
             var runtimeType = parameter.GetType();
-            var instance = runtimeType.GetProperty("InstanceDescription");
-            if (instance == null || !IsNativeParamMethod(instance.GetGetMethod())
+            var instanceDescription = runtimeType.GetProperty("InstanceDescription");
+            if (instanceDescription == null || !IsNativeParamMethod(instanceDescription.GetGetMethod())
                 || !IsNativeDataDescription(runtimeType.GetMethod("VolatileDataDescription", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance))
                 || !IsNativeParamMethod(runtimeType.GetMethod("Format", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance))) return original;
 
@@ -55,8 +55,8 @@ namespace Elrivia.GhTutor
             else
             {
                 // One value from two sources gives "1 value inherited from 2 sources…".
-                string count_en = count == 1 ? "1 value" : count == 0 ? "No values" : count + " values";
-                english = count_en + " inherited from " + sources + (sources == 1 ? " source…" : " sources…");
+                string englishCount = count == 1 ? "1 value" : count == 0 ? "No values" : count + " values";
+                english = englishCount + " inherited from " + sources + (sources == 1 ? " source…" : " sources…");
                 chinese = "从 " + sources + " 个来源接收了 " + count + " 个值…";
             }
             // Any header other than the exact template, alone or followed by a newline, leaves the
