@@ -686,10 +686,10 @@ namespace Elrivia.GhTutor
             ToolStripMenuItem help = null;
             for (int i = 0; i < items.Count; i++)
             {
-                ToolStripTextBox root_edit = items[i] as ToolStripTextBox;
-                if (root && i == 0 && root_edit != null)
+                ToolStripTextBox nameEditor = items[i] as ToolStripTextBox;
+                if (root && i == 0 && nameEditor != null)
                 {
-                    TranslateDefaultNameEditor(root_edit, request);
+                    TranslateDefaultNameEditor(nameEditor, request);
                     continue;
                 }
 
@@ -707,13 +707,13 @@ namespace Elrivia.GhTutor
                 // later pass translates from the stored English, never from text already replaced,
                 // so repeated timer passes give the same result.
                 OriginalText original = OriginalTexts.GetValue(item, key => new OriginalText(key));
-                string originalText = Normalize(original.Text);
+                string normalizedText = Normalize(original.Text);
                 string special;
                 if (SpecialContextMenuTranslations.TryTranslate(request.MenuTarget, original.Text, request.Mode, out special))
                 {
                     item.Text = special;
                 }
-                else if (root && originalText == "help")
+                else if (root && normalizedText == "help")
                 {
                     // Keep Grasshopper's native Help command in place.
                     // A Chinese sibling guarantees that the native action remains reachable.
@@ -838,7 +838,7 @@ namespace Elrivia.GhTutor
             {
                 ComponentTranslation translation = catalog.Resolve(component);
                 if (translation == null) return null;
-                string parameter = ResolveDefaultName(param, param.NickName, catalog);
+                string portName = ResolveDefaultName(param, param.NickName, catalog);
                 // A user-renamed component keeps its nickname with the Chinese name in brackets.
                 // For a component named "Pt", whose Chinese name is 点, the row reads
                 // "Pt（点）.<port>".
@@ -846,7 +846,7 @@ namespace Elrivia.GhTutor
                     ? translation.ChineseName
                     : component.NickName + "（" + translation.ChineseName + "）";
                 // Falls back to the port's own nickname when the port has been renamed.
-                endpoint = componentName + "." + (parameter ?? param.NickName);
+                endpoint = componentName + "." + (portName ?? param.NickName);
             }
             else
             {
@@ -943,13 +943,13 @@ namespace Elrivia.GhTutor
                 || !string.Equals(target.NickName, originalText, StringComparison.Ordinal))
                 return;
 
-            string method;
-            if (!SpecialContextMenuTranslations.TryTranslateDefaultNameEditor(target, originalText, request.Mode, out method))
+            string translated;
+            if (!SpecialContextMenuTranslations.TryTranslateDefaultNameEditor(target, originalText, request.Mode, out translated))
             {
                 string chinese = ResolveDefaultName(target, originalText, LocalizationRuntime.Catalog);
-                method = string.IsNullOrWhiteSpace(chinese) ? null : ComposeMenuText(originalText, chinese, request.Mode);
+                translated = string.IsNullOrWhiteSpace(chinese) ? null : ComposeMenuText(originalText, chinese, request.Mode);
             }
-            if (string.IsNullOrWhiteSpace(method) || string.Equals(originalText, method, StringComparison.Ordinal))
+            if (string.IsNullOrWhiteSpace(translated) || string.Equals(originalText, translated, StringComparison.Ordinal))
                 return;
 
             EventHandler official = CreateOfficialNameTextChangedHandler(target);
@@ -960,14 +960,14 @@ namespace Elrivia.GhTutor
                 return;
             // The binding is built before the text is written so that its Enter handler can put
             // the English name back the moment the user clicks into the editor to rename.
-            NameEditorBinding binding = new NameEditorBinding(editor, target, originalText, method, official);
+            NameEditorBinding binding = new NameEditorBinding(editor, target, originalText, translated, official);
             binding.EnterHandler = delegate
             {
                 RestoreDefaultNameEditor(binding, true);
             };
             // If the guarded write fails, nothing is registered and the editor keeps its English
             // name.
-            if (!SetNameEditorTextWithoutModelChange(editor, target, official, method))
+            if (!SetNameEditorTextWithoutModelChange(editor, target, official, translated))
                 return;
             try
             {
