@@ -1071,7 +1071,7 @@ namespace Elrivia.GhTutor
             ParameterInfo[] parameters = method == null ? null : method.GetParameters();
             return handler is EventHandler
                 && handler.Equals(expected)
-                && handler.Target == (object)target
+                && handler.Target == target
                 && method == OfficialNameTextChangedMethod
                 && method.DeclaringType == typeof(GH_DocumentObject)
                 && method.ReturnType == typeof(void)
@@ -1682,9 +1682,9 @@ namespace Elrivia.GhTutor
             bool trustedObject = catalog.IsTrustedOfficialParameter(target);
             // Objects from other assemblies are skipped unless the catalog translates or trusts
             // them.
-            if (!(target.GetType().Assembly == typeof(GH_Document).Assembly) && translation == null && !trustedObject) return;
+            if (target.GetType().Assembly != typeof(GH_Document).Assembly && translation == null && !trustedObject) return;
 
-            RequestContext request = new RequestContext(_requestSequence=_requestSequence + 1, canvas, target, translation, trustedObject, () => LocalizationRuntime.ShowHelp(target, true), true, LocalizationRuntime.Mode, false);
+            RequestContext request = new RequestContext(++_requestSequence, canvas, target, translation, trustedObject, () => LocalizationRuntime.ShowHelp(target, true), true, LocalizationRuntime.Mode, false);
             BindMenu(menu, request);
             TranslateItems(menu.Items, true, request);
         }
