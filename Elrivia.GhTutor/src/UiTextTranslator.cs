@@ -751,8 +751,7 @@ namespace Elrivia.GhTutor
             ApplyExactControlText(form, "Grasshopper Settings", "Grasshopper 设置", mode);
             // If the private setting list is missing, no setting is translated and the overlay
             // gets an empty category set, so it draws nothing.
-            object rawSettings = ResolveExactField(form, "m_settings");
-            IEnumerable settings = rawSettings as IEnumerable;
+            IEnumerable settings = ResolveExactField(form, "m_settings") as IEnumerable;
             HashSet<string> officialCategories = new HashSet<string>(StringComparer.Ordinal);
             if (settings != null) foreach (object setting in settings)
             {
