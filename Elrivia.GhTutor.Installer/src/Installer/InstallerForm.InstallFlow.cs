@@ -652,7 +652,7 @@ namespace Elrivia.GhTutor.Installer
                     {
                     }
                     bool stopped;
-                    try { stopped = process.WaitForExit(5000); }
+                    try { stopped = process.WaitForExit(YakKillGraceMilliseconds); }
                     catch { stopped = false; }
                     // If Yak's exit can't be confirmed within 5 s, this becomes
                     // YakIndeterminateException, which callers treat as "touch nothing". Once exit
@@ -662,13 +662,13 @@ namespace Elrivia.GhTutor.Installer
                         throw new YakIndeterminateException("Rhino 8 Yak 操作超过 120 秒，且无法在 5 秒内确认进程退出。为避免仍在运行的 Yak 与回滚并发修改文件，安装器已保留恢复现场并停止任何目录/授权回滚。", processId, null);
                     }
                     Exception pipeError = null;
-                    try { Task.WaitAll(new Task[] { outputTask, errorTask }, 5000); }
+                    try { Task.WaitAll(new Task[] { outputTask, errorTask }, YakStreamDrainMilliseconds); }
                     catch (Exception ex) { pipeError = ex; }
                     throw new TimeoutException("Rhino 8 Yak 操作超过 120 秒；" + (kill ? "进程已确认终止，安装器将进入回滚。" : "进程已确认自行退出，安装器将进入回滚。"), pipeError);
                 }
                 // A successful exit is reported only after both streams have closed, with a 5 s
                 // limit. The exit code is returned together with the complete output.
-                if (!Task.WaitAll(new Task[] { outputTask, errorTask }, 5000))
+                if (!Task.WaitAll(new Task[] { outputTask, errorTask }, YakStreamDrainMilliseconds))
                 {
                     throw new TimeoutException("Yak 已退出，但输出管道未在 5 秒内关闭；安装器已停止等待并进入回滚。");
                 }
