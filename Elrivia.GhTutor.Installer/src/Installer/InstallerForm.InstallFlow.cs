@@ -642,11 +642,11 @@ namespace Elrivia.GhTutor.Installer
                 }
                 if (!exited)
                 {
-                    bool kill = false;
+                    bool killed = false;
                     try
                     {
                         process.Kill();
-                        kill = true;
+                        killed = true;
                     }
                     catch
                     {
@@ -664,7 +664,7 @@ namespace Elrivia.GhTutor.Installer
                     Exception pipeError = null;
                     try { Task.WaitAll(new Task[] { outputTask, errorTask }, YakStreamDrainMilliseconds); }
                     catch (Exception ex) { pipeError = ex; }
-                    throw new TimeoutException("Rhino 8 Yak 操作超过 120 秒；" + (kill ? "进程已确认终止，安装器将进入回滚。" : "进程已确认自行退出，安装器将进入回滚。"), pipeError);
+                    throw new TimeoutException("Rhino 8 Yak 操作超过 120 秒；" + (killed ? "进程已确认终止，安装器将进入回滚。" : "进程已确认自行退出，安装器将进入回滚。"), pipeError);
                 }
                 // A successful exit is reported only after both streams have closed, with a 5 s
                 // limit. The exit code is returned together with the complete output.

@@ -446,13 +446,13 @@ namespace Elrivia.GhTutor.Installer
             // HKCU is captured in one view only. HKLM is captured in both views on a 64-bit OS and
             // in the 32-bit view otherwise. Capture order has no effect because comparison sorts
             // the keys.
-            RegistryView auto = Environment.Is64BitOperatingSystem
+            RegistryView nativeView = Environment.Is64BitOperatingSystem
                 ? RegistryView.Registry64
                 : RegistryView.Registry32;
             CaptureLegacyRhiRegistryLocationAt(
                 snapshot,
                 RegistryHive.CurrentUser,
-                auto,
+                nativeView,
                 relativePath);
             if (Environment.Is64BitOperatingSystem)
             {

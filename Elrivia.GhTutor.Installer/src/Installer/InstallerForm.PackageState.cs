@@ -853,7 +853,7 @@ namespace Elrivia.GhTutor.Installer
 
                 string guid = Guid.NewGuid().ToString("N");
                 staging = Path.Combine(root, TransactionStagingPrefix + guid);
-                string published_tx = Path.Combine(root, guid);
+                string publishedDirectory = Path.Combine(root, guid);
                 Directory.CreateDirectory(staging);
 
                 string rollback = Path.Combine(staging, "package-root");
@@ -921,12 +921,12 @@ namespace Elrivia.GhTutor.Installer
                 // Publishing is one rename of the whole staging directory, so recovery only ever
                 // sees a published transaction that has all its markers and backups. Staging and
                 // the published name share the same root, so the move stays on one volume.
-                Directory.Move(staging, published_tx);
+                Directory.Move(staging, publishedDirectory);
                 // Set right after the move, so a failure while reading the published transaction
                 // back leaves it in place for recovery instead of deleting it with the staging
                 // cleanup.
                 published = true;
-                return ReadPackageTransaction(published_tx);
+                return ReadPackageTransaction(publishedDirectory);
             }
             catch
             {

@@ -24,11 +24,11 @@ namespace Elrivia.GhTutor.Installer
             RegistryView view)
         {
             LegacyRhiRegistrySnapshot selected = new LegacyRhiRegistrySnapshot();
-            foreach (LegacyRhiRegistryKeySnapshot typed in source.Keys)
+            foreach (LegacyRhiRegistryKeySnapshot key in source.Keys)
             {
-                if (typed.Hive == hive && typed.View == view)
+                if (key.Hive == hive && key.View == view)
                 {
-                    selected.Keys.Add(CloneLegacyRhiRegistryKey(typed));
+                    selected.Keys.Add(CloneLegacyRhiRegistryKey(key));
                 }
             }
 
@@ -52,12 +52,12 @@ namespace Elrivia.GhTutor.Installer
             clone.Hive = source.Hive;
             clone.View = source.View;
             clone.RelativePath = source.RelativePath;
-            foreach (LegacyRhiRegistryValueSnapshot typedValue in source.Values)
+            foreach (LegacyRhiRegistryValueSnapshot value in source.Values)
             {
                 LegacyRhiRegistryValueSnapshot valueClone = new LegacyRhiRegistryValueSnapshot();
-                valueClone.Name = typedValue.Name;
-                valueClone.Kind = typedValue.Kind;
-                valueClone.Value = typedValue.Value;
+                valueClone.Name = value.Name;
+                valueClone.Kind = value.Kind;
+                valueClone.Value = value.Value;
                 clone.Values.Add(valueClone);
             }
 
@@ -76,9 +76,9 @@ namespace Elrivia.GhTutor.Installer
         {
             Dictionary<string, LegacyRhiRegistryKeySnapshot> expectedByIdentity =
                 new Dictionary<string, LegacyRhiRegistryKeySnapshot>(StringComparer.OrdinalIgnoreCase);
-            foreach (LegacyRhiRegistryKeySnapshot typed in expected.Keys)
+            foreach (LegacyRhiRegistryKeySnapshot key in expected.Keys)
             {
-                expectedByIdentity.Add(GetLegacyRhiRegistryKeyIdentity(typed), typed);
+                expectedByIdentity.Add(GetLegacyRhiRegistryKeyIdentity(key), key);
             }
 
             foreach (LegacyRhiRegistryKeySnapshot currentKey in current.Keys)
@@ -94,14 +94,14 @@ namespace Elrivia.GhTutor.Installer
                 foreach (LegacyRhiRegistryValueSnapshot currentValue in currentKey.Values)
                 {
                     LegacyRhiRegistryValueSnapshot matchingValue = null;
-                    foreach (LegacyRhiRegistryValueSnapshot typedCandidate in expectedKey.Values)
+                    foreach (LegacyRhiRegistryValueSnapshot candidate in expectedKey.Values)
                     {
                         if (string.Equals(
-                            typedCandidate.Name,
+                            candidate.Name,
                             currentValue.Name,
                             StringComparison.OrdinalIgnoreCase))
                         {
-                            matchingValue = typedCandidate;
+                            matchingValue = candidate;
                             break;
                         }
                     }

@@ -347,10 +347,10 @@ namespace Elrivia.GhTutor.Installer
         {
             // On a 64-bit OS the current user hive is read through the 64-bit view. Local machine
             // is read through both views because WOW64 keeps separate 32-bit and 64-bit trees.
-            Microsoft.Win32.RegistryView launcherView = Environment.Is64BitOperatingSystem
+            Microsoft.Win32.RegistryView nativeView = Environment.Is64BitOperatingSystem
                 ? Microsoft.Win32.RegistryView.Registry64
                 : Microsoft.Win32.RegistryView.Registry32;
-            EnsureNoOrphanedLegacyRhiRegistryQuarantineKeysAt(Microsoft.Win32.RegistryHive.CurrentUser, launcherView);
+            EnsureNoOrphanedLegacyRhiRegistryQuarantineKeysAt(Microsoft.Win32.RegistryHive.CurrentUser, nativeView);
             if (Environment.Is64BitOperatingSystem)
             {
                 EnsureNoOrphanedLegacyRhiRegistryQuarantineKeysAt(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64);

@@ -27,10 +27,10 @@ namespace Elrivia.GhTutor.Installer
                 }
                 bool uninstall = false;
                 // A null argument array is treated as empty, which means install mode.
-                foreach (string a in args ?? Array.Empty<string>())
+                foreach (string argument in args ?? Array.Empty<string>())
                 {
-                    if (string.Equals(a, "/uninstall", StringComparison.OrdinalIgnoreCase) ||
-                        string.Equals(a, "--uninstall", StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(argument, "/uninstall", StringComparison.OrdinalIgnoreCase) ||
+                        string.Equals(argument, "--uninstall", StringComparison.OrdinalIgnoreCase))
                     {
                         uninstall = true;
                         break;
