@@ -659,7 +659,7 @@ namespace Elrivia.GhTutor
                     Delegate action = handler.GetInvocationList()[0];
                     // Each handler's target must have this exact type name and come from the
                     // pinned assembly. The method must be declared on that type and named
-                    // PodPositionHandlers[index]. The check at 563 requires all five commands to
+                    // PodPositionHandlers[index]. The check below requires all five commands to
                     // share one target instance.
                     if (action.Target == null
                         || action.Target.GetType().FullName != "pOd.LevinButton.About+<>c"
