@@ -408,7 +408,7 @@ namespace Elrivia.GhTutor {
           "m_iconR", "m_iconN", "m_iconE", "m_iconO"
         };
         // The characters pair with names by index, one per icon field.
-        var carrier = new[] { "实", "整", "偶", "奇" };
+        var characters = new[] { "实", "整", "偶", "奇" };
         for (var i = 0; i < names.Length; i++) {
           var field = _form.GetType().GetField(
             names[i],
@@ -441,7 +441,7 @@ namespace Elrivia.GhTutor {
                 graphics.TextRenderingHint =
                   System.Drawing.Text
                   .TextRenderingHint.AntiAliasGridFit;
-                graphics.DrawString(carrier[i],
+                graphics.DrawString(characters[i],
                   font,
                   Brushes.Black,
                   new RectangleF(0, 0,

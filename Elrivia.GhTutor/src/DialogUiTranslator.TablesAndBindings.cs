@@ -198,9 +198,9 @@ namespace Elrivia.GhTutor
                 // A text that differs from the one last applied was rewritten by the host, so it
                 // becomes the new original to translate.
                 if(current!=Applied)Original=current;
-                string english=Translate(Original);
+                string translated=Translate(Original);
                 // English mode, or a text with no translation, shows the original unchanged.
-                string replacement=mode==LocalizationMode.English||english==null?Original:Compose(Original,english,mode);
+                string replacement=mode==LocalizationMode.English||translated==null?Original:Compose(Original,translated,mode);
                 if(current!=replacement)Set(replacement);
                 Applied=replacement;
                 _lastMode=mode;

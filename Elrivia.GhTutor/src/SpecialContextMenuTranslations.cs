@@ -268,14 +268,14 @@ Add an online image url to this Image Resource.	向此图像资源添加一个�
 
             // A plain "Disentangle" is caught by ClusterCaptions above. This branch handles the
             // numbered form, e.g. "Disentangle (3)" gives "解除实例关联（3）".
-            int ruleSet;
+            int count;
             const string prefix = "Disentangle (";
             return IsExactCluster(target) && original.StartsWith(prefix, StringComparison.Ordinal)
                 && original.EndsWith(")", StringComparison.Ordinal)
                 && int.TryParse(original.Substring(prefix.Length, original.Length - prefix.Length - 1),
-                    NumberStyles.None, CultureInfo.InvariantCulture, out ruleSet)
-                && ruleSet > 0
-                && TryCompose(original, "解除实例关联（" + ruleSet.ToString(CultureInfo.InvariantCulture) + "）", mode, out translated);
+                    NumberStyles.None, CultureInfo.InvariantCulture, out count)
+                && count > 0
+                && TryCompose(original, "解除实例关联（" + count.ToString(CultureInfo.InvariantCulture) + "）", mode, out translated);
         }
 
         internal static bool TryTranslateToolTip(IGH_DocumentObject target, string original, LocalizationMode mode, out string translated)
