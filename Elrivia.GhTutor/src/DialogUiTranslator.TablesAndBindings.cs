@@ -238,12 +238,12 @@ namespace Elrivia.GhTutor
                     else
                     {
                         if(_externalFileConflict==null||_externalFileConflict.IsDisposed)
-                            _externalFileConflict=ExternalFileConflictBinding.Create((Form)(object)_form);
+                            _externalFileConflict=ExternalFileConflictBinding.Create((Form)_form);
                         if(_externalFileConflict!=null)_externalFileConflict.Translate(mode);
                     }
                     return;
                 }
-                if((object)_form is Form&&_form.GetType().FullName!="Grasshopper.GUI.GH_SettingsGUI")BindText(_form,"Title",()=>_form.Text,value=>_form.Text=value,TranslateTitle);
+                if(_form is Form&&_form.GetType().FullName!="Grasshopper.GUI.GH_SettingsGUI")BindText(_form,"Title",()=>_form.Text,value=>_form.Text=value,TranslateTitle);
                 TranslateOwner(_form);
                 // Nested controls are not walked for code, log, data browser and assembly
                 // information dialogs.

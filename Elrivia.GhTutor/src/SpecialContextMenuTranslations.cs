@@ -250,7 +250,7 @@ Add an online image url to this Image Resource.	向此图像资源添加一个�
                 return TryCompose(original, "单位化", mode, out translated);
             }
             if (target != null && target.GetType() == typeof(Param_Number)
-                && ((Param_Number)(object)target).AngleParameter && original == "Degrees")
+                && ((Param_Number)target).AngleParameter && original == "Degrees")
             {
                 return TryCompose(original, "角度制（°）", mode, out translated);
             }
