@@ -155,12 +155,12 @@ namespace Elrivia.GhTutor
 				// Text that differs from what was applied was written by the plug-in (a new
 				// state), so it becomes the new original.
 				if (_applied == null || current != _applied) _original = current;
-				string original = _original, translated = PodToolbarTranslator.TranslateKnownState(_spec, _original);
+				string translated = PodToolbarTranslator.TranslateKnownState(_spec, _original);
 				// Bilingual puts the Chinese, a blank line, then the English. Unknown text or Off
 				// falls back to the original.
 				string desired = mode != LocalizationMode.Off && translated != null ? (mode == LocalizationMode.Bilingual ? translated + "\r\n\r\n" + _original : translated) : _original;
 				// Null means nothing to revert, so Dispose leaves the item alone.
-				_applied = desired == original ? null : desired;
+				_applied = desired == _original ? null : desired;
 				if (current != desired) _item.ToolTipText = desired;
 			}
 
