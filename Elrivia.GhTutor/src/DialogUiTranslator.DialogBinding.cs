@@ -697,7 +697,7 @@ namespace Elrivia.GhTutor {
       internal void Translate(LocalizationMode mode) {
         if (_edited || _editor.IsDisposed) return;
         var wanted = Compose(
-          "Doubleclick Me!", "双击编辑", mode);
+          ScribbleDefault, "双击编辑", mode);
         if (_editor.Text == wanted) return;
         // An empty box also counts as fully selected (0 == 0), so the new default text ends up
         // selected.
@@ -729,7 +729,7 @@ namespace Elrivia.GhTutor {
         _gallery = gallery;
         _packageRestore =
           window.GetType().FullName ==
-            "Grasshopper.GUI.GH_YakDownloadFormEto";
+            PackageRestoreType;
         _closed = window.GetType().GetEvent("Closed");
         // Restoring on close only happens when Closed has exactly this handler type; otherwise
         // nothing is hooked.
