@@ -751,8 +751,7 @@ namespace Elrivia.GhTutor {
           BindPackageRestore();
         } else if (_gallery) {
           Bind(_window, "Title", null);
-          var seen = new HashSet<object>();
-          VisitGallery(_window, seen);
+          VisitGallery(_window, new HashSet<object>());
         } else {
           Bind(_window, "Title", null);
           foreach (var fieldName in new[] {
