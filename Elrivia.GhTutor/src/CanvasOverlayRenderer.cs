@@ -435,10 +435,9 @@ namespace Elrivia.GhTutor
                 LocalizationRuntime.Mode,
                 LocalizationRuntime.ShowEnglishTitleInChineseMode);
 
-            const float horizontalInset = TitleHorizontalInset;
             // The text width is the object width minus 3 px on each side, floored at 1 so the
             // limit stays positive. For example, a 60 px object gives 54.
-            float maximumLineWidth = Math.Max(1.0F, bounds.Width - horizontalInset * 2.0F);
+            float maximumLineWidth = Math.Max(1.0F, bounds.Width - TitleHorizontalInset * 2.0F);
             string wrappedTitle = WrapTitle(
                 graphics,
                 titleText,
@@ -621,10 +620,9 @@ namespace Elrivia.GhTutor
                 return;
             }
 
-            string remaining = word;
-            for (int i = 0; i < remaining.Length; i++)
+            for (int i = 0; i < word.Length; i++)
             {
-                char character = remaining[i];
+                char character = word[i];
                 string candidate = currentLine + character;
                 // The first character of a line is always accepted, even if it alone is too wide.
                 // This way the loop always advances and never emits an empty line.
@@ -700,8 +698,6 @@ namespace Elrivia.GhTutor
             RectangleF objectBounds,
             SizeF measuredTitle)
         {
-            const float horizontalInset = TitleHorizontalInset;
-
             if (!IsFinite(objectBounds.Left) ||
                 !IsFinite(objectBounds.Top) ||
                 !IsFinite(objectBounds.Width) ||
@@ -716,7 +712,7 @@ namespace Elrivia.GhTutor
                 return RectangleF.Empty;
             }
 
-            float availableWidth = Math.Max(1.0F, objectBounds.Width - horizontalInset * 2.0F);
+            float availableWidth = Math.Max(1.0F, objectBounds.Width - TitleHorizontalInset * 2.0F);
             float width = Math.Min(measuredTitle.Width, availableWidth);
 
             float height = measuredTitle.Height;
