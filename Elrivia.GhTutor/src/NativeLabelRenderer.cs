@@ -169,17 +169,17 @@ namespace Elrivia.GhTutor
                 // The objects are enumerated from a copy, so the loop does not depend on the
                 // document's collection staying unchanged while labels and layouts are applied.
                 List<IGH_DocumentObject> objects = new List<IGH_DocumentObject>();
-                foreach (IGH_DocumentObject obj in canvas.Document.Objects)
+                foreach (IGH_DocumentObject documentObject in canvas.Document.Objects)
                 {
-                    objects.Add(obj);
+                    objects.Add(documentObject);
                 }
-                foreach (IGH_DocumentObject obj in objects)
+                foreach (IGH_DocumentObject documentObject in objects)
                 {
-                    if (!IsObjectInsideRegion(obj, visibleRegion))
+                    if (!IsObjectInsideRegion(documentObject, visibleRegion))
                     {
                         continue;
                     }
-                    PaintObjectState state = TryApplyObject(obj);
+                    PaintObjectState state = TryApplyObject(documentObject);
                     if (state != null)
                     {
                         states.Add(state);
@@ -251,9 +251,9 @@ namespace Elrivia.GhTutor
         /// again.
         /// </summary>
         internal static ComponentTranslation ResolveForOverlay(
-            GH_Canvas canvas, IGH_DocumentObject obj)
+            GH_Canvas canvas, IGH_DocumentObject documentObject)
         {
-            if (obj == null) return null;
+            if (documentObject == null) return null;
             lock (SyncRoot)
             {
                 PaintSession session = _pendingSession;
@@ -263,13 +263,13 @@ namespace Elrivia.GhTutor
                 if (session != null
                     && ReferenceEquals(session.Canvas, canvas)
                     && session.ThreadId == System.Threading.Thread.CurrentThread.ManagedThreadId
-                    && session.Translations.TryGetValue(obj, out exact))
+                    && session.Translations.TryGetValue(documentObject, out exact))
                 {
                     return exact;
                 }
             }
             TranslationCatalog catalog = LocalizationRuntime.Catalog;
-            return catalog == null ? null : catalog.Resolve(obj);
+            return catalog == null ? null : catalog.Resolve(documentObject);
         }
 
         /// <summary>
@@ -339,10 +339,10 @@ namespace Elrivia.GhTutor
         /// and is kept.
         /// </summary>
         internal static bool HasCustomStandaloneParameterNickname(
-            IGH_DocumentObject obj, ComponentTranslation translation)
+            IGH_DocumentObject documentObject, ComponentTranslation translation)
         {
-            IGH_Param parameter = obj as IGH_Param;
-            if (parameter == null || translation == null || obj.Attributes == null)
+            IGH_Param parameter = documentObject as IGH_Param;
+            if (parameter == null || translation == null || documentObject.Attributes == null)
             {
                 return false;
             }
@@ -352,7 +352,7 @@ namespace Elrivia.GhTutor
             {
                 // If the top-level check throws, the nickname is treated as not custom, so it is
                 // replaced.
-                if (!obj.Attributes.IsTopLevel)
+                if (!documentObject.Attributes.IsTopLevel)
                 {
                     return false;
                 }
@@ -420,9 +420,9 @@ namespace Elrivia.GhTutor
             return IsFiniteRectangle(padded) ? padded : RectangleF.Empty;
         }
 
-        private static PaintObjectState TryApplyObject(IGH_DocumentObject obj)
+        private static PaintObjectState TryApplyObject(IGH_DocumentObject documentObject)
         {
-            if (obj == null || obj.Attributes == null)
+            if (documentObject == null || documentObject.Attributes == null)
             {
                 return null;
             }
@@ -433,7 +433,7 @@ namespace Elrivia.GhTutor
             IDisposable panelDisplay = null;
             try
             {
-                ComponentTranslation translation = LocalizationRuntime.Catalog.Resolve(obj);
+                ComponentTranslation translation = LocalizationRuntime.Catalog.Resolve(documentObject);
                 if (translation == null || string.IsNullOrWhiteSpace(translation.ChineseName))
                 {
                     return null;
@@ -443,15 +443,15 @@ namespace Elrivia.GhTutor
                 // their nickname; only their Name is replaced.
                 AddReplacement(
                     planned,
-                    obj,
+                    documentObject,
                     translation.ChineseName,
                     translation.EnglishName,
-                    HasCustomStandaloneParameterNickname(obj, translation)
-                        || obj.GetType() == typeof(GH_Group));
+                    HasCustomStandaloneParameterNickname(documentObject, translation)
+                        || documentObject.GetType() == typeof(GH_Group));
                 // component stays null for non-components, so adaptiveLayout and
                 // nativeExpandableLayout can only become true for a GH_Component.
                 // EnsureAdaptiveLayout therefore never receives null.
-                GH_Component component = obj as GH_Component;
+                GH_Component component = documentObject as GH_Component;
                 if (component != null)
                 {
                     adaptiveLayout = CanUseAdaptivePortLayout(component);
@@ -472,7 +472,7 @@ namespace Elrivia.GhTutor
                 // Objects without an adaptive layout are laid out before their labels change.
                 if (!adaptiveLayout && !nativeExpandableLayout)
                 {
-                    obj.Attributes.PerformLayout();
+                    documentObject.Attributes.PerformLayout();
                 }
                 foreach (LabelReplacement replacement in planned)
                 {
@@ -484,9 +484,9 @@ namespace Elrivia.GhTutor
                 {
                     EnsureAdaptiveLayout(component, planned);
                 }
-                panelDisplay = PanelDisplayTranslator.TryApply(obj, LocalizationRuntime.Mode);
+                panelDisplay = PanelDisplayTranslator.TryApply(documentObject, LocalizationRuntime.Mode);
                 return new PaintObjectState(
-                    obj, translation, planned, adaptiveLayout || nativeExpandableLayout,
+                    documentObject, translation, planned, adaptiveLayout || nativeExpandableLayout,
                     panelDisplay);
             }
             catch (Exception ex)
@@ -501,9 +501,9 @@ namespace Elrivia.GhTutor
                 RestoreReplacements(planned);
                 if (adaptiveLayout || nativeExpandableLayout)
                 {
-                    RemoveAdaptiveLayoutState(obj);
+                    RemoveAdaptiveLayoutState(documentObject);
                 }
-                RebuildObjectLayout(obj);
+                RebuildObjectLayout(documentObject);
                 LocalizationRuntime.SafeLog(
                     "One component could not prepare its native Chinese label.", ex);
                 return null;
@@ -1087,15 +1087,15 @@ namespace Elrivia.GhTutor
             }
         }
 
-        private static void RemoveAdaptiveLayoutState(IGH_DocumentObject obj)
+        private static void RemoveAdaptiveLayoutState(IGH_DocumentObject documentObject)
         {
-            if (obj == null)
+            if (documentObject == null)
             {
                 return;
             }
             lock (SyncRoot)
             {
-                AdaptiveLayoutKey key = AdaptiveLayoutKey.Create(obj);
+                AdaptiveLayoutKey key = AdaptiveLayoutKey.Create(documentObject);
                 // If the key lookup misses, for example because the document id read now differs
                 // from the one stored, entries are matched by target reference instead.
                 if (AdaptiveLayouts.Remove(key))
@@ -1105,14 +1105,14 @@ namespace Elrivia.GhTutor
                 List<AdaptiveLayoutKey> stale = new List<AdaptiveLayoutKey>();
                 foreach (KeyValuePair<AdaptiveLayoutKey, AdaptiveLayoutState> pair in AdaptiveLayouts)
                 {
-                    if (pair.Value != null && ReferenceEquals(pair.Value.Target, obj))
+                    if (pair.Value != null && ReferenceEquals(pair.Value.Target, documentObject))
                     {
                         stale.Add(pair.Key);
                     }
                 }
-                foreach (AdaptiveLayoutKey key2 in stale)
+                foreach (AdaptiveLayoutKey staleKey in stale)
                 {
-                    AdaptiveLayouts.Remove(key2);
+                    AdaptiveLayouts.Remove(staleKey);
                 }
             }
         }
@@ -1198,20 +1198,20 @@ namespace Elrivia.GhTutor
         }
 
         private static bool IsObjectInsideRegion(
-            IGH_DocumentObject obj, RectangleF visibleRegion)
+            IGH_DocumentObject documentObject, RectangleF visibleRegion)
         {
             try
             {
-                if (obj == null || obj.Attributes == null)
+                if (documentObject == null || documentObject.Attributes == null)
                 {
                     return false;
                 }
-                RectangleF bounds = obj.Attributes.Bounds;
+                RectangleF bounds = documentObject.Attributes.Bounds;
                 // The pivot test still admits an object whose bounds do not intersect the padded
                 // region.
                 return IsFiniteRectangle(bounds)
                     && (bounds.IntersectsWith(visibleRegion)
-                        || visibleRegion.Contains(obj.Attributes.Pivot));
+                        || visibleRegion.Contains(documentObject.Attributes.Pivot));
             }
             catch
             {
@@ -1241,21 +1241,21 @@ namespace Elrivia.GhTutor
         /// Forces a full relayout from the current labels. The document's modified flag is
         /// preserved so that the relayout alone does not mark the document as changed.
         /// </summary>
-        private static void RebuildObjectLayout(IGH_DocumentObject obj)
+        private static void RebuildObjectLayout(IGH_DocumentObject documentObject)
         {
             GH_Document document = null;
             bool? originallyModified = null;
             try
             {
-                if (obj != null && obj.Attributes != null)
+                if (documentObject != null && documentObject.Attributes != null)
                 {
-                    document = obj.OnPingDocument();
+                    document = documentObject.OnPingDocument();
                     if (document != null)
                     {
                         originallyModified = document.IsModified;
                     }
-                    obj.Attributes.ExpireLayout();
-                    obj.Attributes.PerformLayout();
+                    documentObject.Attributes.ExpireLayout();
+                    documentObject.Attributes.PerformLayout();
                 }
             }
             catch
@@ -1398,25 +1398,25 @@ namespace Elrivia.GhTutor
         /// </summary>
         private sealed class PaintObjectState
         {
-            private readonly IGH_DocumentObject _obj;
+            private readonly IGH_DocumentObject _target;
             private readonly ComponentTranslation _translation;
             private readonly IList<LabelReplacement> _replacements;
             private readonly bool _adaptiveLayout;
             private readonly IDisposable _panelDisplay;
 
             public PaintObjectState(
-                IGH_DocumentObject obj, ComponentTranslation translation,
+                IGH_DocumentObject target, ComponentTranslation translation,
                 IList<LabelReplacement> replacements, bool adaptiveLayout)
-                : this(obj, translation, replacements, adaptiveLayout, null)
+                : this(target, translation, replacements, adaptiveLayout, null)
             {
             }
 
             public PaintObjectState(
-                IGH_DocumentObject obj, ComponentTranslation translation,
+                IGH_DocumentObject target, ComponentTranslation translation,
                 IList<LabelReplacement> replacements, bool adaptiveLayout,
                 IDisposable panelDisplay)
             {
-                _obj = obj;
+                _target = target;
                 _translation = translation;
                 _replacements = replacements;
                 _adaptiveLayout = adaptiveLayout;
@@ -1425,7 +1425,7 @@ namespace Elrivia.GhTutor
 
             public IGH_DocumentObject Target
             {
-                get { return _obj; }
+                get { return _target; }
             }
 
             public ComponentTranslation Translation
@@ -1455,9 +1455,9 @@ namespace Elrivia.GhTutor
                 RestoreReplacements(_replacements);
                 if (_adaptiveLayout)
                 {
-                    RemoveAdaptiveLayoutState(_obj);
+                    RemoveAdaptiveLayoutState(_target);
                 }
-                RebuildObjectLayout(_obj);
+                RebuildObjectLayout(_target);
             }
         }
 
@@ -1476,16 +1476,16 @@ namespace Elrivia.GhTutor
                 _instanceId = instanceId;
             }
 
-            public static AdaptiveLayoutKey Create(IGH_DocumentObject obj)
+            public static AdaptiveLayoutKey Create(IGH_DocumentObject documentObject)
             {
                 Guid documentId = Guid.Empty;
                 Guid instanceId = Guid.Empty;
                 try
                 {
-                    if (obj != null)
+                    if (documentObject != null)
                     {
-                        instanceId = obj.InstanceGuid;
-                        GH_Document document = obj.OnPingDocument();
+                        instanceId = documentObject.InstanceGuid;
+                        GH_Document document = documentObject.OnPingDocument();
                         if (document != null)
                         {
                             documentId = document.DocumentID;
