@@ -59,11 +59,11 @@ namespace Elrivia.GhTutor
                 using (var titleFont = CreateCanvasFont(CanvasTitleFontPixels, FontStyle.Regular))
                 using (var textBrush = new SolidBrush(Color.FromArgb(255, 58, 44, 20)))
                 {
-                    foreach (var obj in canvas.Document.Objects)
+                    foreach (var documentObject in canvas.Document.Objects)
                     {
                         // An exception from any object ends this paint for all remaining objects.
                         // The catch logs it once, and the next paint tries again.
-                        DrawObject(canvas, graphics, visibleRegion, obj, titleFont, textBrush);
+                        DrawObject(canvas, graphics, visibleRegion, documentObject, titleFont, textBrush);
                     }
                 }
             }
@@ -186,11 +186,11 @@ namespace Elrivia.GhTutor
 
                 // The top-level object is preferred, so a hit on a port resolves the owning
                 // component's translation.
-                var obj = relevantObject.TopLevelObject ?? relevantObject.Object;
-                var translation = LocalizationRuntime.Catalog.Resolve(obj);
-                if (obj == null || translation == null) return;
+                var documentObject = relevantObject.TopLevelObject ?? relevantObject.Object;
+                var translation = LocalizationRuntime.Catalog.Resolve(documentObject);
+                if (documentObject == null || translation == null) return;
 
-                var component = obj as GH_Component;
+                var component = documentObject as GH_Component;
                 var parameter = relevantObject.Parameter;
                 // Port tooltips always return from this branch, whether or not they were
                 // translated. This keeps the component title match below from relabeling them.
@@ -253,29 +253,29 @@ namespace Elrivia.GhTutor
 
                 // The tooltip is rewritten only when its title is the object's name, its nickname,
                 // or the "Name (Nick)" form.
-                if (!TooltipTitleMatches(args.Title, obj.Name, obj.NickName)) return;
+                if (!TooltipTitleMatches(args.Title, documentObject.Name, documentObject.NickName)) return;
 
                 // With the fingerprint off, the description is replaced whenever Chinese text
                 // exists.
                 ApplyTooltipText(
                     args,
                     translation.ChineseName,
-                    String.IsNullOrWhiteSpace(args.Title) ? obj.Name : args.Title,
+                    String.IsNullOrWhiteSpace(args.Title) ? documentObject.Name : args.Title,
                     translation.Description,
                     null,
                     false);
 
-                if (obj is IGH_Param)
+                if (documentObject is IGH_Param)
                 {
                     args.Description = PortTooltipTranslator.TranslateDataDescription(
-                        (IGH_Param)obj,
+                        (IGH_Param)documentObject,
                         translation.ChineseName,
                         args.Description,
                         LocalizationRuntime.Mode);
                 }
 
                 args.Description = ObjectTooltipTranslator.TranslateInstanceDescription(
-                    obj,
+                    documentObject,
                     args.Description,
                     LocalizationRuntime.Mode);
             }
@@ -400,33 +400,33 @@ namespace Elrivia.GhTutor
             GH_Canvas canvas,
             Graphics graphics,
             RectangleF visibleRegion,
-            IGH_DocumentObject obj,
+            IGH_DocumentObject documentObject,
             Font titleFont,
             Brush textBrush)
         {
-            if (obj == null || obj.Attributes == null || !ShouldDrawAdditionalTitle(obj))
+            if (documentObject == null || documentObject.Attributes == null || !ShouldDrawAdditionalTitle(documentObject))
             {
                 return;
             }
 
-            var translation = NativeLabelRenderer.ResolveForOverlay(canvas, obj);
+            var translation = NativeLabelRenderer.ResolveForOverlay(canvas, documentObject);
             if (translation == null) return;
 
-            var bounds = obj.Attributes.Bounds;
+            var bounds = documentObject.Attributes.Bounds;
             // The translation is resolved before this visibility test. Both rectangles are in
             // canvas coordinates.
             if (!bounds.IntersectsWith(visibleRegion)) return;
 
             // The object's Name is used when the catalog has no English name.
             string englishName = String.IsNullOrWhiteSpace(translation.EnglishName)
-                ? obj.Name
+                ? documentObject.Name
                 : translation.EnglishName;
 
             string chineseTitle = translation.ChineseName;
-            if (NativeLabelRenderer.HasCustomStandaloneParameterNickname(obj, translation))
+            if (NativeLabelRenderer.HasCustomStandaloneParameterNickname(documentObject, translation))
             {
                 // A user-set nickname is not an untouched localized width label.
-                chineseTitle = obj.NickName;
+                chineseTitle = documentObject.NickName;
             }
 
             string titleText = ComposeTitleText(
@@ -458,11 +458,11 @@ namespace Elrivia.GhTutor
         /// Only these exact types are excluded. Their subclasses are not matched here and still get
         /// a title.
         /// </summary>
-        internal static bool ShouldDrawAdditionalTitle(IGH_DocumentObject obj)
+        internal static bool ShouldDrawAdditionalTitle(IGH_DocumentObject documentObject)
         {
-            if (obj == null) return false;
+            if (documentObject == null) return false;
 
-            var type = obj.GetType();
+            var type = documentObject.GetType();
             return type != typeof(GH_Scribble) &&
                    type != typeof(GH_Panel) &&
                    type != typeof(GH_NumberSlider) &&

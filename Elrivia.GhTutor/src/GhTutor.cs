@@ -181,9 +181,9 @@ namespace Elrivia.GhTutor
         /// Returns null when nothing was swapped. Otherwise it returns a handle whose Dispose puts
         /// the original stack back after the paint.
         /// </summary>
-        internal static System.IDisposable TryApply(Grasshopper.Kernel.IGH_DocumentObject obj, LocalizationMode mode)
+        internal static System.IDisposable TryApply(Grasshopper.Kernel.IGH_DocumentObject documentObject, LocalizationMode mode)
         {
-            if (mode == LocalizationMode.Off || obj == null || obj.GetType() != typeof(GH_Panel) || obj.Attributes == null || obj.Attributes.GetType() != typeof(GH_PanelAttributes)) return null;
+            if (mode == LocalizationMode.Off || documentObject == null || documentObject.GetType() != typeof(GH_Panel) || documentObject.Attributes == null || documentObject.Attributes.GetType() != typeof(GH_PanelAttributes)) return null;
             // The field type check ensures the cast below and the restore with SetValue both work
             // on the expected list type.
             if (StackField == null || CreateStackMethod == null || ValueItemType == null || StackField.FieldType != typeof(Grasshopper.GUI.StringDisplay.GH_StringList<Grasshopper.GUI.StringDisplay.GH_FormattedListItem>))
@@ -191,7 +191,7 @@ namespace Elrivia.GhTutor
                 ReportFallback(typeof(GH_PanelAttributes), "当前版本的原生绘制缓存接口不匹配，保留原显示");
                 return null;
             }
-            GH_Panel panel = (GH_Panel)obj;
+            GH_Panel panel = (GH_Panel)documentObject;
             // Empty data counts only for a connected or single-line panel. An unconnected
             // multiline panel is a note, covered by emptyNote.
             bool emptyData = (panel.SourceCount != 0 || !panel.Properties.Multiline) && panel.VolatileData != null && panel.VolatileData.IsEmpty;
@@ -201,7 +201,7 @@ namespace Elrivia.GhTutor
             // Placeholders need the fill item type. Data values need a non-empty translation map.
             if (fillingPlaceholder ? FillItemType == null : values == null || values.Count == 0) return null;
 
-            GH_PanelAttributes attributes = (GH_PanelAttributes)obj.Attributes;
+            GH_PanelAttributes attributes = (GH_PanelAttributes)documentObject.Attributes;
             // Saved before CreateStack replaces the field, so it can be restored.
             object original = StackField.GetValue(attributes);
             object painted = null;

@@ -235,23 +235,23 @@ namespace Elrivia.GhTutor
             return new TranslationCatalog(pack ?? new TranslationPack(), source ?? "插件内置词库");
         }
 
-        public ComponentTranslation Resolve(IGH_DocumentObject obj)
+        public ComponentTranslation Resolve(IGH_DocumentObject documentObject)
         {
-            if (obj == null) return null;
+            if (documentObject == null) return null;
             try
             {
                 // User objects are checked before the GUID table because a user object reports its
                 // base component's GUID; reversing the order would give it the base component's
                 // translation.
-                ComponentTranslation approvedUserObject = ResolveApprovedUserObject(obj);
+                ComponentTranslation approvedUserObject = ResolveApprovedUserObject(documentObject);
                 if (approvedUserObject != null)
                 {
                     return approvedUserObject;
                 }
                 ComponentTranslation entry;
-                if (_byGuid.TryGetValue(obj.ComponentGuid, out entry)
-                    && IdentityMatchesConfiguredEntry(entry, obj.GetType())
-                    && ObjectEnglishNameMatches(entry, obj.Name))
+                if (_byGuid.TryGetValue(documentObject.ComponentGuid, out entry)
+                    && IdentityMatchesConfiguredEntry(entry, documentObject.GetType())
+                    && ObjectEnglishNameMatches(entry, documentObject.Name))
                 {
                     return entry;
                 }
@@ -900,13 +900,13 @@ namespace Elrivia.GhTutor
             return profile != null ? profile.Translation : null;
         }
 
-        private ComponentTranslation ResolveApprovedUserObject(IGH_DocumentObject obj)
+        private ComponentTranslation ResolveApprovedUserObject(IGH_DocumentObject documentObject)
         {
             RefreshApprovedUserObjectProxies();
             List<ApprovedUserObjectProfile> candidates;
             lock (_approvedUserObjectLock)
             {
-                if (!_approvedUserObjectsByBaseGuid.TryGetValue(obj.ComponentGuid, out candidates))
+                if (!_approvedUserObjectsByBaseGuid.TryGetValue(documentObject.ComponentGuid, out candidates))
                 {
                     return null;
                 }
@@ -922,7 +922,7 @@ namespace Elrivia.GhTutor
             int matches = 0;
             foreach (ApprovedUserObjectProfile profile in candidates)
             {
-                if (!UserObjectRuntimeMetadataMatches(profile, obj)
+                if (!UserObjectRuntimeMetadataMatches(profile, documentObject)
                     || !ApprovedUserObjectProfileHasCurrentFile(profile))
                 {
                     continue;
@@ -933,7 +933,7 @@ namespace Elrivia.GhTutor
                 {
                     fingerprintComputed = true;
                     if (!TryComputeUserObjectPortFingerprint(
-                        obj, out actualHash, out actualInputs, out actualOutputs))
+                        documentObject, out actualHash, out actualInputs, out actualOutputs))
                     {
                         return null;
                     }
@@ -953,26 +953,26 @@ namespace Elrivia.GhTutor
         }
 
         private bool UserObjectRuntimeMetadataMatches(
-            ApprovedUserObjectProfile profile, IGH_DocumentObject obj)
+            ApprovedUserObjectProfile profile, IGH_DocumentObject documentObject)
         {
             // The runtime type name must match ordinally, the assembly must satisfy the profile,
             // and the type must also come from the core directory or a configured extension
             // profile.
-            if (profile == null || obj == null
-                || !string.Equals(profile.RuntimeType, obj.GetType().FullName, StringComparison.Ordinal)
-                || !VerifyUserObjectRuntimeAssembly(obj.GetType(), profile.RuntimeAssembly)
-                || (!IsTrustedOfficialCoreType(obj.GetType())
-                    && !IsConfiguredApprovedExtensionType(obj.GetType())))
+            if (profile == null || documentObject == null
+                || !string.Equals(profile.RuntimeType, documentObject.GetType().FullName, StringComparison.Ordinal)
+                || !VerifyUserObjectRuntimeAssembly(documentObject.GetType(), profile.RuntimeAssembly)
+                || (!IsTrustedOfficialCoreType(documentObject.GetType())
+                    && !IsConfiguredApprovedExtensionType(documentObject.GetType())))
             {
                 return false;
             }
             Guid baseGuid;
             return Guid.TryParse(profile.BaseComponentGuid, out baseGuid)
-                   && obj.ComponentGuid == baseGuid
-                   && string.Equals(obj.Name, profile.OriginalName, StringComparison.Ordinal)
-                   && string.Equals(obj.Description, profile.OriginalDescription, StringComparison.Ordinal)
-                   && string.Equals(obj.Category, profile.Category, StringComparison.Ordinal)
-                   && string.Equals(obj.SubCategory, profile.Subcategory, StringComparison.Ordinal);
+                   && documentObject.ComponentGuid == baseGuid
+                   && string.Equals(documentObject.Name, profile.OriginalName, StringComparison.Ordinal)
+                   && string.Equals(documentObject.Description, profile.OriginalDescription, StringComparison.Ordinal)
+                   && string.Equals(documentObject.Category, profile.Category, StringComparison.Ordinal)
+                   && string.Equals(documentObject.SubCategory, profile.Subcategory, StringComparison.Ordinal);
         }
 
         private static bool VerifyUserObjectRuntimeAssembly(
@@ -1011,14 +1011,14 @@ namespace Elrivia.GhTutor
         }
 
         private static bool TryComputeUserObjectPortFingerprint(
-            IGH_DocumentObject obj, out string sha256, out int inputCount, out int outputCount)
+            IGH_DocumentObject documentObject, out string sha256, out int inputCount, out int outputCount)
         {
             sha256 = null;
             inputCount = -1;
             outputCount = -1;
             try
             {
-                GH_Component component = obj as GH_Component;
+                GH_Component component = documentObject as GH_Component;
                 if (component == null || component.Params == null)
                 {
                     return false;
@@ -1394,9 +1394,9 @@ namespace Elrivia.GhTutor
             }
         }
 
-        public bool IsTrustedOfficialParameter(IGH_DocumentObject obj)
+        public bool IsTrustedOfficialParameter(IGH_DocumentObject documentObject)
         {
-            return obj is IGH_Param && IsTrustedOfficialCoreType(obj.GetType());
+            return documentObject is IGH_Param && IsTrustedOfficialCoreType(documentObject.GetType());
         }
 
         private static bool IdentityMatches(ComponentTranslation entry, Type type)
