@@ -17,15 +17,15 @@ namespace Elrivia.GhTutor
             // Only an exact GH_Group is handled; subclasses may build their own tooltips.
             if (group == null || group.GetType() != typeof(GH_Group) || args == null || mode == LocalizationMode.Off) return;
             string nickname = group.NickName;
-            string titleSuffix = string.IsNullOrEmpty(nickname) ? "Group" : "Group (" + nickname + ")";
+            string originalTitle = string.IsNullOrEmpty(nickname) ? "Group" : "Group (" + nickname + ")";
             int objectCount = group.Objects().Count;
             string originalText = string.Format("Group containing {0} objects.", objectCount);
             // Leave the tooltip alone unless both title and text are still exactly the native
             // English, so text set by anything else is kept.
-            if (args.Title != titleSuffix || args.Text != originalText) return;
+            if (args.Title != originalTitle || args.Text != originalText) return;
             string chinese = string.IsNullOrEmpty(nickname) ? "群组" : "群组（" + nickname + "）";
             string translatedText = string.Format("群组包含 {0} 个对象。", objectCount);
-            args.Title = mode == LocalizationMode.Bilingual ? chinese + " · " + titleSuffix : chinese;
+            args.Title = mode == LocalizationMode.Bilingual ? chinese + " · " + originalTitle : chinese;
             args.Text = mode == LocalizationMode.Bilingual ? translatedText + "\r\n\r\n英文：" + originalText : translatedText;
         }
 
