@@ -496,8 +496,8 @@ namespace Elrivia.GhTutor
                 // zero.
                 if (port == null
                     || port.Index != i
-                    || !IsFiniteDisplayText(port.English)
-                    || !IsFiniteDisplayText(port.EnglishNickname)
+                    || !IsSeparatorFreeText(port.English)
+                    || !IsSeparatorFreeText(port.EnglishNickname)
                     || string.IsNullOrWhiteSpace(port.Chinese)
                     || string.IsNullOrWhiteSpace(port.Description))
                 {
@@ -511,7 +511,7 @@ namespace Elrivia.GhTutor
         /// U+001E and U+001F are the row and field separators this class uses when joining keys and
         /// fingerprint payloads, so port text may not contain them. Null counts as acceptable here.
         /// </summary>
-        private static bool IsFiniteDisplayText(string value)
+        private static bool IsSeparatorFreeText(string value)
         {
             return value == null
                    || (value.IndexOf('\u001E') < 0 && value.IndexOf('\u001F') < 0);
