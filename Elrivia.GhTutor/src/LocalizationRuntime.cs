@@ -1052,9 +1052,8 @@ namespace Elrivia.GhTutor
             Instances.Settings.SetValue(ModeSettingKey, (int)mode);
             Instances.Settings.WritePersistentSettings();
             UpdateMenuChecks();
-            GH_DocumentEditor currentEditor = Instances.DocumentEditor;
             UiTextTranslator.Apply(
-                currentEditor,
+                Instances.DocumentEditor,
                 Mode,
                 LocalizeRibbonFlyouts);
             // Dialog and command-prompt translation follow a mode change only while authorized, so
