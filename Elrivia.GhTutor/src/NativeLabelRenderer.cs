@@ -1062,8 +1062,8 @@ namespace Elrivia.GhTutor
         /// </summary>
         private static void AppendSignatureField(StringBuilder builder, string value)
         {
-            string next = value ?? string.Empty;
-            builder.Append(next.Length).Append(':').Append(next).Append('|');
+            string field = value ?? string.Empty;
+            builder.Append(field.Length).Append(':').Append(field).Append('|');
         }
 
         private static AdaptiveLayoutState FindAdaptiveLayoutState(GH_Component component)
