@@ -19,7 +19,7 @@ namespace Elrivia.GhTutor.Prompts
         private static readonly Harmony Patcher = new Harmony(Owner);
         private static readonly MethodInfo LoadedPostfix = typeof(StartupBannerHooks).GetMethod("BannerLoaded", BindingFlags.NonPublic | BindingFlags.Static);
         private static readonly MethodInfo CreatedPostfix = typeof(StartupBannerHooks).GetMethod("LoadingUiCreated", BindingFlags.NonPublic | BindingFlags.Static);
-        private static MethodInfo _loaded, _created;
+        private static MethodInfo _loadHandler, _loadingUiFactory;
         private static Action<object> _onLoaded, _onCreated;
         public static string LastError { get; private set; }
 
@@ -51,11 +51,11 @@ namespace Elrivia.GhTutor.Prompts
                 LastError = null;
                 _onLoaded = onLoaded;
                 _onCreated = onCreated;
-                _loaded = load;
+                _loadHandler = load;
                 Patcher.Patch(load, postfix: new HarmonyMethod(LoadedPostfix));
                 // The method is recorded before patching, so if this Patch throws, the Restore in
                 // the catch attempts to undo both patches.
-                _created = create;
+                _loadingUiFactory = create;
                 Patcher.Patch(create, postfix: new HarmonyMethod(CreatedPostfix));
                 return true;
             }
@@ -67,16 +67,16 @@ namespace Elrivia.GhTutor.Prompts
             // The callbacks are cleared first, so the postfixes do nothing even if an unpatch
             // fails.
             _onLoaded = null; _onCreated = null;
-            if (_loaded != null)
+            if (_loadHandler != null)
             {
                 // The field is cleared only after a successful unpatch, so a later Restore retries
                 // one that failed.
-                try { Patcher.Unpatch(_loaded, LoadedPostfix); _loaded = null; }
+                try { Patcher.Unpatch(_loadHandler, LoadedPostfix); _loadHandler = null; }
                 catch (Exception e) { LastError = "Banner load restore: " + e.GetType().Name; }
             }
-            if (_created != null)
+            if (_loadingUiFactory != null)
             {
-                try { Patcher.Unpatch(_created, CreatedPostfix); _created = null; }
+                try { Patcher.Unpatch(_loadingUiFactory, CreatedPostfix); _loadingUiFactory = null; }
                 catch (Exception e) { LastError = "Loading UI restore: " + e.GetType().Name; }
             }
         }
