@@ -539,9 +539,9 @@ namespace Elrivia.GhTutor
                         LocalizationRuntime.Mode);
                     // Hair-space filler pads the shorter lines of the nickname only;
                     // the name keeps the unpadded text.
-                    string centered = AlignPortDisplayLinesForNativePaint(
+                    string padded = AlignPortDisplayLinesForNativePaint(
                         display, input, Grasshopper.Kernel.GH_FontServer.StandardAdjusted);
-                    AddExplicitReplacement(planned, parameter, display, centered);
+                    AddExplicitReplacement(planned, parameter, display, padded);
                 }
                 else
                 {
