@@ -136,18 +136,18 @@ namespace Elrivia.GhTutor
                 harmony = loaded;
             }
             harmony = harmony ?? Assembly.LoadFrom(harmonyPath);
-            string runtimeId = null;
+            string targetFramework = null;
             foreach (var data in harmony.GetCustomAttributesData())
             {
                 if (data.AttributeType.FullName == "System.Runtime.Versioning.TargetFrameworkAttribute" &&
                     data.ConstructorArguments.Count == 1)
                 {
-                    runtimeId = data.ConstructorArguments[0].Value as string;
+                    targetFramework = data.ConstructorArguments[0].Value as string;
                 }
             }
             // Harmony's target framework must start with ".NETFramework," exactly when running on
             // mscorlib.
-            if (runtimeId == null || runtimeId.StartsWith(".NETFramework,", StringComparison.Ordinal) != net48)
+            if (targetFramework == null || targetFramework.StartsWith(".NETFramework,", StringComparison.Ordinal) != net48)
             {
                 throw new InvalidOperationException("提示处理库与 Rhino 的当前运行模式不匹配。");
             }
