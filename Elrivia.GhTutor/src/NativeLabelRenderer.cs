@@ -126,7 +126,7 @@ namespace Elrivia.GhTutor
                     return;
                 }
                 // GH_Canvas.OnPaint can be re-entered by Windows Forms. A repeated
-                // PostPaint notification must not stack replacements or dispose an
+                // PrePaint notification must not stack replacements or dispose an
                 // unrelated pending session while this first pass is rendering.
                 if (_isPreparing)
                 {
