@@ -470,10 +470,10 @@ namespace Elrivia.GhTutor {
       private static bool IsDisplayCombo(
         Control owner,
         ComboBox combo) {
-        var type = owner.GetType().FullName;
-        return (type == "Grasshopper.GUI.GH_NumberSliderPopup" &&
+        var typeName = owner.GetType().FullName;
+        return (typeName == "Grasshopper.GUI.GH_NumberSliderPopup" &&
             combo.Name == "cmbGripStyle") ||
-          (type == "Grasshopper.GUI.GH_ImageSamplerSettingsDialog" &&
+          (typeName == "Grasshopper.GUI.GH_ImageSamplerSettingsDialog" &&
             combo.Name == "cmbTiling") ||
           (IsLoftMenuControl(owner.GetType()) &&
             (combo.Name == "cmbType" ||
@@ -484,7 +484,7 @@ namespace Elrivia.GhTutor {
               "LunchBox.form_Chart" &&
             (combo.Name == "ComboBox_Type" ||
              combo.Name == "ComboBox_Theme")) ||
-          (type ==
+          (typeName ==
             "Grasshopper.GUI.SettingsControls.GH_MarkovWidgetSettingFrontEnd" &&
             combo.Name == "comboboxDock");
       }
