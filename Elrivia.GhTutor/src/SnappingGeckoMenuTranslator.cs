@@ -73,10 +73,10 @@ namespace Elrivia.GhTutor {
         if (invocation == null) return null;
         object owner = null;
         foreach (var handler in invocation.GetInvocationList()) {
-          var target = handler.Target == null ? null : handler.Target.GetType();
+          var targetType = handler.Target == null ? null : handler.Target.GetType();
           // Only the pinned add-on's own drop-down handler, declared on its main type, counts as
           // proof of ownership.
-          if (target == null || target.FullName != OwnerType || !IsPinned(target.Assembly) || handler.Method.DeclaringType != target || handler.Method.Name != "SgMenu_DropDownOpened") continue;
+          if (targetType == null || targetType.FullName != OwnerType || !IsPinned(targetType.Assembly) || handler.Method.DeclaringType != targetType || handler.Method.Name != "SgMenu_DropDownOpened") continue;
           // If handlers from two different owner instances are found, the menu is ambiguous and is
           // left alone.
           if (owner != null && owner != handler.Target) return null;
