@@ -41,8 +41,8 @@ namespace Elrivia.GhTutor
 
         internal static PortTranslation ResolvePort(GH_Component owner, IGH_Param parameter, bool input, int index, int rawMode)
         {
-            // Only output 0 is handled, and only in modes 1 and 2.
-            if ((rawMode != 1 && rawMode != 2) || input || index != 0 || owner == null || parameter == null) return null;
+            // Only output 0 is handled, and only in the Chinese and bilingual modes.
+            if ((rawMode != (int)LocalizationMode.ChineseOnly && rawMode != (int)LocalizationMode.ChineseBilingual) || input || index != 0 || owner == null || parameter == null) return null;
             try
             {
                 string english;
@@ -74,14 +74,14 @@ namespace Elrivia.GhTutor
 
         internal static string Translate(object target, string original, int rawMode)
         {
-            // Mode 1 shows Chinese only and mode 2 shows Chinese followed by the original. Any
-            // other value passes the text through unchanged.
-            if (rawMode != 1 && rawMode != 2) return original;
+            // ChineseOnly shows Chinese only and ChineseBilingual shows Chinese followed by the
+            // original. Any other value passes the text through unchanged.
+            if (rawMode != (int)LocalizationMode.ChineseOnly && rawMode != (int)LocalizationMode.ChineseBilingual) return original;
             try
             {
                 Annotation annotation = Find(target, original);
                 if (annotation == null) return original;
-                return rawMode == 1 ? annotation.Chinese : annotation.Chinese + " · " + original;
+                return rawMode == (int)LocalizationMode.ChineseOnly ? annotation.Chinese : annotation.Chinese + " · " + original;
             }
             catch { return original; }
         }
@@ -90,7 +90,7 @@ namespace Elrivia.GhTutor
         {
             // This returns null (nothing to undo) unless the attributes are exactly
             // GH_ScribbleAttributes and both private members exist with the expected types.
-            if ((rawMode != 1 && rawMode != 2) || attributes == null || attributes.GetType() != typeof(GH_ScribbleAttributes) || TextPath == null || TextPath.FieldType != typeof(GraphicsPath) || NativeTextPath == null || NativeTextPath.ReturnType != typeof(void)) return null;
+            if ((rawMode != (int)LocalizationMode.ChineseOnly && rawMode != (int)LocalizationMode.ChineseBilingual) || attributes == null || attributes.GetType() != typeof(GH_ScribbleAttributes) || TextPath == null || TextPath.FieldType != typeof(GraphicsPath) || NativeTextPath == null || NativeTextPath.ReturnType != typeof(void)) return null;
             GraphicsPath replacement = null;
             try
             {
@@ -104,7 +104,7 @@ namespace Elrivia.GhTutor
                 // rather than null, and PathScope restores that path.
                 if (TextPath.GetValue(attributes) == null) NativeTextPath.Invoke(attributes, null);
                 // Source equals owner.Text here, because Find compared them ordinally.
-                string text = rawMode == 1 ? annotation.Chinese : annotation.Chinese + "\n\n" + annotation.Source;
+                string text = rawMode == (int)LocalizationMode.ChineseOnly ? annotation.Chinese : annotation.Chinese + "\n\n" + annotation.Source;
                 replacement = CreateTextPath(owner, text);
                 if (replacement == null) return null;
                 GraphicsPath original = (GraphicsPath)TextPath.GetValue(attributes);
