@@ -136,7 +136,7 @@ namespace Elrivia.GhTutor
                 ExternalFileConflictBinding binding = null;
                 try
                 {
-                    // GH_ExternalFileConflict is internal; an explicit reflected
+                    // GH_ExternalFileConflictDialog is internal; an explicit reflected
                     // type check is the identity proof.
                     if (!IsExternalFileConflictDialog(form.GetType())) return null;
                     var infoField = form.GetType().GetField("_InfoLabel",
