@@ -270,7 +270,7 @@ namespace Elrivia.GhTutor.Installer
             string packageRoot = GetPackageRoot();
             bool existing = Directory.Exists(packageRoot);
             bool transactionPrepared = false;
-            bool cleanupCompleted = false;
+            bool transactionCommitted = false;
             // Set only when Yak's state is unknown. It keeps the temp folder, because a Yak that
             // may still be running could be reading the package from it.
             bool mustPreserveYakOutcome = false;
@@ -353,10 +353,10 @@ namespace Elrivia.GhTutor.Installer
                     AppendLog("已安全清理并验证 " + legacyRemoved + " 个本产品旧 RHI 安装版本，避免与 Yak 插件重复加载。");
                 }
                 VerifyLegacyRhiStateAbsentBeforeCommit(transaction);
-                // cleanupCompleted is set only after the commit mark. If cleanup fails in finally,
+                // transactionCommitted is set only after the commit mark. If cleanup fails in finally,
                 // the result is still a finished install, so that error is swallowed.
                 MarkTransactionCommitted(transaction);
-                cleanupCompleted = true;
+                transactionCommitted = true;
                 return (repairRequested || existing ? "升级/修复安装" : "全新安装") + "已完成；Yak 返回：" + (string.IsNullOrWhiteSpace(install.Combined) ? "成功" : install.Combined.Trim());
             }
             catch (YakIndeterminateException)
@@ -392,7 +392,7 @@ namespace Elrivia.GhTutor.Installer
             }
             finally
             {
-                if (cleanupCompleted && transaction != null && Directory.Exists(transaction.DirectoryPath))
+                if (transactionCommitted && transaction != null && Directory.Exists(transaction.DirectoryPath))
                 {
                     try { CleanupPackageTransaction(transaction); } catch { }
                 }
@@ -425,7 +425,7 @@ namespace Elrivia.GhTutor.Installer
             // The empty legacy plan makes sure an uninstall never removes or restores legacy RHI
             // installations.
             PackageTransactionState transaction = CreatePackageTransaction(packageRoot, true, operationLock, CreateEmptyLegacyRhiCleanupPlan());
-            bool cleanupCompleted = false;
+            bool transactionCommitted = false;
 
             try
             {
@@ -447,7 +447,7 @@ namespace Elrivia.GhTutor.Installer
                     Directory.Delete(packageRoot, true);
                 }
                 MarkTransactionCommitted(transaction);
-                cleanupCompleted = true;
+                transactionCommitted = true;
                 return string.IsNullOrWhiteSpace(_yakPath) ? "Rhino 已不存在，已安全删除当前用户的插件目录。" : "插件文件已通过 Yak 安全卸载并完成目录复核。";
             }
             catch (YakIndeterminateException)
@@ -474,7 +474,7 @@ namespace Elrivia.GhTutor.Installer
             }
             finally
             {
-                if (cleanupCompleted && Directory.Exists(transaction.DirectoryPath))
+                if (transactionCommitted && Directory.Exists(transaction.DirectoryPath))
                 {
                     try { CleanupPackageTransaction(transaction); } catch { }
                 }
