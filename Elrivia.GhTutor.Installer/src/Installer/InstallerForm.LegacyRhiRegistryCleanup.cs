@@ -575,7 +575,7 @@ namespace Elrivia.GhTutor.Installer
             LegacyRhiCleanupPlan plan)
         {
             string quarantineName = GetLegacyRhiRegistryQuarantineName(transactionId);
-            bool renameStarted = false;
+            bool renamed = false;
             try
             {
                 LegacyRhiRegistrySnapshot beforeRename = CaptureLegacyRhiRegistryNamedLocation(
@@ -594,7 +594,7 @@ namespace Elrivia.GhTutor.Installer
                     view,
                     LegacyRhiPluginGuid,
                     quarantineName,
-                    out renameStarted);
+                    out renamed);
                 LegacyRhiRegistrySnapshot quarantined = CaptureLegacyRhiRegistryNamedLocation(
                     hive,
                     view,
@@ -613,7 +613,7 @@ namespace Elrivia.GhTutor.Installer
                 // created under that name in the meantime is never overwritten. Even after a
                 // successful rename back, the method still throws below so the caller treats the
                 // step as failed.
-                if (renameStarted)
+                if (renamed)
                 {
                     try
                     {
