@@ -279,8 +279,8 @@ namespace Elrivia.GhTutor.Installer
             try
             {
                 SetProgress(32, "第 3/5 步：正在核对内置安装包…");
-                string packagePath = Path.Combine(tempDirectory, "elrivia-gh-tutor-0.2.23-rh8-win.yak");
-                using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("Elrivia.GhTutor.Installer.elrivia-gh-tutor-rh8.yak"))
+                string packagePath = Path.Combine(tempDirectory, ReleaseInfo.PackageFileName);
+                using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(ReleaseInfo.PackageResource))
                 {
                     if (stream == null) throw new InvalidOperationException("安装器内置 Yak 包缺失。");
                     using (FileStream target = File.Create(packagePath)) stream.CopyTo(target);

@@ -195,7 +195,7 @@ namespace Elrivia.GhTutor.Installer
             try
             {
                 using (Stream package = Assembly.GetExecutingAssembly()
-                    .GetManifestResourceStream("Elrivia.GhTutor.Installer.elrivia-gh-tutor-rh8.yak"))
+                    .GetManifestResourceStream(ReleaseInfo.PackageResource))
                 {
                     if (package == null)
                     {

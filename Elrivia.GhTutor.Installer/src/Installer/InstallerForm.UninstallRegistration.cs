@@ -479,7 +479,7 @@ namespace Elrivia.GhTutor.Installer
             try
             {
                 var installerDirectory = Path.Combine(ActivationService.LicenseDirectory, "Installer");
-                var stableExe = Path.Combine(installerDirectory, "ElriviaGhTutorRhino8Installer.exe");
+                var stableExe = Path.Combine(installerDirectory, ReleaseInfo.StableInstallerFileName);
                 Directory.CreateDirectory(installerDirectory);
                 // The running executable is copied to a stable folder so UninstallString keeps
                 // working after the downloaded file is moved or deleted.
@@ -601,7 +601,7 @@ namespace Elrivia.GhTutor.Installer
             // values are left as they are. Both flushes push the hive to disk before verification
             // reopens it.
             using (var baseKey = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, view))
-            using (var key = baseKey.CreateSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\ElriviaGhTutorRhino8", true))
+            using (var key = baseKey.CreateSubKey(ReleaseInfo.UninstallRegistryKey, true))
             {
                 if (key == null)
                 {
@@ -625,7 +625,7 @@ namespace Elrivia.GhTutor.Installer
             // A fresh handle is opened rather than reusing the write handle, so the check reads
             // what was actually stored.
             using (var baseKey = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, view))
-            using (var key = baseKey.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\ElriviaGhTutorRhino8", false))
+            using (var key = baseKey.OpenSubKey(ReleaseInfo.UninstallRegistryKey, false))
             {
                 if (key == null)
                 {
@@ -680,14 +680,14 @@ namespace Elrivia.GhTutor.Installer
             {
                 // throwOnMissingSubKey is false, so an already absent key counts as success and
                 // unregistering can be repeated.
-                baseKey.DeleteSubKeyTree("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\ElriviaGhTutorRhino8", false);
+                baseKey.DeleteSubKeyTree(ReleaseInfo.UninstallRegistryKey, false);
                 baseKey.Flush();
             }
 
             // The key is reopened after the flush, and the step passes only if the key is truly
             // gone.
             using (var baseKey = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, view))
-            using (var key = baseKey.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\ElriviaGhTutorRhino8", false))
+            using (var key = baseKey.OpenSubKey(ReleaseInfo.UninstallRegistryKey, false))
             {
                 if (key != null)
                 {

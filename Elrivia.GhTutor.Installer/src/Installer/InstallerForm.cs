@@ -143,7 +143,7 @@ namespace Elrivia.GhTutor.Installer
                 {
                     // With UseShellExecute the URL is handed to the shell, which opens the default
                     // browser.
-                    Process.Start(new ProcessStartInfo("https://tutor-site.example/") { UseShellExecute = true });
+                    Process.Start(new ProcessStartInfo(ReleaseInfo.WebsiteUrl) { UseShellExecute = true });
                 }
                 catch
                 {
