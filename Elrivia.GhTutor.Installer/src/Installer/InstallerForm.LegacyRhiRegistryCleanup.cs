@@ -112,7 +112,7 @@ namespace Elrivia.GhTutor.Installer
                         // The invariant culture keeps the text identical across locales. A DWORD
                         // read back as int can be negative, for example 0xFFFFFFFF renders as
                         // "-1". The reader accepts a sign through NumberStyles.Integer.
-                        rendered = ((int)value.Value).ToString(System.Globalization.CultureInfo.InvariantCulture);
+                        rendered = ((int)value.Value).ToString(CultureInfo.InvariantCulture);
                     }
                     else
                     {
@@ -240,7 +240,7 @@ namespace Elrivia.GhTutor.Installer
                         else if (kind == RegistryValueKind.DWord)
                         {
                             int dword;
-                            if (!int.TryParse(renderedValue, NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out dword))
+                            if (!int.TryParse(renderedValue, NumberStyles.Integer, CultureInfo.InvariantCulture, out dword))
                             {
                                 throw new InvalidOperationException("旧 RHI 注册表 DWORD 快照无效。");
                             }

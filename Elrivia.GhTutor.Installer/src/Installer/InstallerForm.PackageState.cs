@@ -223,7 +223,7 @@ namespace Elrivia.GhTutor.Installer
                 return null;
             }
             using (Stream stream = entry.Open())
-            using (StreamReader reader = new StreamReader(stream, System.Text.Encoding.UTF8, true))
+            using (StreamReader reader = new StreamReader(stream, Encoding.UTF8, true))
             {
                 return reader.ReadToEnd();
             }
@@ -312,7 +312,7 @@ namespace Elrivia.GhTutor.Installer
             try
             {
                 return File.Exists(path)
-                    ? ExtractJsonString(File.ReadAllText(path, System.Text.Encoding.UTF8), "version")
+                    ? ExtractJsonString(File.ReadAllText(path, Encoding.UTF8), "version")
                     : null;
             }
             catch
@@ -330,7 +330,7 @@ namespace Elrivia.GhTutor.Installer
             using (SHA256 sha = SHA256.Create())
             {
                 byte[] hash = sha.ComputeHash(stream);
-                System.Text.StringBuilder builder = new System.Text.StringBuilder(hash.Length * 2);
+                StringBuilder builder = new StringBuilder(hash.Length * 2);
                 foreach (byte value in hash)
                 {
                     builder.Append(value.ToString("x2"));
@@ -1153,7 +1153,7 @@ namespace Elrivia.GhTutor.Installer
             // The older delete-then-recreate registry marker must not be mistaken for the
             // atomic isolation marker; such transactions are refused.
             if (string.Equals(
-                File.ReadAllText(path, System.Text.Encoding.UTF8)
+                File.ReadAllText(path, Encoding.UTF8)
                     .Replace("\r", string.Empty).Split('\n')[0],
                 "ELRIVIA-RHI-REGISTRY-READY-1",
                 StringComparison.Ordinal))
