@@ -66,7 +66,7 @@ namespace Elrivia.GhTutor.Installer
         /// </summary>
         private List<string> _localizationConflicts = new List<string>();
         private string _yakPath;
-        private InstallerForm.RhinoEnvironmentInfo _rhinoEnvironment;
+        private RhinoEnvironmentInfo _rhinoEnvironment;
         /// <summary>
         /// Empty stands in for "nothing installed" until detection replaces it.
         /// </summary>
